@@ -1,0 +1,50 @@
+using System;
+
+namespace Syrivan.Smart.Helpers
+{
+    public static class LevelHelper
+    {
+        public static LevelType GetLevelType(byte level)
+        {
+            // Levels 0 to 100 are discrete and 201 to 216 are scenes. Everything else is unknown.
+            if (level <= 100) // Discrete
+            {
+                return LevelType.Discrete;
+            }
+            else if ((level >= 201) && (level <= 216)) // Scene
+            {
+                return LevelType.Scene;
+            }
+            else
+            {
+                return LevelType.Unknown;
+            }
+        }
+
+        public static byte GetSceneLevel(byte sceneNumber)
+        {
+            if ((sceneNumber >= 1) && (sceneNumber <= 16))
+            {
+                // 0xC9 is 201, so scene 1 gives 201 and scene 16 gives 216.
+                return (byte)(0xC9 + sceneNumber - 1);
+            }
+            else
+            {
+                throw new ArgumentOutOfRangeException();
+            }
+        }
+
+        public static byte GetScheduleLevel(byte scheduleNumber)
+        {
+            if ((scheduleNumber >= 1) && (scheduleNumber <= 16))
+            {
+                // 0xD8 is 216, so schedule 1 gives 216 and schedule 16 gives 231.
+                return (byte)(0xD8 + scheduleNumber - 1);
+            }
+            else
+            {
+                throw new ArgumentOutOfRangeException();
+            }
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Xamarin.Forms;
+using Syrivan.Smart.Common;
+using Syrivan.Smart.Localization;
+using Syrivan.Smart.Helpers;
+using Syrivan.Smart.Services;
+using ZdbDevice = Syrivan.Zdb.Models.ZdbDevice;
+
+namespace Syrivan.Smart.ViewModels
+{
+    /// <summary>
+    /// Row in the multi-select popup; all display values are read live from the wrapped device.
+    /// </summary>
+    public class DeviceMultiSelectPopupItemViewModel : ViewModelBase
+    {
+        #region Properties
+        public ZdbDevice DbModel { get; }
+
+        public string Name => DbModel.Name;
+        public string Icon => IconHelper.GetDeviceIconResourcePath(DbModel.Icon);
+        public string ProfileName => ProfileInformationHelper.GetName(DbModel.ProfileId);
+        #endregion
+
+        #region Constructors
+        public DeviceMultiSelectPopupItemViewModel(ZdbDevice dbModel)
+        {
+            DbModel = dbModel;
+        }
+        #endregion
+    }
+}

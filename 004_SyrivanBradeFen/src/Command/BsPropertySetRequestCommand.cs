@@ -1,0 +1,36 @@
+using System.IO;
+
+namespace Syrivan.BradeFen.Command
+{
+    /// <summary>
+    /// Sets a property by mesh address only; unlike the query, no device id is sent.
+    /// </summary>
+    public sealed class BsPropertySetRequestCommand : MeshCommand
+    {
+        public BsPropertyType PropertyType { get; set; }
+        public uint PropertyValue { get; set; }
+
+        public BsPropertySetRequestCommand(ushort destinationAddress, BsPropertyType propertyType, uint propertyValue)
+        {
+            SourceAddress = 0;
+            DestinationAddress = destinationAddress;
+            Opcode = 252;
+            VendorId = 19841;
+            PropertyType = propertyType;
+            PropertyValue = propertyValue;
+        }
+
+        public override byte[] Parameters
+        {
+            get
+            {
+                MemoryStream ms = new MemoryStream();
+                BinaryWriter writer = new BinaryWriter(ms);
+                // Type byte precedes the 4-byte value, 5 bytes total.
+                writer.Write((byte)PropertyType);
+                writer.Write(PropertyValue);
+                return ms.ToArray();
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.IO;
+
+namespace Syrivan.BradeFen.Command
+{
+    /// <summary>
+    /// Asks a device for its status; the only parameter is the maximum hop count.
+    /// </summary>
+    public sealed class DeviceStatusRequestCommand : MeshCommand
+    {
+        public byte MaxHopCount { get; set; }
+
+        public DeviceStatusRequestCommand(ushort destinationAddress, byte maxHopCount)
+        {
+            SourceAddress = 0;
+            DestinationAddress = destinationAddress;
+            Opcode = 0xDA;
+            VendorId = 0x0211;
+            MaxHopCount = maxHopCount;
+        }
+
+        public override byte[] Parameters
+        {
+            get
+            {
+                var memoryStream = new MemoryStream();
+                var writer = new BinaryWriter(memoryStream);
+                // A single byte, so the payload is always one byte long.
+                writer.Write((byte)MaxHopCount);
+                return memoryStream.ToArray();
+            }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System.IO;
+
+namespace Syrivan.BradeFen.Command
+{
+    /// <summary>
+    /// Sends a config value for checking; same layout as a set but without the flag byte.
+    /// </summary>
+    public sealed class DlConfigValidateRequestCommand : MeshCommand
+    {
+        public DlConfigType ConfigType { get; set; }
+        public uint ConfigValue { get; set; }
+
+        public DlConfigValidateRequestCommand(ushort destinationAddress, DlConfigType configType, uint configValue)
+        {
+            SourceAddress = 0;
+            DestinationAddress = destinationAddress;
+            Opcode = 248;
+            VendorId = 20354;
+            ConfigType = configType;
+            ConfigValue = configValue;
+
+        }
+
+        public override byte[] Parameters
+        {
+            get
+            {
+                MemoryStream ms = new MemoryStream();
+                BinaryWriter writer = new BinaryWriter(ms);
+                // Type (1) then value (4), 5 bytes.
+                writer.Write((byte)ConfigType);
+                writer.Write(ConfigValue);
+                return ms.ToArray();
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.IO;
+
+namespace Syrivan.BradeFen.Command
+{
+    /// <summary>
+    /// Reply to a config set with type and success flag.
+    /// </summary>
+    public sealed class LiConfigSetResponseCommand : MeshCommand
+    {
+        public LiConfigType ConfigType { get; set; }
+        public bool IsSuccess { get; set; }
+
+        public LiConfigSetResponseCommand(byte[] byteArray) : base(byteArray)
+        {
+        }
+        protected override BinaryReader ParseParameters(BinaryReader reader)
+        {
+            ConfigType = (LiConfigType)reader.ReadByte();
+            // Any nonzero byte reads as true.
+            IsSuccess = reader.ReadBoolean();
+
+            return reader;
+        }
+    }
+}

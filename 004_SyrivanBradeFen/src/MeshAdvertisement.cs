@@ -1,0 +1,7 @@
+namespace Syrivan.BradeFen
+{
+    public class MeshAdvertisement
+    {
+
+    }
+}
