@@ -216,7 +216,13 @@ namespace Syrivan.Zdb.Migrations
                     b.Property<string>("Name")
                         .IsRequired();
 
+                    b.Property<DateTime>("ScheduleAlarmDate");
+
+                    b.Property<TimeSpan>("ScheduleAlarmTime");
+
                     b.Property<byte>("ScheduleNumber");
+
+                    b.Property<ushort>("ScheduleTime");
 
                     b.Property<Guid>("ZoneId");
 
