@@ -9,7 +9,7 @@ namespace Syrivan.Smart.Services
 {
     public static class DeviceService
     {
-        private const string ApiUri = "https://api.devicecloud.example/v1/device";
+        private static string ApiUri => CloudServer.Resolve("https://api.devicecloud.example/v1/device");
         static HttpClient client = new HttpClient();
 
 

@@ -10,7 +10,7 @@ namespace Syrivan.Smart.Services
 {
     public static class FirmwareService
     {
-        private const string ApiUri = "https://api.devicecloud.example/v2/firmware";
+        private static string ApiUri => CloudServer.Resolve("https://api.devicecloud.example/v2/firmware");
         static HttpClient client = new HttpClient();
         /// <summary>
         /// Keyed on the three ids. A plain Dictionary with no locking, so concurrent queries share

@@ -41,7 +41,7 @@ namespace Syrivan.Smart.Services
     /// </summary>
     public static class HelpService
     {
-        private const string ApiUri = "https://kb.devicecloud.example/rest";
+        private static string ApiUri => CloudServer.Resolve("https://kb.devicecloud.example/rest");
         private const string SpaceId = "SLKB";
 
         public static async Task<HelpSearchResponse> SearchAsync(string keyword, int limit = 10)

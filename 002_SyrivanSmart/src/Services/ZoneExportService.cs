@@ -12,7 +12,7 @@ namespace Syrivan.Smart.Services
 {
     public static class ZoneExportService
     {
-        const string ApiUri = "https://api.zonecloud.example/v1/exports";
+        static string ApiUri => CloudServer.Resolve("https://api.zonecloud.example/v1/exports");
 
         /// <summary>
         /// Writes the zone into a new database file at a temporary path and returns that path. The
