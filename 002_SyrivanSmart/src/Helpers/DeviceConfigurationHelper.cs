@@ -112,9 +112,9 @@ namespace Syrivan.Smart.Helpers
                 new DeviceLsConfiguration("ConfigurationEnabled","LsEnabled",LsConfigType.Enabled),
                 new DeviceLsConfiguration("ConfigurationModel","LsModel",LsConfigType.Model),
                 new DeviceLsConfiguration("ConfigurationReference","LsReference",LsConfigType.Reference),
-                new DeviceLsConfiguration("ConfigurationZeroLevelTransitionThreshold","LsThreshold",LsConfigType.ZeroLevelTransitionThreshold),
-                new DeviceLsConfiguration("ConfigurationZeroLevelTransitionHysteresis","LsHysteresis",LsConfigType.ZeroLevelTransitionHysteresis),
-                new DeviceLsConfiguration("ConfigurationAdjustmentInterval","LsInterval",LsConfigType.AdjustmentInterval),
+                new DeviceLsConfiguration("ConfigurationZeroLevelTransitionThreshold","LsThreshold",LsConfigType.Threshold),
+                new DeviceLsConfiguration("ConfigurationZeroLevelTransitionHysteresis","LsHysteresis",LsConfigType.Hysteresis),
+                new DeviceLsConfiguration("ConfigurationAdjustmentInterval","LsInterval",LsConfigType.Interval),
                 new DeviceLsConfiguration("ConfigurationTarget","LsTarget",LsConfigType.Target)
             };
             return configurations;

@@ -79,7 +79,7 @@ namespace Syrivan.Smart.Services
             {
                 ManufacturerId = (ushort)await QueryProperty(BsPropertyType.ManufacturerId),
                 ProductId = (ushort)await QueryProperty(BsPropertyType.ProductId),
-                ProfileId = (ushort)await QueryProperty(BsPropertyType.ProfileType),
+                ProfileId = (ushort)await QueryProperty(BsPropertyType.ProfileId),
                 FirmwareVersion = await QueryProperty(BsPropertyType.FirmwareVersion)
             };
         }

@@ -20,7 +20,7 @@ namespace Syrivan.Smart.ViewModels
         /// These values are static and shared by every device item, so the popup opens with the
         /// last values chosen for any device.
         /// </summary>
-        public static BsActionPriority LastPriority = BsActionPriority.BsPriorityManual;
+        public static BsActionPriority LastPriority = BsActionPriority.Override;
         public static byte LastLevel = 80;
         /// <summary>
         /// The time is in minutes, and commands send it times 60, so 15 becomes 900 seconds.
@@ -120,30 +120,28 @@ namespace Syrivan.Smart.ViewModels
                     {
                         // Automatic first hands control back to the device. If IsSetActive is set,
                         // it then requests a timed state under that same priority.
-                        if (controlPopup.Priority == BsActionPriority.BsPriorityDefaultAutomatic)
+                        if (controlPopup.Priority == BsActionPriority.Autonomous)
                         {
-                            await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(DbModel.MeshAddress, BsActionPriority.BsPriorityDefaultAutomatic));
+                            await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(DbModel.MeshAddress, BsActionPriority.Autonomous));
                             if (controlPopup.IsSetActive)
                             {
                                 await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     DbModel.MeshAddress,
-                                    BsActionPriority.BsPriorityDefaultAutomatic,
-                                    BsActionType.BsActionSetStateTimeout,
+                                    BsActionPriority.Autonomous,
+                                    BsActionType.SetLevelActive,
                                     0,
                                     controlPopup.Time * 60,
                                     false));
                             }
                         }
-                        else if (controlPopup.Priority == BsActionPriority.BsPriorityManual)
+                        else if (controlPopup.Priority == BsActionPriority.Override)
                         {
-                            // Level 0 is sent as an off action rather than as a set-level action
-                            // with level 0.
                             if (controlPopup.Level == 0)
                             {
                                 await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     DbModel.MeshAddress,
-                                    BsActionPriority.BsPriorityManual,
-                                    BsActionType.BsActionOff,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     0,
                                     controlPopup.Time * 60,
                                     false));
@@ -152,8 +150,8 @@ namespace Syrivan.Smart.ViewModels
                             {
                                 await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     DbModel.MeshAddress,
-                                    BsActionPriority.BsPriorityManual,
-                                    BsActionType.BsActionSetLevel,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     controlPopup.Level,
                                     controlPopup.Time * 60,
                                     false));
@@ -198,8 +196,8 @@ namespace Syrivan.Smart.ViewModels
                     {
                         await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 DbModel.MeshAddress,
-                                BsActionPriority.BsPriorityManual,
-                                BsActionType.BsActionOff,
+                                BsActionPriority.Override,
+                                BsActionType.SetLevelUser,
                                 0,
                                 LastTime * 60u,
                                 false));
@@ -208,9 +206,9 @@ namespace Syrivan.Smart.ViewModels
                     {
                         await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                             DbModel.MeshAddress,
-                            BsActionPriority.BsPriorityManual,
-                            BsActionType.BsActionSetLevel,
-                            0,
+                            BsActionPriority.Override,
+                            BsActionType.SetLevelUser,
+                            LastLevel,
                             LastTime * 60u,
                             false));
 
@@ -244,7 +242,7 @@ namespace Syrivan.Smart.ViewModels
                 try
                 {
                     // Returns the device to default automatic priority without sending any action.
-                    await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(DbModel.MeshAddress, BsActionPriority.BsPriorityDefaultAutomatic));
+                    await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(DbModel.MeshAddress, BsActionPriority.Autonomous));
                     Vibration.Vibrate(100);
                 }
                 catch

@@ -233,7 +233,7 @@ namespace Syrivan.Smart.ViewModels
             {
                 // The device is addressed by both its mesh address and its device id from the
                 // database record.
-                await (MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, deviceItem.DbModel.DeviceId, BsControlOperation.Identify)) ?? Task.CompletedTask);
+                await (MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, deviceItem.DbModel.DeviceId, BsControlOperation.Commission)) ?? Task.CompletedTask);
             }
             catch { }
         });

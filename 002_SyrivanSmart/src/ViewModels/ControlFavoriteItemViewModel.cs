@@ -138,7 +138,7 @@ namespace Syrivan.Smart.ViewModels
         /// Static, so the priority, level and time last picked in the popup are shared by every
         /// favourite row and pre-fill the next popup.
         /// </summary>
-        public static BsActionPriority LastPriority = BsActionPriority.User;
+        public static BsActionPriority LastPriority = BsActionPriority.Override;
 
         public static byte LastLevel = 80;
 
@@ -199,14 +199,14 @@ namespace Syrivan.Smart.ViewModels
                     {
                         if (DbModel is ZdbDevice)
                         {
-                            if (controlPopup.Priority == BsActionPriority.AutomaticSchedule /* 수동제어에서 자동스케줄로 복귀 */)
+                            if (controlPopup.Priority == BsActionPriority.Autonomous /* 수동제어에서 자동스케줄로 복귀 */)
                             {
                                 // With no session the ?. yields a null task, and awaiting it
                                 // throws NullReferenceException; the retry loop counts that as a
                                 // failed attempt.
                                 await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(
                                     (DbModel as ZdbDevice).MeshAddress,
-                                    BsActionPriority.AutomaticSchedule));
+                                    BsActionPriority.Autonomous));
 
                                 // 지속설정이면
                                 if (controlPopup.IsSetActive)
@@ -214,23 +214,21 @@ namespace Syrivan.Smart.ViewModels
                                     // Time is in minutes here as well, so 15 goes out as 900.
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     (DbModel as ZdbDevice).MeshAddress,
-                                    BsActionPriority.AutomaticSchedule,
-                                    BsActionType.SetLevel,      // 레벨값은 의미없음
+                                    BsActionPriority.Autonomous,
+                                    BsActionType.SetLevelActive,      // 레벨값은 의미없음
                                     0,
                                     controlPopup.Time * 60,
                                     false));
                                 }
                             }
-                            else if (controlPopup.Priority == BsActionPriority.User)
+                            else if (controlPopup.Priority == BsActionPriority.Override)
                             {
-                                // A level of 0 is sent as SwitchOff and not as SwitchOn at level
-                                // 0.
                                 if (controlPopup.Level == 0)
                                 {
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     (DbModel as ZdbDevice).MeshAddress,
-                                    BsActionPriority.User,
-                                    BsActionType.SwitchOff,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     0,
                                     controlPopup.Time * 60,
                                     false));
@@ -239,8 +237,8 @@ namespace Syrivan.Smart.ViewModels
                                 {
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     (DbModel as ZdbDevice).MeshAddress,
-                                    BsActionPriority.User,
-                                    BsActionType.SwitchOn,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     controlPopup.Level,
                                     controlPopup.Time * 60,
                                     false));
@@ -249,19 +247,19 @@ namespace Syrivan.Smart.ViewModels
                         }
                         else if (DbModel is ZdbGroup)
                         {
-                            if (controlPopup.Priority == BsActionPriority.AutomaticSchedule /* 수동제어에서 자동스케줄로 복귀 */)
+                            if (controlPopup.Priority == BsActionPriority.Autonomous /* 수동제어에서 자동스케줄로 복귀 */)
                             {
                                 await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(
                                     (DbModel as ZdbGroup).MeshAddress,
-                                    BsActionPriority.AutomaticSchedule));
+                                    BsActionPriority.Autonomous));
 
                                 // 지속설정이면
                                 if (controlPopup.IsSetActive)
                                 {
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                         (DbModel as ZdbGroup).MeshAddress,
-                                        BsActionPriority.AutomaticSchedule,
-                                        BsActionType.SetLevel,      // 레벨값은 의미없음
+                                        BsActionPriority.Autonomous,
+                                        BsActionType.SetLevelActive,      // 레벨값은 의미없음
                                         0,
                                         controlPopup.Time * 60,
                                         false));
@@ -277,14 +275,14 @@ namespace Syrivan.Smart.ViewModels
 
                                 IsOverride = false;
                             }
-                            else if (controlPopup.Priority == BsActionPriority.User)
+                            else if (controlPopup.Priority == BsActionPriority.Override)
                             {
                                 if (controlPopup.Level == 0)
                                 {
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     (DbModel as ZdbGroup).MeshAddress,
-                                    BsActionPriority.User,
-                                    BsActionType.SwitchOff,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     0,
                                     controlPopup.Time * 60,
                                     false));
@@ -295,8 +293,8 @@ namespace Syrivan.Smart.ViewModels
                                 {
                                     await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                     (DbModel as ZdbGroup).MeshAddress,
-                                    BsActionPriority.User,
-                                    BsActionType.SwitchOn,
+                                    BsActionPriority.Override,
+                                    BsActionType.SetLevelUser,
                                     controlPopup.Level,
                                     controlPopup.Time * 60,
                                     false));
@@ -324,8 +322,7 @@ namespace Syrivan.Smart.ViewModels
         });
 
         /// <summary>
-        /// Toggles on or off using the last priority-independent time. SwitchOn is sent with level
-        /// 0, so the level the device uses is not set from here.
+        /// Toggles on or off using the last priority-independent time; on sends the last level.
         /// </summary>
         public Command SwitchCommand => new Command(async () =>
         {
@@ -347,8 +344,8 @@ namespace Syrivan.Smart.ViewModels
                             // fresh reading of the device.
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbDevice).MeshAddress,
-                                BsActionPriority.User,
-                                BsActionType.SwitchOff,
+                                BsActionPriority.Override,
+                                BsActionType.SetLevelUser,
                                 0,
                                 LastTime * 60,
                                 false));
@@ -357,9 +354,9 @@ namespace Syrivan.Smart.ViewModels
                         {
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbDevice).MeshAddress,
-                                BsActionPriority.User,
-                                BsActionType.SwitchOn,
-                                0,
+                                BsActionPriority.Override,
+                                BsActionType.SetLevelUser,
+                                LastLevel,
                                 LastTime * 60,
                                 false));
                         }
@@ -371,8 +368,8 @@ namespace Syrivan.Smart.ViewModels
                         {
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbGroup).MeshAddress,
-                                BsActionPriority.User,
-                                BsActionType.SwitchOff,
+                                BsActionPriority.Override,
+                                BsActionType.SetLevelUser,
                                 0,
                                 LastTime * 60,
                                 false));
@@ -383,9 +380,9 @@ namespace Syrivan.Smart.ViewModels
                         {
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbGroup).MeshAddress,
-                                BsActionPriority.User,
-                                BsActionType.SwitchOn,
-                                0,
+                                BsActionPriority.Override,
+                                BsActionType.SetLevelUser,
+                                LastLevel,
                                 LastTime * 60,
                                 false));
 
@@ -427,14 +424,14 @@ namespace Syrivan.Smart.ViewModels
                         // 수동제어 해제
                         await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(
                                 (DbModel as ZdbDevice).MeshAddress,
-                                BsActionPriority.AutomaticSchedule));
+                                BsActionPriority.Autonomous));
                     }
                     else if (DbModel is ZdbGroup)
                     {
                         // 수동제어 해제
                         await MeshService.Session?.SendCommandAsync(new BsPrioritySetCommand(
                                 (DbModel as ZdbGroup).MeshAddress,
-                                BsActionPriority.AutomaticSchedule));
+                                BsActionPriority.Autonomous));
 
                         // Only groups are shown as off straight away. A device's state comes back
                         // through its status response.

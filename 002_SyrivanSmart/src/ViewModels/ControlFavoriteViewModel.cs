@@ -138,7 +138,7 @@ namespace Syrivan.Smart.ViewModels
             try
             {
                 // 연결 확인
-                await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF));
+                await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10));
             }
             catch { }
         });
@@ -205,7 +205,7 @@ namespace Syrivan.Smart.ViewModels
                 if (uiTargetEnumerable.Count() > 0)
                 {
                     var uiTarget = uiTargetEnumerable.First();
-                    uiTarget.IsOverride = actionPriority != BsActionPriority.AutomaticSchedule;
+                    uiTarget.IsOverride = actionPriority != BsActionPriority.Autonomous;
                     if (level == 0)
                     {
                         uiTarget.IsOn = false;
@@ -242,7 +242,7 @@ namespace Syrivan.Smart.ViewModels
                         var uiTarget = uiTargetEnumerable.First();
                         // A group is only ever marked manual here, never set back to automatic,
                         // because one member's report says nothing about the others.
-                        if (actionPriority != BsActionPriority.AutomaticSchedule)
+                        if (actionPriority != BsActionPriority.Autonomous)
                         {
                             uiTarget.IsOverride = true;
                         }
@@ -260,7 +260,7 @@ namespace Syrivan.Smart.ViewModels
                 var device = sdkModel as ZdbDevice;
                 try
                 {
-                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(device.MeshAddress, device.DeviceId, BsControlOperation.Identify));
+                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(device.MeshAddress, device.DeviceId, BsControlOperation.Commission));
                 }
                 catch { }
             }
@@ -271,7 +271,7 @@ namespace Syrivan.Smart.ViewModels
                 try
                 {
                     // 0xFFFFFFFF stands in for the device ID when the target is a whole group.
-                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(group.MeshAddress, 0xFFFFFFFF, BsControlOperation.Identify));
+                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(group.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
                 }
                 catch { }
             }

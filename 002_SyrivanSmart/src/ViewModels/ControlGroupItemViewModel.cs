@@ -170,7 +170,7 @@ namespace Syrivan.Smart.ViewModels
                                     {
                                         // Send immediate switch command when "Set Active" is checked.
                                         await MeshService.Session?.SendCommandAsync(
-                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Autonomous, BsActionType.DiscreteControl, 0, controlPopup.Time * 60));
+                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Autonomous, BsActionType.SetLevelActive, 0, controlPopup.Time * 60, false));
                                         IsOn = true;
                                     }
                                     else
@@ -181,26 +181,23 @@ namespace Syrivan.Smart.ViewModels
                                     // Leaves the retry loop once the release has been sent.
                                     break;
                                 }
-                                else if (controlPopup.Priority == BsActionPriority.Normal)
+                                else if (controlPopup.Priority == BsActionPriority.Override)
                                 {
-                                    // Level 0 is sent as a soft off; any other level, including
-                                    // the scene range, is sent as an activate-scene action with
-                                    // that level.
                                     if (controlPopup.Level == 0)
                                     {
                                         await MeshService.Session?.SendCommandAsync(
-                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Normal, BsActionType.SoftOff, 0, controlPopup.Time * 60));
+                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, 0, controlPopup.Time * 60, false));
                                         IsOn = false;
                                     }
                                     else
                                     {
                                         await MeshService.Session?.SendCommandAsync(
-                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Normal, BsActionType.ActivateScene, controlPopup.Level, controlPopup.Time * 60));
+                                            new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, controlPopup.Level, controlPopup.Time * 60, false));
                                         IsOn = true;
                                     }
                                     IsOverride = true;
                                 }
-                                // Also reached for a priority other than Autonomous or Normal, in
+                                // Also reached for a priority other than Autonomous or Override, in
                                 // which case nothing is sent and the state is left as it was.
                                 break;
                             }
@@ -240,14 +237,14 @@ namespace Syrivan.Smart.ViewModels
                             {
                                 // Turn off this group immediately using NORMAL PRIORITY with the last used time.
                                 await MeshService.Session?.SendCommandAsync(
-                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Normal, BsActionType.SoftOff, 0, LastTime * 60));
+                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, 0, LastTime * 60, false));
                                 IsOn = false;
                             }
                             else
                             {
                                 // Turn on this group immediately using NORMAL PRIORITY with the last used time.
                                 await MeshService.Session?.SendCommandAsync(
-                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Normal, BsActionType.ActivateScene, 0, LastTime * 60));
+                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, LastLevel, LastTime * 60, false));
                                 IsOn = true;
                             }
                             IsOverride = true;
@@ -301,7 +298,7 @@ namespace Syrivan.Smart.ViewModels
         /// <summary>
         /// The last used BsActionPriority.
         /// </summary>
-        public static BsActionPriority LastPriority = BsActionPriority.Normal;
+        public static BsActionPriority LastPriority = BsActionPriority.Override;
 
         /// <summary>
         /// The last used BS Action Level.

@@ -169,7 +169,7 @@ namespace Syrivan.Smart.ViewModels
                     {
                         // With no session the null-conditional gives a null task, and awaiting it
                         // throws; the empty catch swallows that along with send failures.
-                        await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand());
+                        await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10));
                     }
                     catch { }
                 });

@@ -39,7 +39,7 @@ namespace Syrivan.Smart.ViewModels
         private TaskCompletionSource<bool> setTcs = new TaskCompletionSource<bool>();
 
         private bool isSetActive;
-        private BsActionPriority priority = BsActionPriority.Normal;
+        private BsActionPriority priority = BsActionPriority.Override;
         private LevelType levelType;
         /// <summary>
         /// Start values: level 100, scene 1, 15 minutes and a custom time of 120 minutes; the
@@ -96,7 +96,7 @@ namespace Syrivan.Smart.ViewModels
             {
                 if (value)
                 {
-                    priority = BsActionPriority.Normal;
+                    priority = BsActionPriority.Override;
                     OnPropertyChanged(nameof(IsPriorityAutonomous));
                     OnPropertyChanged(nameof(IsPriorityOverride));
                 }

@@ -126,10 +126,10 @@ namespace Syrivan.Smart.ViewModels
                         // Send command
                         try
                         {
-                            // Sends a FactoryTest control request to the device's mesh address,
+                            // Sends a Commission control request to the device's mesh address,
                             // passing uint.MaxValue as the second argument, to make the device
                             // identify itself.
-                            await session.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, uint.MaxValue, Syrivan.BradeFen.Command.BsControlOperation.FactoryTest));
+                            await session.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, uint.MaxValue, Syrivan.BradeFen.Command.BsControlOperation.Commission));
                         }
                         catch (Exception ex)
                         {

@@ -240,14 +240,14 @@ namespace Syrivan.Smart.ViewModels
                         DbContext.Preload();
                     }
 
-                    // The reset waits for a BsControl response with this device's id and the Reset
+                    // The reset waits for a BsControl response with this device's id and the Reboot
                     // operation, retrying up to RetryCount (10) times, with 500 as the last
                     // argument.
                     var rebootProcess = new RequestResponseProcess<BsControlResponseCommand>(meshSession,
-                        new BsControlRequestCommand(device.MeshAddress, device.DeviceId, BsControlOperation.Reset),
+                        new BsControlRequestCommand(device.MeshAddress, device.DeviceId, BsControlOperation.Reboot),
                         (session, handler) => session.BsControlResponseReceived += handler,
                         (session, handler) => session.BsControlResponseReceived -= handler,
-                        response => (response.DeviceId == device.DeviceId) && (response.Operation == BsControlOperation.Reset), RetryCount, 500);
+                        response => (response.DeviceId == device.DeviceId) && (response.Operation == BsControlOperation.Reboot), RetryCount, 500);
 
                     await rebootProcess.NextAsync();
                 }
@@ -376,7 +376,7 @@ namespace Syrivan.Smart.ViewModels
                 {
                     // uint.MaxValue is passed as the device id in place of one device's id,
                     // because this reset is aimed at a group address, not one device.
-                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupAddress, uint.MaxValue, BsControlOperation.Reset));
+                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupAddress, uint.MaxValue, BsControlOperation.Reboot));
                 }
             }
             catch (TimeoutException)

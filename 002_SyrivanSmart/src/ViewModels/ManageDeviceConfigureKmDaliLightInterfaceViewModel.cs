@@ -134,7 +134,7 @@ namespace Syrivan.Smart.ViewModels
                         (session, handler) => { session.DlConfigQueryResponseReceived -= handler; },
                         response => response.ConfigType == configuration.NativeType,
                         retryCount: RetryCount,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await queryProcess.NextAsync();
 
@@ -223,7 +223,7 @@ namespace Syrivan.Smart.ViewModels
                         (session, handler) => { session.DlConfigSetResponseReceived -= handler; },
                         response => response.ConfigType == configuration.NativeType,
                         retryCount: RetryCount,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await setProcess.NextAsync();
 
@@ -327,7 +327,7 @@ namespace Syrivan.Smart.ViewModels
                         (session, handler) => { session.DlPropertyQueryResponseReceived -= handler; },
                         response => response.PropertyType == DlPropertyType.CommissioningState,
                         retryCount: 3,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await process.NextAsync();
 
@@ -338,12 +338,12 @@ namespace Syrivan.Smart.ViewModels
                 {
                     var process = new RequestResponseProcess<DlPropertyQueryResponseCommand>(
                         meshSession,
-                        new DlPropertyQueryRequestCommand(DbModel.MeshAddress, DlPropertyType.DaliSlaveAddress),
+                        new DlPropertyQueryRequestCommand(DbModel.MeshAddress, DlPropertyType.CommissioningAddress),
                         (session, handler) => { session.DlPropertyQueryResponseReceived += handler; },
                         (session, handler) => { session.DlPropertyQueryResponseReceived -= handler; },
-                        response => response.PropertyType == DlPropertyType.DaliSlaveAddress,
+                        response => response.PropertyType == DlPropertyType.CommissioningAddress,
                         retryCount: 3,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await process.NextAsync();
 
@@ -354,12 +354,12 @@ namespace Syrivan.Smart.ViewModels
                 {
                     var process = new RequestResponseProcess<DlPropertySetResponseCommand>(
                         meshSession,
-                        new DlPropertySetRequestCommand(DbModel.MeshAddress, DlPropertyType.DaliSlaveAddress, address),
+                        new DlPropertySetRequestCommand(DbModel.MeshAddress, DlPropertyType.CommissioningAddress, address),
                         (session, handler) => { session.DlPropertySetResponseReceived += handler; },
                         (session, handler) => { session.DlPropertySetResponseReceived -= handler; },
-                        response => response.PropertyType == DlPropertyType.DaliSlaveAddress,
+                        response => response.PropertyType == DlPropertyType.CommissioningAddress,
                         retryCount: 3,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await process.NextAsync();
                 };
@@ -373,7 +373,7 @@ namespace Syrivan.Smart.ViewModels
                         (session, handler) => { session.DlPropertySetResponseReceived -= handler; },
                         response => response.PropertyType == DlPropertyType.CommissioningOperation,
                         retryCount: 3,
-                        timeout: 500);
+                        responseTimeout: 500);
 
                     await process.NextAsync();
                 };
@@ -394,20 +394,20 @@ namespace Syrivan.Smart.ViewModels
                 }
 
                 // A commissioning run already in progress on the module must not be overlapped.
-                if (currentStatus == DlCommissioningState.Started)
+                if (currentStatus == DlCommissioningState.InProgress)
                 {
                     await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInformation"), Translator.GetString("AlertMessageDeviceIsBusy"));
 
                     return;
                 }
 
-                var operation = DlCommissioningOperation.SetSlaveAddress;
+                var operation = DlCommissioningOperation.Configuration;
 
                 // Yes asks the module to assign a new address itself. No first writes the address
-                // currently entered on screen and then only applies it with SetSlaveAddress.
+                // currently entered on screen and then only applies it with Configuration.
                 if (await AlertService.DisplayYesNoAsync(Translator.GetString("AlertTitleConfirmation"), Translator.GetString("AlertMessageConfirmDaliCommissioningAddressAssignment")))
                 {
-                    operation |= DlCommissioningOperation.AssignNewAddress;
+                    operation |= DlCommissioningOperation.AddressAssignment;
                 }
                 else
                 {
@@ -444,7 +444,7 @@ namespace Syrivan.Smart.ViewModels
 
                 try
                 {
-                    // Polls every 2 seconds for as long as the state stays Started. There is no
+                    // Polls every 2 seconds for as long as the state stays InProgress. There is no
                     // overall limit, so the loop ends only when the state changes or a query fails
                     // after its 3 retries.
                     do
@@ -453,7 +453,7 @@ namespace Syrivan.Smart.ViewModels
 
                         commissioningState = await getCurrentStatus();
                     }
-                    while (commissioningState == DlCommissioningState.Started);
+                    while (commissioningState == DlCommissioningState.InProgress);
                 }
                 catch
                 {
@@ -465,7 +465,7 @@ namespace Syrivan.Smart.ViewModels
                 // Any state not listed here ends silently with no message.
                 switch (commissioningState)
                 {
-                    case DlCommissioningState.Succeeded:
+                    case DlCommissioningState.Success:
                         {
                             busyPopup.Message = Translator.GetString("StatusMessageQueryingDaliSlaveAddress");
 
@@ -488,28 +488,28 @@ namespace Syrivan.Smart.ViewModels
                             break;
                         }
 
-                    case DlCommissioningState.SlaveNotFound:
+                    case DlCommissioningState.FailureNotFound:
                         {
                             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDaliSlaveDeviceIsNotFound"));
 
                             break;
                         }
 
-                    case DlCommissioningState.SlaveNotSupported:
+                    case DlCommissioningState.FailureUnsupportedDevice:
                         {
                             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDaliSlaveDeviceIsNotSupported"));
 
                             break;
                         }
 
-                    case DlCommissioningState.UnresponsiveSlave:
+                    case DlCommissioningState.FailureUnresponsive:
                         {
                             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDaliSlaveDeviceIsUnresponsive"));
 
                             break;
                         }
 
-                    case DlCommissioningState.ConfigurationError:
+                    case DlCommissioningState.FailureConfigurationError:
                         {
                             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDaliSlaveDeviceConfigurationError"));
 

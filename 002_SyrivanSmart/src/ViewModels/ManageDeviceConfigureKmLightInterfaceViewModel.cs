@@ -170,14 +170,14 @@ namespace Syrivan.Smart.ViewModels
 
             Configurations = DeviceConfigurationHelper.GetLiConfigurationTemplate();
 
-            FindConfiguration(LiConfigType.LI_CONFIG_OUTPUT_TYPE).SetValue((result) => OutputType = result, () => OutputType);
-            FindConfiguration(LiConfigType.LI_CONFIG_OUTPUT_VOLTAGE).SetValue((result) => OutputVoltage = result, () => OutputVoltage);
-            FindConfiguration(LiConfigType.LI_CONFIG_OUTPUT_FREQUENCY).SetValue((result) => OutputFrequency = result, () => OutputFrequency);
+            FindConfiguration(LiConfigType.OutputType).SetValue((result) => OutputType = result, () => OutputType);
+            FindConfiguration(LiConfigType.OutputVoltage).SetValue((result) => OutputVoltage = result, () => OutputVoltage);
+            FindConfiguration(LiConfigType.OutputFrequency).SetValue((result) => OutputFrequency = result, () => OutputFrequency);
             // These narrowing casts keep only the low bits of the 32-bit device value. Example:
             // 0x1234 taken as a byte becomes 0x34.
-            FindConfiguration(LiConfigType.LI_CONFIG_OUTPUT_LEVEL_MAP).SetValue((result) => OutputLevelMap = (byte)result, () => OutputLevelMap);
-            FindConfiguration(LiConfigType.LI_CONFIG_FADE_TIME_IN).SetValue((result) => FadeTimeIn = (ushort)result, () => FadeTimeIn);
-            FindConfiguration(LiConfigType.LI_CONFIG_FADE_TIME_OUT).SetValue((result) => FadeTimeOut = (ushort)result, () => FadeTimeOut);
+            FindConfiguration(LiConfigType.OutputLevelMap).SetValue((result) => OutputLevelMap = (byte)result, () => OutputLevelMap);
+            FindConfiguration(LiConfigType.FadeTimeIn).SetValue((result) => FadeTimeIn = (ushort)result, () => FadeTimeIn);
+            FindConfiguration(LiConfigType.FadeTimeOut).SetValue((result) => FadeTimeOut = (ushort)result, () => FadeTimeOut);
 
             DeviceLiConfiguration FindConfiguration(LiConfigType type) => Configurations.Find(x => x.NativeType == type);
         }

@@ -168,11 +168,11 @@ namespace Syrivan.Smart.ViewModels
             Configurations = DeviceConfigurationHelper.GetLtConfigurationTemplate();
             // Each SetValue call links a config type to a property. The casts truncate device
             // values wider than the property, for example a level map value of 0x1FF becomes 0xFF.
-            findConfiguration(LtConfigType.LtConfigOutputType).SetValue((result) => OutputType = result, () => OutputType);
-            findConfiguration(LtConfigType.LtConfigOutputPwmFrequency).SetValue((result) => OutputPwmFrequency = result, () => OutputPwmFrequency);
-            findConfiguration(LtConfigType.LtConfigOutputLevelMap).SetValue((result) => OutputLevelMap = (byte)result, () => OutputLevelMap);
-            findConfiguration(LtConfigType.LtConfigFadeTimeIn).SetValue((result) => FadeTimeIn = (ushort)result, () => FadeTimeIn);
-            findConfiguration(LtConfigType.LtConfigFadeTimeOut).SetValue((result) => FadeTimeOut = (ushort)result, () => FadeTimeOut);
+            findConfiguration(LtConfigType.OutputType).SetValue((result) => OutputType = result, () => OutputType);
+            findConfiguration(LtConfigType.OutputPwmFrequency).SetValue((result) => OutputPwmFrequency = result, () => OutputPwmFrequency);
+            findConfiguration(LtConfigType.OutputLevelMap).SetValue((result) => OutputLevelMap = (byte)result, () => OutputLevelMap);
+            findConfiguration(LtConfigType.FadeTimeIn).SetValue((result) => FadeTimeIn = (ushort)result, () => FadeTimeIn);
+            findConfiguration(LtConfigType.FadeTimeOut).SetValue((result) => FadeTimeOut = (ushort)result, () => FadeTimeOut);
         }
 
         #region Load And Save
@@ -187,15 +187,15 @@ namespace Syrivan.Smart.ViewModels
                 foreach (var configuration in Configurations)
                 {
                     var queryProcess = new RequestResponseProcess<LtConfigQueryResponseCommand>(
-                        meshSession: meshSession,
+                        session: meshSession,
                         requestCommand: new LtConfigQueryRequestCommand(
-                            dstAddress: DbModel.MeshAddress,
+                            destinationAddress: DbModel.MeshAddress,
                             configType: configuration.NativeType),
-                        registerHandler: (session, handler) => session.LtConfigQueryResponseReceived += handler,
-                        unregisterHandler: (session, handler) => session.LtConfigQueryResponseReceived -= handler,
-                        validateResponse: (response) => response.ConfigType == configuration.NativeType,
-                        timeoutRetryCount: RetryCount,
-                        timeoutRetryInterval: 500
+                        subscribeAction: (session, handler) => session.LtConfigQueryResponseReceived += handler,
+                        unsubscribeAction: (session, handler) => session.LtConfigQueryResponseReceived -= handler,
+                        responseValidator: (response) => response.ConfigType == configuration.NativeType,
+                        retryCount: RetryCount,
+                        responseTimeout: 500
                     );
                     // Queries run one at a time, in template order. Each one can take up to
                     // RetryCount retries, 500 ms apart, before the process gives up.
@@ -260,20 +260,20 @@ namespace Syrivan.Smart.ViewModels
             {
                 foreach (var configuration in Configurations)
                 {
-                    // Every configuration is written, changed or not. needNotifyBack asks the
+                    // Every configuration is written, changed or not. response asks the
                     // device to reply so that success can be checked.
                     var setProcess = new RequestResponseProcess<LtConfigSetResponseCommand>(
-                        meshSession: meshSession,
+                        session: meshSession,
                         requestCommand: new LtConfigSetRequestCommand(
-                            dstAddress: DbModel.MeshAddress,
+                            destinationAddress: DbModel.MeshAddress,
                             configType: configuration.NativeType,
                             configValue: configuration.Value,
-                            needNotifyBack: true),
-                        registerHandler: (session, handler) => session.LtConfigSetResponseReceived += handler,
-                        unregisterHandler: (session, handler) => session.LtConfigSetResponseReceived -= handler,
-                        validateResponse: (response) => response.ConfigType == configuration.NativeType,
-                        timeoutRetryCount: RetryCount,
-                        timeoutRetryInterval: 500
+                            response: true),
+                        subscribeAction: (session, handler) => session.LtConfigSetResponseReceived += handler,
+                        unsubscribeAction: (session, handler) => session.LtConfigSetResponseReceived -= handler,
+                        responseValidator: (response) => response.ConfigType == configuration.NativeType,
+                        retryCount: RetryCount,
+                        responseTimeout: 500
                     );
                     await setProcess.NextAsync();
                     if (!setProcess.ResponseCommand.IsSuccess)

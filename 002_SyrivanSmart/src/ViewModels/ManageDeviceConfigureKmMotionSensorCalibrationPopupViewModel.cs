@@ -115,10 +115,10 @@ namespace Syrivan.Smart.ViewModels
                 busyPopup.Message = Translator.GetString("StatusMessageSettingDeviceProperty");
                 var propertySet = new RequestResponseProcess<MsPropertySetResponseCommand>(
                     meshSession,
-                    new MsPropertySetRequestCommand(this.SensorDevice.MeshAddress, MsPropertyType.SystemMode, (uint)this.SensorModel),
+                    new MsPropertySetRequestCommand(this.SensorDevice.MeshAddress, MsPropertyType.TestModel, (uint)this.SensorModel),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.SystemMode
+                    response => response.PropertyType == MsPropertyType.TestModel
                 );
                 try
                 {
@@ -134,10 +134,10 @@ namespace Syrivan.Smart.ViewModels
                 busyPopup.Message = Translator.GetString("StatusMessageSettingDeviceProperty");
                 propertySet = new RequestResponseProcess<MsPropertySetResponseCommand>(
                     meshSession,
-                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.ActionTargetAddress, TargetAddress),
+                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.TestTarget, TargetAddress),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.ActionTargetAddress
+                    response => response.PropertyType == MsPropertyType.TestTarget
                 );
                 try
                 {
@@ -153,10 +153,10 @@ namespace Syrivan.Smart.ViewModels
                 busyPopup.Message = Translator.GetString("StatusMessageSettingDeviceProperty");
                 propertySet = new RequestResponseProcess<MsPropertySetResponseCommand>(
                     meshSession,
-                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.Sensitivity, sensitivity),
+                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.TestSensitivity, sensitivity),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.Sensitivity
+                    response => response.PropertyType == MsPropertyType.TestSensitivity
                 );
                 try
                 {
@@ -174,11 +174,11 @@ namespace Syrivan.Smart.ViewModels
                     meshSession,
                     new MsPropertySetRequestCommand(
                         SensorDevice.MeshAddress,
-                        MsPropertyType.CalibrationConfig,
+                        MsPropertyType.TestEnabled,
                         Convert.ToByte(true)),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.CalibrationConfig
+                    response => response.PropertyType == MsPropertyType.TestEnabled
                 );
                 try
                 {
@@ -229,11 +229,11 @@ namespace Syrivan.Smart.ViewModels
                     meshSession,
                     new MsPropertySetRequestCommand(
                         SensorDevice.MeshAddress,
-                        MsPropertyType.CalibrationConfig,
+                        MsPropertyType.TestEnabled,
                         Convert.ToByte(false)),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.CalibrationConfig
+                    response => response.PropertyType == MsPropertyType.TestEnabled
                 );
                 try
                 {
@@ -250,7 +250,7 @@ namespace Syrivan.Smart.ViewModels
                 {
                     // Clears the priority that TestCommand may have raised to Highest on the
                     // target.
-                    var setModeCmd = new BsPrioritySetCommand(this.TargetAddress, BsActionPriority.None);
+                    var setModeCmd = new BsPrioritySetCommand(this.TargetAddress, BsActionPriority.Autonomous);
                     await meshSession.SendCommandAsync(setModeCmd);
                 }
                 catch
@@ -306,10 +306,10 @@ namespace Syrivan.Smart.ViewModels
                 busyPopup.Message = Translator.GetString("StatusMessageSettingDeviceProperty");
                 var propertySet = new RequestResponseProcess<MsPropertySetResponseCommand>(
                     meshSession,
-                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.Sensitivity, sensitivity),
+                    new MsPropertySetRequestCommand(SensorDevice.MeshAddress, MsPropertyType.TestSensitivity, sensitivity),
                     (session, handler) => session.MsPropertySetResponseReceived += handler,
                     (session, handler) => session.MsPropertySetResponseReceived -= handler,
-                    response => response.PropertyType == MsPropertyType.Sensitivity
+                    response => response.PropertyType == MsPropertyType.TestSensitivity
                 );
                 try
                 {

@@ -172,13 +172,14 @@ namespace Syrivan.Smart.ViewModels
 
                         var requestCommand = new BsGroupConfigRequestCommand(
                                     DbModel.MeshAddress,
-                                    BsGroupConfigOperation.Reset);
+                                    BsGroupConfigOperation.Clear,
+                                    0);
                         var process = new RequestResponseProcess<BsGroupConfigResponseCommand>(
                             meshSession,
                             requestCommand,
                             (session, handler) => session.BsGroupConfigResponseReceived += handler,
                             (session, handler) => session.BsGroupConfigResponseReceived -= handler,
-                            response => response.Operation == BsGroupConfigOperation.Reset,
+                            response => response.Operation == BsGroupConfigOperation.Clear,
                             ValidateRepeatCount,
                             500);
 
@@ -357,7 +358,8 @@ namespace Syrivan.Smart.ViewModels
                                                 await DeviceConfigurationHelper.SetConfiguration(
                                                     meshSession,
                                                     configurationGroup.MeshAddress,
-                                                    configuration);
+                                                    configuration,
+                                                    false);
 
                                                 if (!await DeviceConfigurationHelper.ValidateConfiguration(
                                                     meshSession,
@@ -421,7 +423,7 @@ namespace Syrivan.Smart.ViewModels
                                         new BsControlRequestCommand(
                                             configurationGroup.MeshAddress,
                                             0xFFFFFFFF,
-                                            BsControlOperation.ResetDevice));
+                                            BsControlOperation.Reboot));
                                 }
                                 catch
                                 {

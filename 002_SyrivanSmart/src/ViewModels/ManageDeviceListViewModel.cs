@@ -127,7 +127,7 @@ namespace Syrivan.Smart.ViewModels {
                 try {
                     // uint.MaxValue is passed as the second argument of the control request, as in
                     // the reboot command.
-                    await session.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.DeviceIdentification));
+                    await session.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Commission));
                 }
                 catch (Exception e) {
                     ex = e;
@@ -259,10 +259,10 @@ namespace Syrivan.Smart.ViewModels {
                 busyPopup.Message = Translator.GetString("StatusMessageRemovingDeviceFromZoneNetwork");
                 // Kickout is addressed to 0xFFFF and matched on DeviceId rather than the mesh
                 // address. Checking the box in the confirmation returns AcceptChecked, which
-                // selects Forced mode. Any other accepted answer uses Normal.
+                // selects EraseConfigurations. Any other accepted answer uses KeepConfigurations.
                 var kickoutProcess = new RequestResponseProcess<BsKickoutResponseCommand>(
                     meshSession,
-                    new BsKickoutRequestCommand(0xFFFF, deviceItem.DbModel.DeviceId, choice == AlertPopupResult.AcceptChecked ? BsKickoutMode.Forced : BsKickoutMode.Normal),
+                    new BsKickoutRequestCommand(0xFFFF, deviceItem.DbModel.DeviceId, choice == AlertPopupResult.AcceptChecked ? BsKickoutMode.EraseConfigurations : BsKickoutMode.KeepConfigurations),
                     (session, handler) => { session.BsKickoutResponseReceived += handler; },
                     (session, handler) => { session.BsKickoutResponseReceived -= handler; },
                     (response) => { return response.DeviceId == deviceItem.DbModel.DeviceId; },

@@ -160,7 +160,7 @@ namespace Syrivan.Smart.ViewModels
                         try
                         {
                             await session.SendCommandAsync(new BsControlRequestCommand(
-                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.ObjectIdentificationIndication));
+                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
                         }
                         catch (Exception ex)
                         {
@@ -214,7 +214,7 @@ namespace Syrivan.Smart.ViewModels
                         try
                         {
                             await session.SendCommandAsync(new BsControlRequestCommand(
-                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Restart));
+                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Reboot));
                         }
                         catch (Exception ex)
                         {
@@ -269,7 +269,7 @@ namespace Syrivan.Smart.ViewModels
                         {
                             var process = new RequestResponseProcess<BsPropertySetResponseCommand>(meshSession,
                                 new BsPropertySetRequestCommand(deviceItem.DbModel.MeshAddress,
-                                    BsPropertyType.DeviceProcessingPowerMode,
+                                    BsPropertyType.CurrentFastMode,
                                     30_000),
                                 (session, handler) =>
                                 {
@@ -283,7 +283,7 @@ namespace Syrivan.Smart.ViewModels
                                 {
                                     // Only a response for the power-mode property completes this
                                     // request; other property-set responses are ignored.
-                                    return response.PropertyType == BsPropertyType.DeviceProcessingPowerMode;
+                                    return response.PropertyType == BsPropertyType.CurrentFastMode;
                                 },
                                 3,
                                 500);
@@ -297,7 +297,7 @@ namespace Syrivan.Smart.ViewModels
                         {
                             var process = new RequestResponseProcess<BsPropertySetResponseCommand>(meshSession,
                                 new BsPropertySetRequestCommand(deviceItem.DbModel.MeshAddress,
-                                    BsPropertyType.DeviceProcessingPowerMode,
+                                    BsPropertyType.CurrentFastMode,
                                     0),
                                 (session, handler) =>
                                 {
@@ -309,7 +309,7 @@ namespace Syrivan.Smart.ViewModels
                                 },
                                 (response) =>
                                 {
-                                    return response.PropertyType == BsPropertyType.DeviceProcessingPowerMode;
+                                    return response.PropertyType == BsPropertyType.CurrentFastMode;
                                 },
                                 3,
                                 500);
@@ -376,7 +376,7 @@ namespace Syrivan.Smart.ViewModels
                         var queryFirmwareVersionProcess = new RequestResponseProcess<BsPropertyQueryResponseCommand>(meshSession,
                             new BsPropertyQueryRequestCommand(deviceItem.DbModel.MeshAddress,
                                 deviceItem.DbModel.DeviceId,
-                                BsPropertyType.DeviceSwReVersion),
+                                BsPropertyType.FirmwareVersion),
                             (session, handler) =>
                             {
                                 session.BsPropertyQueryResponseReceived += handler;
@@ -391,7 +391,7 @@ namespace Syrivan.Smart.ViewModels
                                 // responses from other devices or for other properties do not
                                 // complete this query.
                                 return response.DeviceId == deviceItem.DbModel.DeviceId
-                                    && response.PropertyType == BsPropertyType.DeviceSwReVersion;
+                                    && response.PropertyType == BsPropertyType.FirmwareVersion;
                             },
                             3,
                             500);
@@ -485,7 +485,7 @@ namespace Syrivan.Smart.ViewModels
                         var queryFirmwareVersionProcess = new RequestResponseProcess<BsPropertyQueryResponseCommand>(meshSession,
                             new BsPropertyQueryRequestCommand(device.DbModel.MeshAddress,
                                 device.DbModel.DeviceId,
-                                BsPropertyType.DeviceSwReVersion),
+                                BsPropertyType.FirmwareVersion),
                             (session, handler) =>
                             {
                                 session.BsPropertyQueryResponseReceived += handler;
@@ -497,7 +497,7 @@ namespace Syrivan.Smart.ViewModels
                             (response) =>
                             {
                                 return response.DeviceId == device.DbModel.DeviceId
-                                    && response.PropertyType == BsPropertyType.DeviceSwReVersion;
+                                    && response.PropertyType == BsPropertyType.FirmwareVersion;
                             },
                             RefreshRetryCount,
                             500);

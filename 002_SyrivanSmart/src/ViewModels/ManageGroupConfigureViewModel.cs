@@ -646,8 +646,8 @@ namespace Syrivan.Smart.ViewModels
                             // in LoadConfiguration.
                             switch (bsConfiguration.NativeType)
                             {
-                                case BsConfigType.ControlRangeMinimum:
-                                case BsConfigType.ControlRangeMaximum:
+                                case BsConfigType.LevelMinimum:
+                                case BsConfigType.LevelMaximum:
                                     if (!IsControlRangeEnforced)
                                         value = null;
                                     break;
@@ -935,10 +935,10 @@ namespace Syrivan.Smart.ViewModels
             var msConfigurations = DeviceConfigurationHelper.GetMsConfigurationTemplate();
 
             // Populate configuration list
-            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.ControlRangeMinimum))
+            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelMinimum))
                 .SetValue(result => LevelMinimum = (byte)result, () => LevelMinimum);
 
-            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.ControlRangeMaximum))
+            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelMaximum))
                 .SetValue(result => LevelMaximum = (byte)result, () => LevelMaximum);
 
             AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelIdle))
@@ -1032,8 +1032,8 @@ namespace Syrivan.Smart.ViewModels
                 {
                     switch ((configuration as DeviceBsConfiguration).NativeType)
                     {
-                        case BsConfigType.ControlRangeMinimum:
-                        case BsConfigType.ControlRangeMaximum:
+                        case BsConfigType.LevelMinimum:
+                        case BsConfigType.LevelMaximum:
                             // Shared flags end up true only when every configuration of the pair
                             // is enforced.
                             IsControlRangeEnforced &= isEnforced;

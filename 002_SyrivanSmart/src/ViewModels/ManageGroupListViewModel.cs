@@ -92,7 +92,7 @@ namespace Syrivan.Smart.ViewModels
                 {
                     // The command is sent to the group's mesh address, so every member device acts
                     // on the single message; no response is awaited.
-                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Identify));
+                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Commission));
                 }
                 catch (Exception exception)
                 {
@@ -149,10 +149,10 @@ namespace Syrivan.Smart.ViewModels
                         // A fresh process is built for each attempt; each attempt itself retries
                         // up to RetryCount times with the 500 value passed to it.
                         RequestResponseProcess<BsGroupConfigResponseCommand> process = new RequestResponseProcess<BsGroupConfigResponseCommand>(meshSession,
-                            new BsGroupConfigRequestCommand(device.MeshAddress, BsGroupConfigOperation.RemoveGroup, groupItem.DbModel.MeshAddress),
+                            new BsGroupConfigRequestCommand(device.MeshAddress, BsGroupConfigOperation.Delete, groupItem.DbModel.MeshAddress),
                             (session, handler) => session.BsGroupConfigResponseReceived += handler,
                             (session, handler) => session.BsGroupConfigResponseReceived -= handler,
-                            response => response.Operation == BsGroupConfigOperation.RemoveGroup,
+                            response => response.Operation == BsGroupConfigOperation.Delete,
                             RetryCount, 500);
                         try
                         {
@@ -219,7 +219,7 @@ namespace Syrivan.Smart.ViewModels
                 {
                     // Reset is sent to the whole group address with no acknowledgement, so success
                     // here means only that the send completed.
-                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Reset));
+                    await meshSession.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Reboot));
                 }
                 catch (Exception exception)
                 {

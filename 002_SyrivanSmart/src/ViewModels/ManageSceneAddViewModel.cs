@@ -166,11 +166,11 @@ namespace Syrivan.Smart.ViewModels
                     {
                         for (int count = 0; count < RepeatCount; count++)
                         {
-                            // Scene 1 maps to SceneMemberCfg1 and scene 3 to SceneMemberCfg1 + 2;
+                            // Scene 1 maps to SceneLevelMin and scene 3 to SceneLevelMin + 2;
                             // the number must stay at least 1 for this offset.
                             await meshSession.SendCommandAsync(new BsConfigSetRequestCommand(
-                                MeshCommand.BroadcastAddress,
-                                BsConfigType.SceneMemberCfg1 + SceneNumber - 1,
+                                MeshAddress.Broadcast,
+                                BsConfigType.SceneLevelMin + SceneNumber - 1,
                                 NotUsedMemberConfig,
                                 false));
 
@@ -340,11 +340,11 @@ namespace Syrivan.Smart.ViewModels
                     {
                         for (int count = 0; count < RepeatCount; count++)
                         {
-                            // Schedule 1 maps to ScheduleScript1Cfg1; the same NotUsedMemberConfig
+                            // Schedule 1 maps to ScheduleLevelMin; the same NotUsedMemberConfig
                             // value is written as for scenes.
                             await meshSession.SendCommandAsync(new BsConfigSetRequestCommand(
-                                MeshCommand.BroadcastAddress,
-                                BsConfigType.ScheduleScript1Cfg1 + ScheduleNumber - 1,
+                                MeshAddress.Broadcast,
+                                BsConfigType.ScheduleLevelMin + ScheduleNumber - 1,
                                 NotUsedMemberConfig,
                                 false));
 

@@ -131,11 +131,11 @@ namespace Syrivan.Smart.ViewModels
                     {
                         // Address 0xffff is the broadcast address, so every node clears the slot.
                         // The slot is offset from the first scene slot: scene number 1 maps to
-                        // BsConfigSceneLevel1, 3 to BsConfigSceneLevel1 + 2.
+                        // SceneLevelMin, 3 to SceneLevelMin + 2.
                         await meshSession.SendCommandAsync(
                             new BsConfigSetRequestCommand(
                                 0xffff,
-                                BsConfigType.BsConfigSceneLevel1 + sceneItem.sceneDbModel.SceneNumber - 1,
+                                BsConfigType.SceneLevelMin + sceneItem.sceneDbModel.SceneNumber - 1,
                                 0xf0,
                                 false)
                         );
@@ -207,12 +207,12 @@ namespace Syrivan.Smart.ViewModels
                 {
                     for (int count = 0; count < RepeatCount; ++count)
                     {
-                        // Same broadcast clear as for scenes, offset from BsConfigSchedule1 by the
+                        // Same broadcast clear as for scenes, offset from ScheduleLevelMin by the
                         // schedule number minus one.
                         await meshSession.SendCommandAsync(
                             new BsConfigSetRequestCommand(
                                 0xffff,
-                                BsConfigType.BsConfigSchedule1 + scheduleItem.scheduleDbModel.ScheduleNumber - 1,
+                                BsConfigType.ScheduleLevelMin + scheduleItem.scheduleDbModel.ScheduleNumber - 1,
                                 0xf0,
                                 false)
                         );

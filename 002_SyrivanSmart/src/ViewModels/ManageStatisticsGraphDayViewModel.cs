@@ -124,15 +124,15 @@ namespace Syrivan.Smart.ViewModels
                                 var count = (UInt16)((rangeEnd - rangeStart).TotalMinutes + 1);
                                 // Average, minimum, maximum and duty ratio are asked for in one
                                 // request; AppendResult reads them as bytes 0 to 3 in that order.
-                                var type = StComputeType.Avg | StComputeType.Min | StComputeType.Max | StComputeType.Dty;
+                                var type = StComputeType.AvgMinMaxDty;
 
                                 // 2. enqueue
                                 var requestResponseProcess = new Syrivan.BradeFen.Process.RequestResponseProcess<StComputeResponseCommand>(
                                     meshSession,
                                     new StComputeRequestCommand(Device.MeshAddress, requestId, Snapshot, offset, count, type),
-                                    set: (session, handler) => { session.StComputeResponseReceived += handler; },
-                                    unset: (session, handler) => { session.StComputeResponseReceived -= handler; },
-                                    evaluate: (response) =>
+                                    subscribeAction: (session, handler) => { session.StComputeResponseReceived += handler; },
+                                    unsubscribeAction: (session, handler) => { session.StComputeResponseReceived -= handler; },
+                                    responseValidator: (response) =>
                                     {
                                         // Only a response echoing this request's random id is
                                         // accepted. The id is one byte, so it can repeat across
@@ -140,7 +140,7 @@ namespace Syrivan.Smart.ViewModels
                                         return response.RequestId == requestId;
                                     },
                                     retryCount: RetryCount,
-                                    retryDelay: 500);
+                                    responseTimeout: 500);
 
                                 // Any exception from here propagates to the hour loop's catch,
                                 // which stops the whole day.

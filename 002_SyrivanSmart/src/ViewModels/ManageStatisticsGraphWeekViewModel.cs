@@ -174,7 +174,7 @@ namespace Syrivan.Smart.ViewModels
             // Inclusive length in minutes: a full day from 00:00 to 23:59 gives 1439 + 1 = 1440.
             var rangeMinutes = (ushort)((rangeEnd - rangeStart).TotalMinutes + 1);
 
-            var requestCommand = new StComputeRequestCommand(Device.MeshAddress, requestId, Snapshot, offsetMinutes, rangeMinutes, StComputeType.Placeholder30);
+            var requestCommand = new StComputeRequestCommand(Device.MeshAddress, requestId, Snapshot, offsetMinutes, rangeMinutes, StComputeType.AvgMinMaxDty);
 
             // Subscribes to StComputeResponseReceived, accepts only a response with the same
             // request id, and retries up to RetryCount times with the 500 value passed last.

@@ -131,7 +131,7 @@ namespace Syrivan.Smart.ViewModels
 						try
 						{
 							// Send command to identify device
-							await meshSession.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, 0xFFFFFFFFU, BsControlOperation.Identify));
+							await meshSession.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, 0xFFFFFFFFU, BsControlOperation.Commission));
 						}
 						catch (Exception ex)
 						{
@@ -257,7 +257,7 @@ namespace Syrivan.Smart.ViewModels
 						try
 						{
 							// Basic
-							byte[] results = await ComputeAsync(StComputeType.Average | StComputeType.Minimum | StComputeType.Maximum | StComputeType.Duty);
+							byte[] results = await ComputeAsync(StComputeType.AvgMinMaxDty);
 							average = results[0];
 							minimum = results[1];
 							maximum = results[2];

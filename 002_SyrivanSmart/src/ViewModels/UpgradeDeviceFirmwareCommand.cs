@@ -111,10 +111,10 @@ namespace Syrivan.Smart.ViewModels
                         // Puts a low-power device into OTA mode. Any failure, including running
                         // out of retries, is swallowed and the upgrade goes on.
                         _ = await new RequestResponseProcess<BsPropertySetResponseCommand>(session,
-                                                                                           new BsPropertySetRequestCommand(ViewModel.DbModel.MeshAddress, BsPropertyType.OtaMode, 30 * 1000),
+                                                                                           new BsPropertySetRequestCommand(ViewModel.DbModel.MeshAddress, BsPropertyType.CurrentFastMode, 30 * 1000),
                                                                                            (session, handler) => session.BsPropertySetResponseReceived += handler,
                                                                                            (session, handler) => session.BsPropertySetResponseReceived -= handler,
-                                                                                           response => response.PropertyType == BsPropertyType.OtaMode,
+                                                                                           response => response.PropertyType == BsPropertyType.CurrentFastMode,
                                                                                            RetryCount,
                                                                                            ResponseTimeout).NextAsync();
                     }

@@ -11,6 +11,11 @@ namespace Syrivan.BradeFen.Command
         None = 0x00,
 
         /// <summary>
+        /// Action 타입 정보: 짧게 켜고 끄기를 반복 (Blink).
+        /// </summary>
+        OnOffBlinkShort = 0x10,
+
+        /// <summary>
         /// Action 타입 정보: 부하율 흔들림 제거한 단계에서 특정 scene index로 이동.
         /// </summary>
         SetLevelDiscrete = 0x20,

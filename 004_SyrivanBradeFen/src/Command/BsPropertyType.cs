@@ -26,6 +26,11 @@ namespace Syrivan.BradeFen.Command
         CommissioningState = 0xE0,
 
         /// <summary>
+        /// 저전력 기기의 빠른 응답 모드 유지 시간 (ms), 0이면 해제
+        /// </summary>
+        CurrentFastMode = 0xE1,
+
+        /// <summary>
         /// 검색: 펌웨어 버전.
         /// </summary>
         FirmwareVersion = 0xF0,
