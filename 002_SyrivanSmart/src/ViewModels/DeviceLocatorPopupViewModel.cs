@@ -112,7 +112,7 @@ namespace Syrivan.Smart.ViewModels
 
                 try
                 {
-                    // Sends Blink1 to the device's mesh address so the user can spot it.
+                    // Sends Commission (identify) to the device's mesh address so the user can spot it.
                     await session.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, uint.MaxValue, BsControlOperation.Commission));
                 }
                 catch (Exception e)

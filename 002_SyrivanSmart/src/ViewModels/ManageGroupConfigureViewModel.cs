@@ -33,7 +33,7 @@ namespace Syrivan.Smart.ViewModels
         #region Control range configurations
 
         /// <summary>
-        /// Pairs with the ControlRangeMinimum and ControlRangeMaximum entries. Turning it off makes
+        /// Pairs with the LevelMinimum and LevelMaximum entries. Turning it off makes
         /// Apply skip both, so the range is sent or withheld as one unit and never half-applied.
         /// </summary>
         private bool isControlRangeEnforced = true;
