@@ -33,7 +33,7 @@ namespace Syrivan.Smart.ViewModels
         #region Control range configurations
 
         /// <summary>
-        /// Pairs with the ControlRangeMinimum and ControlRangeMaximum entries. Turning it off makes
+        /// Pairs with the LevelMinimum and LevelMaximum entries. Turning it off makes
         /// Apply skip both, so the range is sent or withheld as one unit and never half-applied.
         /// </summary>
         private bool isControlRangeEnforced = true;
@@ -646,8 +646,8 @@ namespace Syrivan.Smart.ViewModels
                             // in LoadConfiguration.
                             switch (bsConfiguration.NativeType)
                             {
-                                case BsConfigType.ControlRangeMinimum:
-                                case BsConfigType.ControlRangeMaximum:
+                                case BsConfigType.LevelMinimum:
+                                case BsConfigType.LevelMaximum:
                                     if (!IsControlRangeEnforced)
                                         value = null;
                                     break;
@@ -935,10 +935,10 @@ namespace Syrivan.Smart.ViewModels
             var msConfigurations = DeviceConfigurationHelper.GetMsConfigurationTemplate();
 
             // Populate configuration list
-            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.ControlRangeMinimum))
+            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelMinimum))
                 .SetValue(result => LevelMinimum = (byte)result, () => LevelMinimum);
 
-            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.ControlRangeMaximum))
+            AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelMaximum))
                 .SetValue(result => LevelMaximum = (byte)result, () => LevelMaximum);
 
             AddConfiguration(bsConfigurations.Find(x => x.NativeType == BsConfigType.LevelIdle))
@@ -1032,8 +1032,8 @@ namespace Syrivan.Smart.ViewModels
                 {
                     switch ((configuration as DeviceBsConfiguration).NativeType)
                     {
-                        case BsConfigType.ControlRangeMinimum:
-                        case BsConfigType.ControlRangeMaximum:
+                        case BsConfigType.LevelMinimum:
+                        case BsConfigType.LevelMaximum:
                             // Shared flags end up true only when every configuration of the pair
                             // is enforced.
                             IsControlRangeEnforced &= isEnforced;
