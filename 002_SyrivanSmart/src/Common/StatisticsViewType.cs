@@ -1,0 +1,9 @@
+namespace Syrivan.Smart.Common
+{
+    public enum StatisticsViewType
+    {
+        Hour,
+        Day,
+        Week
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syrivan.Smart.Helpers
+{
+    public enum IconType
+    {
+        None,
+        Place,
+        Device
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syrivan.Smart.Helpers
+{
+    public enum LevelType
+    {
+        Unknown,
+        Discrete,
+        Scene
+    }
+}

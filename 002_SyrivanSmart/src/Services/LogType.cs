@@ -1,0 +1,9 @@
+namespace Syrivan.Smart.Services
+{
+    public enum LogType
+    {
+        Bluetooth,
+        MeshService,
+        UI
+    }
+}

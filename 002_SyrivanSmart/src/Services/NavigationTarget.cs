@@ -1,0 +1,9 @@
+namespace Syrivan.Smart.Services
+{
+    public enum NavigationTarget
+    {
+        ZonePage,
+        ControlPage,
+        ManagePage
+    }
+}
