@@ -9,7 +9,7 @@ namespace Syrivan.Smart.Helpers
     /// </summary>
     public static class DeviceOrientationHelper
     {
-        public static void LockOrientation(DeviceOrientations? orientation)
+        public static void LockOrientation(DeviceOrientations? orientation = null)
         {
             ++lockCount;
             // Null locks to whatever orientation the device is in now.

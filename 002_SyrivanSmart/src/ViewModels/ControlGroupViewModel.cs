@@ -6,7 +6,6 @@ using Syrivan.Smart.Models;
 using Syrivan.Smart.Services;
 using Syrivan.Zdb;
 using Syrivan.Zdb.Models;
-using Syrivan.Zdb.ValueConverters;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Syrivan.Smart.Common;
-using Syrivan.Smart.Controls.Popups;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Localization;
 using Syrivan.Smart.Models;

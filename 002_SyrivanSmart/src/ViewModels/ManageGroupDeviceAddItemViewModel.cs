@@ -3,12 +3,9 @@ using System.Linq;
 using Xamarin.Forms;
 using Syrivan.Smart.Common;
 using Syrivan.Smart.Models;
-using Syrivan.Smart.Managers;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Localization;
 using Syrivan.Zdb.Models;
-using Syrivan.Smart.Pages.DeviceTypeList;
-using Syrivan.Smart.Pages;
 
 namespace Syrivan.Smart.ViewModels {
     public class ManageGroupDeviceAddItemViewModel : ViewModelBase

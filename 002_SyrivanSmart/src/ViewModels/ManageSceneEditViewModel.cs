@@ -1,7 +1,6 @@
 using System;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Localization;
-using Syrivan.Smart.Resources.Fonts;
 using Syrivan.Smart.Services;
 using Syrivan.Zdb;
 using Syrivan.Zdb.Models;

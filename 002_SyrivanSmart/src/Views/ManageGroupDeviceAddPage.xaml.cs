@@ -72,17 +72,17 @@ namespace Syrivan.Smart.Views
             }
 
             var action = await DisplayActionSheet(
-                Translator.GetString(nameof(Translator.ActionTitleFilterType)),
-                Translator.GetString(nameof(Translator.ButtonCancel)), null,
-                Translator.GetString(nameof(Translator.ButtonAllDevices)),
-                Translator.GetString(nameof(Translator.ButtonUngroupedDevicesOnly))
+                Translator.GetString(nameof(AppResources.ActionTitleFilterType)),
+                Translator.GetString(nameof(AppResources.ButtonCancel)), null,
+                Translator.GetString(nameof(AppResources.ButtonAllDevices)),
+                Translator.GetString(nameof(AppResources.ButtonUngroupedDevicesOnly))
             );
 
-            if (action == Translator.GetString(nameof(Translator.ButtonAllDevices)))
+            if (action == Translator.GetString(nameof(AppResources.ButtonAllDevices)))
             {
                 DeviceListView.DataSource.Filter = null;
             }
-            else if (action == Translator.GetString(nameof(Translator.ButtonUngroupedDevicesOnly)))
+            else if (action == Translator.GetString(nameof(AppResources.ButtonUngroupedDevicesOnly)))
             {
                 // Devices whose GroupDevices sequence is empty pass the filter; this assumes every
                 // item is a ManageGroupDeviceAddItemViewModel with a non-null DbModel.

@@ -1,5 +1,4 @@
 using Syrivan.Smart.Common;
-using Syrivan.Smart.Model.Db;
 using Syrivan.Smart.ViewModels;
 using System;
 using System.Linq;

@@ -30,13 +30,13 @@ namespace Syrivan.Smart.Views
         {
             base.OnAppearing();
 
-            (App.GetMainPage() as MainNavigationPage).IsGestureEnabled = false;
+            App.GetMainPage().IsGestureEnabled = false;
 
             ViewModel.OnAppearing();
         }
         protected override void OnDisappearing()
         {
-            (App.GetMainPage() as MainNavigationPage).IsGestureEnabled = true;
+            App.GetMainPage().IsGestureEnabled = true;
 
             base.OnDisappearing();
         }

@@ -26,7 +26,7 @@ namespace Syrivan.Smart.Views
                 // Other push types do nothing.
                 switch (pushType)
                 {
-                    case ManageTroubleshootViewModel.PushType.OrphanedDeviceRecovery:
+                    case ManageTroubleshootViewModel.PushType.RecoverOrphanedDevices:
                         await Navigation.PushAsync(new ManageTroubleshootOrphanedDeviceRecoveryPage());
                         break;
                 }

@@ -1,7 +1,5 @@
 using Syrivan.Smart.ViewModels;
-using Syrivan.Smart.Models.WebModels;
 using System;
-using Syrivan.Smart.Defaults;
 using Syrivan.Smart.Localization;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
