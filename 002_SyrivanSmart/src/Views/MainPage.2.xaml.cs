@@ -30,7 +30,7 @@ namespace Syrivan.Smart.Views
 
             var __MainMenuItemStyle = new Style(typeof(StackLayout));
             __MainMenuItemStyle.Setters.Add(new Setter { Property = StackLayout.OrientationProperty, Value = StackOrientation.Horizontal });
-            __MainMenuItemStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(0, 6, 0, 6) });
+            __MainMenuItemStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(0, 6, 0, 6) });
             this.Resources.Add("MainMenuItem", __MainMenuItemStyle);
 
             var __MainMenuItemImageStyle = new Style(typeof(Image));
@@ -48,7 +48,7 @@ namespace Syrivan.Smart.Views
             var __MainMenuItemAlertFrameStyle = new Style(typeof(Frame));
             __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = View.HorizontalOptionsProperty, Value = LayoutOptions.End });
             __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center });
-            __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = Layout.PaddingProperty, Value = new Thickness(5, 0, 5, 0) });
+            __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.PaddingProperty, Value = new Thickness(5, 0, 5, 0) });
             __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromHex("#23AFFC") });
             __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = Frame.BorderColorProperty, Value = Color.Transparent });
             __MainMenuItemAlertFrameStyle.Setters.Add(new Setter { Property = Frame.HasShadowProperty, Value = false });

@@ -10,14 +10,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Syrivan.Smart.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ManageDeviceConfigureKmLuminanceSensorView : ContentView
     {
-        public ManageDeviceConfigureKmLuminanceSensorView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the view in code from a partial class; styles are also registered in Resources,
         /// though controls here receive them directly.
