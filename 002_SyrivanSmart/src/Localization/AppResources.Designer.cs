@@ -113,6 +113,12 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string ActionTitleScheduleAction {
+            get {
+                return ResourceManager.GetString("ActionTitleScheduleAction", resourceCulture);
+            }
+        }
+
         public static string ActionTitleSearchMode {
             get {
                 return ResourceManager.GetString("ActionTitleSearchMode", resourceCulture);
@@ -152,6 +158,18 @@ namespace Syrivan.Smart.Localization
         public static string AlertMessageAddNewSceneSuccessful {
             get {
                 return ResourceManager.GetString("AlertMessageAddNewSceneSuccessful", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageAddNewScheduleFailed {
+            get {
+                return ResourceManager.GetString("AlertMessageAddNewScheduleFailed", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageAddNewScheduleSuccessful {
+            get {
+                return ResourceManager.GetString("AlertMessageAddNewScheduleSuccessful", resourceCulture);
             }
         }
 
@@ -737,6 +755,24 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string AlertMessageScheduleDateCheck {
+            get {
+                return ResourceManager.GetString("AlertMessageScheduleDateCheck", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageScheduleNumberAlreadyInUse {
+            get {
+                return ResourceManager.GetString("AlertMessageScheduleNumberAlreadyInUse", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageScheduleTimeCheck {
+            get {
+                return ResourceManager.GetString("AlertMessageScheduleTimeCheck", resourceCulture);
+            }
+        }
+
         public static string AlertMessageSelectDevicesToAdd {
             get {
                 return ResourceManager.GetString("AlertMessageSelectDevicesToAdd", resourceCulture);
@@ -873,6 +909,18 @@ namespace Syrivan.Smart.Localization
         public static string AlertMessageUpdateSceneSuccessful {
             get {
                 return ResourceManager.GetString("AlertMessageUpdateSceneSuccessful", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageUpdateScheduleFailed {
+            get {
+                return ResourceManager.GetString("AlertMessageUpdateScheduleFailed", resourceCulture);
+            }
+        }
+
+        public static string AlertMessageUpdateScheduleSuccessful {
+            get {
+                return ResourceManager.GetString("AlertMessageUpdateScheduleSuccessful", resourceCulture);
             }
         }
 
@@ -1626,6 +1674,12 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string ButtonUpdateSchedule {
+            get {
+                return ResourceManager.GetString("ButtonUpdateSchedule", resourceCulture);
+            }
+        }
+
         public static string ButtonUpdateZone {
             get {
                 return ResourceManager.GetString("ButtonUpdateZone", resourceCulture);
@@ -2004,6 +2058,12 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string FieldDaliBroadcastModeSwitch {
+            get {
+                return ResourceManager.GetString("FieldDaliBroadcastModeSwitch", resourceCulture);
+            }
+        }
+
         public static string FieldDaliSlaveAddress {
             get {
                 return ResourceManager.GetString("FieldDaliSlaveAddress", resourceCulture);
@@ -2322,6 +2382,12 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string FieldScheduleTime {
+            get {
+                return ResourceManager.GetString("FieldScheduleTime", resourceCulture);
+            }
+        }
+
         public static string FieldSensitivity {
             get {
                 return ResourceManager.GetString("FieldSensitivity", resourceCulture);
@@ -2403,6 +2469,12 @@ namespace Syrivan.Smart.Localization
         public static string InformationMessageSetSceneLevel {
             get {
                 return ResourceManager.GetString("InformationMessageSetSceneLevel", resourceCulture);
+            }
+        }
+
+        public static string InformationMessageSetScheduleLevel {
+            get {
+                return ResourceManager.GetString("InformationMessageSetScheduleLevel", resourceCulture);
             }
         }
 
@@ -2718,6 +2790,12 @@ namespace Syrivan.Smart.Localization
             }
         }
 
+        public static string PageTitleConfigureSchedule {
+            get {
+                return ResourceManager.GetString("PageTitleConfigureSchedule", resourceCulture);
+            }
+        }
+
         public static string PageTitleCopyConfigurations {
             get {
                 return ResourceManager.GetString("PageTitleCopyConfigurations", resourceCulture);
@@ -2739,6 +2817,12 @@ namespace Syrivan.Smart.Localization
         public static string PageTitleEditScene {
             get {
                 return ResourceManager.GetString("PageTitleEditScene", resourceCulture);
+            }
+        }
+
+        public static string PageTitleEditSchedule {
+            get {
+                return ResourceManager.GetString("PageTitleEditSchedule", resourceCulture);
             }
         }
 
@@ -2955,6 +3039,12 @@ namespace Syrivan.Smart.Localization
         public static string PlaceholderTapPlusToAddSceneConfiguration {
             get {
                 return ResourceManager.GetString("PlaceholderTapPlusToAddSceneConfiguration", resourceCulture);
+            }
+        }
+
+        public static string PlaceholderTapPlusToAddScheduleConfiguration {
+            get {
+                return ResourceManager.GetString("PlaceholderTapPlusToAddScheduleConfiguration", resourceCulture);
             }
         }
 
@@ -3435,6 +3525,12 @@ namespace Syrivan.Smart.Localization
         public static string StatusMessageSettingSceneConfigurationFor {
             get {
                 return ResourceManager.GetString("StatusMessageSettingSceneConfigurationFor", resourceCulture);
+            }
+        }
+
+        public static string StatusMessageSettingScheduleConfiguration {
+            get {
+                return ResourceManager.GetString("StatusMessageSettingScheduleConfiguration", resourceCulture);
             }
         }
 
