@@ -32,6 +32,7 @@ namespace Plugin.BLE.Simulation
 
     /// <summary>
     /// The simulated devices behind the adapter. The host loads a file; tests give their own list.
+    /// Every node answers the motion and luminance sensor families besides its own, as the modules carry those sensors.
     /// </summary>
     public static class SimulatedMeshRadio
     {
@@ -51,7 +52,7 @@ namespace Plugin.BLE.Simulation
 
         public static void LoadFile(string path)
         {
-            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
             Use(JsonSerializer.Deserialize<List<SimulatedDeviceSpec>>(File.ReadAllText(path), options));
         }
 
@@ -116,7 +117,7 @@ namespace Plugin.BLE.Simulation
         public int Rssi { get; }
         public string MeshName { get; private set; }
         public string MeshPassword { get; private set; }
-        public byte[] Ltk { get; private set; } = new byte[16];
+        internal byte[] Ltk { get; private set; } = new byte[16];
         public ushort MeshAddress { get; private set; }
         public IReadOnlyList<ushort> Groups => groups.ToList();
         public byte Level { get; private set; }
@@ -142,7 +143,6 @@ namespace Plugin.BLE.Simulation
             MeshAddress = spec.MeshAddress;
             history.AddRange(Enumerable.Repeat((byte)0, spec.StatisticsMinutes));
             historyEnd = DateTime.Now;
-            values[(MeshOpcode.DL_VENDOR_ID, false, (byte)DlPropertyType.CommissioningState)] = (uint)DlCommissioningState.Success;
             Device = new SimulatedDevice(this);
         }
 
@@ -150,8 +150,7 @@ namespace Plugin.BLE.Simulation
         {
             lock (SimulatedMeshRadio.Sync)
             {
-                values.TryGetValue((vendorId, true, type), out var value);
-                return value;
+                return GetValue(vendorId, true, type);
             }
         }
 
@@ -159,9 +158,20 @@ namespace Plugin.BLE.Simulation
         {
             lock (SimulatedMeshRadio.Sync)
             {
-                values.TryGetValue((vendorId, false, type), out var value);
+                return GetValue(vendorId, false, type);
+            }
+        }
+
+        /// <summary>
+        /// A stored value, else 0; a DALI interface is never busy commissioning.
+        /// </summary>
+        private uint GetValue(ushort vendorId, bool isConfig, byte type)
+        {
+            if (values.TryGetValue((vendorId, isConfig, type), out var value))
+            {
                 return value;
             }
+            return vendorId == MeshOpcode.DL_VENDOR_ID && !isConfig && type == (byte)DlPropertyType.CommissioningState ? (uint)DlCommissioningState.Success : 0;
         }
 
         internal void SetCredentials(string meshName, string meshPassword, byte[] ltk)
@@ -256,8 +266,7 @@ namespace Plugin.BLE.Simulation
             {
                 case 0xF0:
                 case 0xF4:
-                    values.TryGetValue((vendorId, opcode == 0xF4, type), out var stored);
-                    writer.Write(stored);
+                    writer.Write(GetValue(vendorId, opcode == 0xF4, type));
                     return true;
                 case 0xF2:
                     values[(vendorId, false, type)] = reader.ReadUInt32();
@@ -269,8 +278,7 @@ namespace Plugin.BLE.Simulation
                     return reader.ReadBoolean();
                 case 0xF8:
                     // Silence means the value is valid; a reply tells a mismatch.
-                    values.TryGetValue((vendorId, true, type), out var current);
-                    return current != reader.ReadUInt32();
+                    return GetValue(vendorId, true, type) != reader.ReadUInt32();
             }
             return false;
         }
@@ -314,10 +322,7 @@ namespace Plugin.BLE.Simulation
                         case BsPropertyType.ProductId: writer.Write((uint)ProductId); break;
                         case BsPropertyType.ProfileId: writer.Write((uint)ProfileId); break;
                         case BsPropertyType.FirmwareVersion: writer.Write(FirmwareVersion); break;
-                        default:
-                            values.TryGetValue((MeshOpcode.BS_VENDOR_ID, false, type), out var stored);
-                            writer.Write(stored);
-                            break;
+                        default: writer.Write(GetValue(MeshOpcode.BS_VENDOR_ID, false, type)); break;
                     }
                     return true;
                 case MeshOpcode.BS_CMD_PROPERTY_SET_REQUEST:
