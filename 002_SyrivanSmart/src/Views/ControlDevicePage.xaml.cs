@@ -12,6 +12,9 @@ using System.Linq;
 using Plugin.BLE.Abstractions.Contracts;
 using Syncfusion.SfPullToRefresh.XForms;
 using System.Threading.Tasks;
+using ItemTappedEventArgs = Syncfusion.ListView.XForms.ItemTappedEventArgs;
+using SwipeEndedEventArgs = Syncfusion.ListView.XForms.SwipeEndedEventArgs;
+using SwipeDirection = Syncfusion.ListView.XForms.SwipeDirection;
 
 namespace Syrivan.Smart.Views
 {

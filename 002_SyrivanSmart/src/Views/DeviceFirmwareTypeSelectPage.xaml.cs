@@ -6,6 +6,7 @@ using Syrivan.Smart.ViewModels;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using ItemTappedEventArgs = Syncfusion.ListView.XForms.ItemTappedEventArgs;
 
 namespace Syrivan.Smart.Views
 {
