@@ -35,7 +35,9 @@ namespace Xamarin.CustomControls
     /// </summary>
     public class AccordionItemView : StackLayout
     {
-        public static readonly BindableProperty TextProperty = Create(nameof(Text), typeof(string), null);
+        public static readonly BindableProperty TextProperty =
+            BindableProperty.Create(nameof(Text), typeof(string), typeof(AccordionItemView), null, propertyChanged: (b, o, n) => ((AccordionItemView)b).header.Text = (string)n);
+
         public static readonly BindableProperty FontAttributesProperty = Create(nameof(FontAttributes), typeof(FontAttributes), FontAttributes.None);
         public static readonly BindableProperty TextColorProperty = Create(nameof(TextColor), typeof(Color), Color.Default);
         public static readonly BindableProperty ActiveTextColorProperty = Create(nameof(ActiveTextColor), typeof(Color), Color.Default);
@@ -57,8 +59,6 @@ namespace Xamarin.CustomControls
         public AccordionItemView()
         {
             Spacing = 0;
-            header.SetBinding(Button.TextProperty, new Binding(nameof(Text), source: this));
-            header.SetBinding(Button.FontAttributesProperty, new Binding(nameof(FontAttributes), source: this));
             header.Clicked += (sender, e) => SimulateClick();
             Children.Add(header);
         }
