@@ -139,7 +139,7 @@ namespace Syrivan.Smart.Services
 
         private void NotifyCharacteristic_ValueUpdated(object sender, CharacteristicUpdatedEventArgs e)
         {
-            // The characteristic reuses its value buffer, so each notification gets its own copy.
+            // Copied, so a later notification cannot change the bytes a handler still reads.
             NotifyUpdated?.Invoke(this, new NotifyUpdatedEventArgs((byte[])e.Characteristic.Value.Clone()));
         }
 
