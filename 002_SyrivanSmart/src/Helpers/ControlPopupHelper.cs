@@ -8,7 +8,10 @@ namespace Syrivan.Smart.Helpers
 {
 	public static class ControlPopupHelper
 	{
-		public static async Task<bool> ShowAsync(ControlPopupViewModel viewModel, bool animate = true)
+		/// <summary>
+		/// The control page always shows the time, so showTime changes nothing.
+		/// </summary>
+		public static async Task<bool> ShowAsync(ControlPopupViewModel viewModel, bool animate = true, bool showTime = true)
 		{
 			var busyPopup = new BusyPopupPage(new BusyPopupViewModel(Translator.GetString("StatusMessageLoading")));
 			// The busy popup goes up first, unanimated, to cover the time the control page takes

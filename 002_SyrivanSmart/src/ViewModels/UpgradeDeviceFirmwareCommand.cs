@@ -360,9 +360,7 @@ namespace Syrivan.Smart.ViewModels
                             ViewModel.DbModel.ManufacturerId = manufacturerId;
                             ViewModel.DbModel.ProductId = productId;
                             ViewModel.DbModel.ProfileId = profileId;
-                            // A uint always fits in a long, so this widening cast never loses
-                            // data.
-                            ViewModel.DbModel.FirmwareVersion = (long)firmwareVersion;
+                            ViewModel.DbModel.FirmwareVersion = firmwareVersion;
                             DbContext.Devices.Update(ViewModel.DbModel);
                             await DbContext.SaveChangesAsync();
                             break;

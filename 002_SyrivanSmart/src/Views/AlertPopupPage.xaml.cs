@@ -8,7 +8,7 @@ using Xamarin.Forms.Xaml;
 
 namespace Syrivan.Smart.Views
 {
-    [XamlCompilation(options: XamlCompilationOptions.Compile)]
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AlertPopupPage : Rg.Plugins.Popup.Pages.PopupPage
     {
         /// <summary>
