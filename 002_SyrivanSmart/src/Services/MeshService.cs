@@ -106,6 +106,11 @@ namespace Syrivan.Smart.Services
         public event EventHandler Disconnected;
         public event EventHandler<ConnectingEventArgs> Connecting;
 
+        /// <summary>
+        /// Raised when the connector starts looking for a proxy of its target.
+        /// </summary>
+        public event EventHandler Scanning;
+
         private BsPingOperation GlobalReceiverOperation =>
             BsPingOperation.Set | (globalReceiverEnabled ? BsPingOperation.GlobalReceiver : BsPingOperation.None);
 
@@ -453,6 +458,7 @@ namespace Syrivan.Smart.Services
         /// </summary>
         private async Task ConnectAsync(string meshName, string meshPassword, uint? deviceId, CancellationToken cancellationToken)
         {
+            await OnMainThread(() => Scanning?.Invoke(this, System.EventArgs.Empty));
             while (GetCandidates(meshName, deviceId).Count == 0)
             {
                 StartScan();

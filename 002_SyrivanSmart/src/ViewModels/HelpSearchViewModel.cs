@@ -52,7 +52,7 @@ namespace Syrivan.Smart.ViewModels
         {
             if (item?.Url != null)
             {
-                await Launcher.OpenAsync(item.Url);
+                await Launcher.OpenAsync(new Uri(item.Url));
             }
         });
 

@@ -1,0 +1,20 @@
+// TEMPORARY scaffold: delete this file when the real ManageScheduleConfigureViewModel is written.
+namespace Syrivan.Smart.ViewModels
+{
+    public class ManageScheduleConfigureViewModel : Syrivan.Smart.Common.ViewModelBase
+    {
+        public event System.EventHandler ItemsSourceChanging, ItemsSourceChanged;
+        public ManageScheduleConfigureViewModel() { }
+        public ManageScheduleConfigureViewModel(params object[] arguments) { }
+        public dynamic AddCommand { get; set; }
+        public dynamic ConfigurationEnforceCommand { get; set; }
+        public dynamic ConfigurationIdentifyCommand { get; set; }
+        public dynamic ConfigurationRemoveCommand { get; set; }
+        public dynamic ConfigurationSetCommand { get; set; }
+        public dynamic DbModel { get; set; }
+        public dynamic EnforceCommand { get; set; }
+        public dynamic PreviewCommand { get; set; }
+        public dynamic OnAppearing() => null;
+        public dynamic OnDisappearing() => null;
+    }
+}
