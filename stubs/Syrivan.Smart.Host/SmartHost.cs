@@ -100,6 +100,8 @@ namespace Syrivan.Smart.Host
                 return;
             }
             Watch(page);
+            // The renderer enables a page it shows; only then does it ask for action sheets and alerts.
+            page.IsPlatformEnabled = true;
             page.SendAppearing();
             PageAppeared?.Invoke(this, page);
             Show(ShownChild(page));

@@ -60,6 +60,8 @@ namespace Syrivan.Tests
 
         public Task RunAsync(Func<Task> action) => Host.RunAsync(action);
 
+        public Task RunAsync(Action action) => Host.RunAsync(() => { action(); return Task.CompletedTask; });
+
         public Task<T> RunAsync<T>(Func<Task<T>> function) => Host.RunAsync(function);
 
         public Task<T> RunAsync<T>(Func<T> function) => Host.RunAsync(() => Task.FromResult(function()));
@@ -68,6 +70,12 @@ namespace Syrivan.Tests
         /// The page the user sees in the detail area.
         /// </summary>
         public Task<Page> CurrentPageAsync() => RunAsync(() => ((NavigationPage)((MainPage)Host.App.MainPage).Detail).CurrentPage);
+
+        /// <summary>
+        /// The elements of this type below the element, as a user would find them on the screen.
+        /// </summary>
+        public static IEnumerable<T> Descendants<T>(Element element) =>
+            element.LogicalChildren.SelectMany(child => (child is T found ? new[] { found } : new T[0]).Concat(Descendants<T>(child)));
 
         /// <summary>
         /// Runs a private handler of the page or view model, as the user's tap on its control would.
