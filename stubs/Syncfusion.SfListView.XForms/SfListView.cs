@@ -123,8 +123,6 @@ namespace Syncfusion.ListView.XForms
     {
         GroupHeader,
         Record,
-        // ManageStatisticsListPage compares with Item where the other pages use Record.
-        Item = Record,
     }
 
     public enum SwipeDirection

@@ -42,7 +42,7 @@ namespace Syrivan.Smart.Views
 
             protected override ListViewItem OnCreateListViewItem(int itemIndex, ItemType type, object data = null)
             {
-                if (type == ItemType.Item)
+                if (type == ItemType.Record)
                 {
                     var listViewItem = new ListViewItem();
                     if (data is ManageStatisticsListItemViewModel)
@@ -210,7 +210,7 @@ namespace Syrivan.Smart.Views
             }
 
             // Taps on group headers or other non-item rows open no action sheet.
-            if (e.ItemType != ItemType.Item)
+            if (e.ItemType != ItemType.Record)
             {
                 deviceListItemSingleTap.Leave();
                 return;
