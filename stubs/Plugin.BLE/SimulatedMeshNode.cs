@@ -28,6 +28,8 @@ namespace Plugin.BLE.Simulation
         public int Rssi { get; set; } = -60;
         /// <summary>Minutes of level history the statistics start with.</summary>
         public int StatisticsMinutes { get; set; }
+        /// <summary>The levels of that history, oldest first, one a minute; when given, they are the history instead.</summary>
+        public List<byte> StatisticsLevels { get; set; }
     }
 
     /// <summary>
@@ -141,7 +143,7 @@ namespace Plugin.BLE.Simulation
             MeshName = spec.MeshName;
             MeshPassword = spec.MeshPassword;
             MeshAddress = spec.MeshAddress;
-            history.AddRange(Enumerable.Repeat((byte)0, spec.StatisticsMinutes));
+            history.AddRange(spec.StatisticsLevels ?? Enumerable.Repeat((byte)0, spec.StatisticsMinutes));
             historyEnd = DateTime.Now;
             Device = new SimulatedDevice(this);
         }

@@ -167,7 +167,7 @@ namespace Syrivan.Smart.ViewModels
 					{
 						var computeProcess = new RequestResponseProcess<StComputeResponseCommand>(
 							meshSession,
-							new StComputeRequestCommand(deviceItem.DbModel.MeshAddress, requestId, snapshot, 0, (ushort)(count > 1 ? count - 1 : 1), type),
+							new StComputeRequestCommand(deviceItem.DbModel.MeshAddress, requestId, snapshot, 0, count, type),
 							(session, handler) => session.StComputeResponseReceived += handler,
 							(session, handler) => session.StComputeResponseReceived -= handler,
 							(response) => response.RequestId == requestId

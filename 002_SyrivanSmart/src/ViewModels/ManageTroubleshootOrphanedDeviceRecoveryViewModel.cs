@@ -57,6 +57,14 @@ namespace Syrivan.Smart.ViewModels
             }
         }
 
+        async Task<MeshSession> ConnectAsync()
+        {
+            var session = await MeshService.EnsureConnected(ConnectionTimeout);
+            if (session == null)
+                await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageConnectionFailed"));
+            return session;
+        }
+
         /// <summary>
         /// Broadcasts a status request and lists the device addresses that answer and that no
         /// device of the active zone uses.
@@ -71,12 +79,9 @@ namespace Syrivan.Smart.ViewModels
 
             try
             {
-                var session = await MeshService.EnsureConnected(ConnectionTimeout);
+                var session = await ConnectAsync();
                 if (session == null)
-                {
-                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageConnectionFailed"));
                     return;
-                }
 
                 busyPopup.Message = Translator.GetString("StatusMessageDiscovering");
 
@@ -145,12 +150,9 @@ namespace Syrivan.Smart.ViewModels
 
             try
             {
-                var session = await MeshService.EnsureConnected(ConnectionTimeout);
+                var session = await ConnectAsync();
                 if (session == null)
-                {
-                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageConnectionFailed"));
                     return;
-                }
 
                 foreach (var item in items)
                 {
