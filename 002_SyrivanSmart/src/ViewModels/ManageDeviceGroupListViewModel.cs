@@ -117,7 +117,7 @@ namespace Syrivan.Smart.ViewModels
         /// <summary>
         /// Applies the selected groups: device first, then the database, then optionally the
         /// configuration push and reboot. Each early exit must call Leave, or later taps are
-        /// ignored; the configuration-push error paths and the success path do not call it.
+        /// ignored; the success path does not call it, as it closes the screen.
         /// </summary>
         public Command<IEnumerable<ManageDeviceGroupListItemViewModel>> ApplyCommand =>
             new Command<IEnumerable<ManageDeviceGroupListItemViewModel>>(
@@ -399,6 +399,7 @@ namespace Syrivan.Smart.ViewModels
                                             Translator.GetString("AlertTitleError"),
                                             Translator.GetString("AlertMessageDeviceNotResponding"));
 
+                                        applySingleTap.Leave();
                                         return;
 
                                     case 2:
@@ -406,6 +407,7 @@ namespace Syrivan.Smart.ViewModels
                                             Translator.GetString("AlertTitleError"),
                                             Translator.GetString("AlertMessageUnexpectedResponseReceived"));
 
+                                        applySingleTap.Leave();
                                         return;
                                 }
                             }
