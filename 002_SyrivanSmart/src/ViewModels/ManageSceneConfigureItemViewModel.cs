@@ -13,7 +13,7 @@ namespace Syrivan.Smart.ViewModels
     /// List item for a scene member, either a device or a group, so one list can show both through
     /// the same properties.
     /// </summary>
-    public abstract class ManageSceneConfigureItemViewModel : ViewModelBase
+    public abstract class ManageSceneConfigureItemViewModel : ViewModelBase, IManageSceneScheduleConfigureItem
     {
         public abstract string Type { get; }
         public abstract string Name { get; }

@@ -9,7 +9,7 @@ namespace Syrivan.Smart.ViewModels
     /// Common shape for a schedule target, a device or a group, so one list can show both. DbModel
     /// holds the underlying record.
     /// </summary>
-    public abstract class ManageScheduleConfigureItemViewModel : Common.ViewModelBase
+    public abstract class ManageScheduleConfigureItemViewModel : Common.ViewModelBase, IManageSceneScheduleConfigureItem
     {
         public object DbModel { get; protected set; }
 
@@ -54,9 +54,9 @@ namespace Syrivan.Smart.ViewModels
         public override string Type => Translator.GetString(TranslationKeys.ObjectTypeGroups);
         public override string Name => NativeDbModel.Group.Name;
         /// <summary>
-        /// Group icons resolve through the device icon helper, the same as devices.
+        /// Groups use place icons, not device icons.
         /// </summary>
-        public override string Icon => IconHelper.GetDeviceIconResourcePath(NativeDbModel.Group.Icon);
+        public override string Icon => IconHelper.GetPlaceIconResourcePath(NativeDbModel.Group.Icon);
         public override ushort MeshAddress => NativeDbModel.Group.MeshAddress;
         public override byte Level => NativeDbModel.Level;
 
