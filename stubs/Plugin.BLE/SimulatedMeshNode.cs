@@ -355,7 +355,16 @@ namespace Plugin.BLE.Simulation
                 case MeshOpcode.BS_CMD_ACTION_REQUEST:
                     var priority = reader.ReadByte();
                     reader.ReadByte();
-                    SetLevel(reader.ReadByte(), priority, replies);
+                    var level = reader.ReadByte();
+                    // A scene level takes the level held in that scene's slot; a device that takes no part (0xF0) stays as it is.
+                    if (level >= (byte)BsLevel.SceneIndexMin && level <= (byte)BsLevel.SceneIndexMax)
+                    {
+                        level = (byte)GetValue(MeshOpcode.BS_VENDOR_ID, true, (byte)(BsConfigType.SceneLevelMin + level - (byte)BsLevel.SceneIndexMin));
+                    }
+                    if (level != (byte)BsLevel.Ignore)
+                    {
+                        SetLevel(level, priority, replies);
+                    }
                     return false;
                 case MeshOpcode.BS_CMD_PRIORITY_SET:
                     Priority = reader.ReadByte();

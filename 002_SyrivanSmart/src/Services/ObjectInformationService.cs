@@ -149,7 +149,7 @@ namespace Syrivan.Smart.Services
             StringBuilder builder = new StringBuilder();
             builder.AppendLine($"Name = {schedule.Name}");
             builder.AppendLine($"Description = {schedule.Description}");
-            builder.AppendLine($"Scene Number = {schedule.ScheduleNumber}");
+            builder.AppendLine($"Schedule Number = {schedule.ScheduleNumber}");
             builder.AppendLine($"Device Count = {schedule.ScheduleDevices.Count()}");
             builder.AppendLine($"Group Count = {schedule.ScheduleGroups.Count()}");
             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleSceneInformation"), builder.ToString().Trim());
