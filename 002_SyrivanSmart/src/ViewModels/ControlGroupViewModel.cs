@@ -255,9 +255,9 @@ namespace Syrivan.Smart.ViewModels
             {
                 try
                 {
-                    // Sends a toggle control operation to the group's mesh address with the
+                    // Sends the identify operation to the group's mesh address with the
                     // all-ones mask; any failure, including having no session, is ignored.
-                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Toggle));
+                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
                 }
                 catch { }
             }); }

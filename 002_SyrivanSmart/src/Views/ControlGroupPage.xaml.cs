@@ -55,7 +55,7 @@ namespace Syrivan.Smart.Views
             // Resetting the offset snaps the row back at once. The right-swipe template is an
             // empty grid, so the swipe only serves to open the action sheet below.
             e.SwipeOffset = 0;
-            if(e.SwipeDirection == SwipeDirection.Right)
+            if(e.SwipeDirection == SwipeDirection.Left)
             {
                 var group = e.ItemData as ControlGroupItemViewModel;
                 var isFavorite = group.DbModel.IsFavorite;
