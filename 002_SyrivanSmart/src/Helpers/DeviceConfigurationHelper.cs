@@ -3,6 +3,7 @@ using Syrivan.BradeFen.Command;
 using Syrivan.BradeFen.Process;
 using Syrivan.Smart.Localization;
 using Syrivan.Smart.Models;
+using Syrivan.Zdb.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -909,6 +910,108 @@ namespace Syrivan.Smart.Helpers
             // Reached only when the configuration is none of the seven known subclasses, or is
             // null. That case is reported the same way as a rejection.
             return false;
+        }
+
+        /// <summary>
+        /// Queries each configuration of the switch and sensor panels from the device in turn,
+        /// assigns the answer to its Value, mirrors it into DeviceConfigurations and returns the
+        /// values read, for undo.
+        /// </summary>
+        public static async Task<Dictionary<DeviceConfiguration, uint>> LoadConfigurations(MeshSession meshSession, ZdbDevice device, IEnumerable<DeviceConfiguration> configurations)
+        {
+            var values = new Dictionary<DeviceConfiguration, uint>();
+            try
+            {
+                foreach (var configuration in configurations)
+                {
+                    configuration.Value = await QueryConfiguration(meshSession, device.MeshAddress, configuration);
+                    values.Add(configuration, configuration.Value);
+                    await StoreConfiguration(device, configuration);
+                }
+            }
+            finally
+            {
+                await App.GetDbContext().SaveChangesAsync();
+                App.GetDbContext().Preload();
+            }
+            return values;
+        }
+
+        /// <summary>
+        /// Writes every configuration to the device, waiting for each reply, and mirrors it into
+        /// DeviceConfigurations.
+        /// </summary>
+        public static async Task SaveConfigurations(MeshSession meshSession, ZdbDevice device, IEnumerable<DeviceConfiguration> configurations)
+        {
+            try
+            {
+                foreach (var configuration in configurations)
+                {
+                    await SetConfiguration(meshSession, device.MeshAddress, configuration, true);
+                    await StoreConfiguration(device, configuration);
+                }
+            }
+            finally
+            {
+                await App.GetDbContext().SaveChangesAsync();
+                App.GetDbContext().Preload();
+            }
+        }
+
+        private static async Task StoreConfiguration(ZdbDevice device, DeviceConfiguration configuration)
+        {
+            var dbContext = App.GetDbContext();
+            var dbConfiguration = dbContext.DeviceConfigurations.FirstOrDefault(x => x.DeviceId == device.DeviceId && x.Name == configuration.DbName);
+            if (dbConfiguration == null)
+            {
+                await dbContext.DeviceConfigurations.AddAsync(new ZdbDeviceConfiguration { DeviceId = device.DeviceId, Name = configuration.DbName, Value = configuration.Value });
+            }
+            else
+            {
+                dbConfiguration.Value = configuration.Value;
+                dbContext.DeviceConfigurations.Update(dbConfiguration);
+            }
+        }
+
+        private static async Task<uint> QueryConfiguration(MeshSession meshSession, ushort address, DeviceConfiguration configuration)
+        {
+            if (configuration is DeviceSwConfiguration swConfiguration)
+            {
+                var process = new RequestResponseProcess<SwConfigQueryResponseCommand>(
+                    meshSession,
+                    new SwConfigQueryRequestCommand(address, swConfiguration.NativeType),
+                    (session, handler) => session.SwConfigQueryResponseReceived += handler,
+                    (session, handler) => session.SwConfigQueryResponseReceived -= handler,
+                    response => response.ConfigType == swConfiguration.NativeType,
+                    RetryCount,
+                    ValidateWaitTime);
+                await process.NextAsync();
+                return process.ResponseCommand.ConfigValue;
+            }
+            if (configuration is DeviceLsConfiguration lsConfiguration)
+            {
+                var process = new RequestResponseProcess<LsConfigQueryResponseCommand>(
+                    meshSession,
+                    new LsConfigQueryRequestCommand(address, lsConfiguration.NativeType),
+                    (session, handler) => session.LsConfigQueryResponseReceived += handler,
+                    (session, handler) => session.LsConfigQueryResponseReceived -= handler,
+                    response => response.ConfigType == lsConfiguration.NativeType,
+                    RetryCount,
+                    ValidateWaitTime);
+                await process.NextAsync();
+                return process.ResponseCommand.ConfigValue;
+            }
+            var msConfiguration = (DeviceMsConfiguration)configuration;
+            var msProcess = new RequestResponseProcess<MsConfigQueryResponseCommand>(
+                meshSession,
+                new MsConfigQueryRequestCommand(address, msConfiguration.NativeType),
+                (session, handler) => session.MsConfigQueryResponseReceived += handler,
+                (session, handler) => session.MsConfigQueryResponseReceived -= handler,
+                response => response.ConfigType == msConfiguration.NativeType,
+                RetryCount,
+                ValidateWaitTime);
+            await msProcess.NextAsync();
+            return msProcess.ResponseCommand.ConfigValue;
         }
 
         #endregion
