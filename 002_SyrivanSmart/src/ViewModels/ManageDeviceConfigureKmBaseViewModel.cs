@@ -412,15 +412,14 @@ namespace Syrivan.Smart.ViewModels
             foreach (DeviceBsConfiguration configuration in Configurations)
             {
                 // Assigning Value goes back through the bound setters, so the properties revert.
-                // Those changes also fire PropertyChanged and leave IsModified true.
                 configuration.Value = ConfigurationInitialValues[configuration];
             }
+            IsModified = false;
         }
 
         void OnModified(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // Any property change sets the flag, including computed ones, and nothing here ever
-            // clears it.
+            // Any property change sets the flag, including computed ones; only undo clears it.
             IsModified = true;
         }
     }

@@ -277,9 +277,10 @@ namespace Syrivan.Smart.ViewModels
             foreach (var configuration in Configurations)
             {
                 // Restores the values captured at load time, which also resets the bound
-                // properties through SetValue. IsModified is left untouched.
+                // properties through SetValue.
                 configuration.Value = ConfigurationInitialValues[configuration];
             }
+            IsModified = false;
         }
 
         private void OnModified(object sender, PropertyChangedEventArgs e)

@@ -315,11 +315,11 @@ namespace Syrivan.Smart.ViewModels
             {
                 configuration.Value = ConfigurationInitialValues[configuration];
             }
+            IsModified = false;
         }
 
         /// <summary>
-        /// Any property change sets the flag, including changes made by undo, and nothing here
-        /// clears it again.
+        /// Any property change sets the flag; undo clears it once the loaded values are back.
         /// </summary>
         private void OnModified(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {

@@ -241,8 +241,7 @@ namespace Syrivan.Smart.ViewModels
             // modification tracking.
             IsLoaded = true;
             // Subscribes on every successful load, so repeated loads add duplicate handlers. Any
-            // property change after this point sets IsModified, including changes to IsModified
-            // itself and changes made by undo.
+            // property change after this point sets IsModified; undo clears it.
             PropertyChanged += OnModified;
         }
         /// <summary>
@@ -322,7 +321,7 @@ namespace Syrivan.Smart.ViewModels
 
         /// <summary>
         /// Needs a prior LoadConfiguration, otherwise ConfigurationInitialValues is null. Setting
-        /// the values re-raises change notifications, so IsModified stays true.
+        /// the values re-raises change notifications, so IsModified is cleared afterwards.
         /// </summary>
         public void UndoAllModifications()
         {
@@ -330,6 +329,7 @@ namespace Syrivan.Smart.ViewModels
             {
                 configuration.Value = ConfigurationInitialValues[configuration];
             }
+            IsModified = false;
         }
 
         private void OnModified(object sender, PropertyChangedEventArgs e) => IsModified = true;
