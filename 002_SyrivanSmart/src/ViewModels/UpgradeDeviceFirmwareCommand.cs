@@ -137,23 +137,23 @@ namespace Syrivan.Smart.ViewModels
                 // Fast OTA mode is taken from settings and applied to this connection before the
                 // transfer.
                 session.Connection.OtaFastMode = SettingsStorageService.IsFastOtaFirmwareUpgradeEnabled;
-                uint? deviceFirmwareVersion = default;
+                uint? nonce = default;
                 ViewModel.Message = Translator.GetString("StatusMessageQueryingDeviceProperty");
                 // The filter matches both DeviceId and property type, so responses from other
                 // nodes on the mesh are ignored.
                 RequestResponseProcess<BsPropertyQueryResponseCommand> propertyQueryProcess = new RequestResponseProcess<BsPropertyQueryResponseCommand>(session,
-                                                                                                      new BsPropertyQueryRequestCommand(ViewModel.DbModel.MeshAddress, ViewModel.DbModel.DeviceId, BsPropertyType.FirmwareVersion),
+                                                                                                      new BsPropertyQueryRequestCommand(ViewModel.DbModel.MeshAddress, ViewModel.DbModel.DeviceId, BsPropertyType.FirmwareOtaNonce),
                                                                                                       (session, handler) => session.BsPropertyQueryResponseReceived += handler,
                                                                                                       (session, handler) => session.BsPropertyQueryResponseReceived -= handler,
-                                                                                                      response => response.DeviceId == ViewModel.DbModel.DeviceId && response.PropertyType == BsPropertyType.FirmwareVersion,
+                                                                                                      response => response.DeviceId == ViewModel.DbModel.DeviceId && response.PropertyType == BsPropertyType.FirmwareOtaNonce,
                                                                                                       RetryCount,
                                                                                                       ResponseTimeout);
                 try
                 {
-                    // If the query fails, deviceFirmwareVersion stays null, which selects the
-                    // plain image download below.
+                    // If the query fails, nonce stays null, which selects the plain image
+                    // download below.
                     await propertyQueryProcess.NextAsync();
-                    deviceFirmwareVersion = propertyQueryProcess.ResponseCommand.PropertyValue;
+                    nonce = propertyQueryProcess.ResponseCommand.PropertyValue;
                 }
                 catch
                 {
@@ -165,17 +165,17 @@ namespace Syrivan.Smart.ViewModels
                 byte[] imageBytes = null;
                 try
                 {
-                    // The encrypted image is requested for this device and its current firmware
-                    // version. If the version query failed, the version stays null and the plain
-                    // image is downloaded instead.
-                    if (deviceFirmwareVersion is not null)
+                    // The encrypted image is requested for this device and its OTA nonce. If the
+                    // nonce query failed, the nonce stays null and the plain image is downloaded
+                    // instead.
+                    if (nonce is not null)
                     {
                         imageBytes = await FirmwareService.DownloadEncryptedImageAsync(ViewModel.TargetManufacturerId,
                                                                                        ViewModel.TargetProductId,
                                                                                        ViewModel.TargetProfileId,
                                                                                        ViewModel.TargetVersion,
                                                                                        ViewModel.DbModel.DeviceId,
-                                                                                       deviceFirmwareVersion.Value,
+                                                                                       nonce.Value,
                                                                                        ViewModel.AbortCts.Token);
                     }
                     else
