@@ -81,7 +81,11 @@ namespace Syrivan.Tests.Jobs
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(Translator.GetString("ButtonUpgradeFirmware")));
             try
             {
-                await PlayAsync(app, () => list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]));
+                await PlayAsync(app, () =>
+                {
+                    list.IsPlatformEnabled = true;
+                    list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]);
+                });
                 await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage is ManageFirmwareUpgradePage);
             }
             finally
