@@ -14,11 +14,20 @@ using Xunit;
 namespace Syrivan.Tests.Jobs
 {
     [Collection("SimulatedMeshRadio")]
-    public class FirmwareTests
+    public class FirmwareTests : System.IDisposable
     {
+        private readonly CloudServerProcess cloud = new CloudServerProcess();
+
         // The cloud stand-in offers 1.01 and 1.02 for manufacturer 4d4b, product 175d, profile 1000 (a lamp).
         private const uint Version101 = 0x31302E31;
         private const uint Version102 = 0x32302E31;
+
+        public FirmwareTests()
+        {
+            CloudServer.BaseAddress = cloud.BaseAddress;
+        }
+
+        public void Dispose() => cloud.Dispose();
 
         private static SimulatedDeviceSpec Node(ushort address, uint version) => new SimulatedDeviceSpec
         {
@@ -32,11 +41,13 @@ namespace Syrivan.Tests.Jobs
             ManufacturerId = 0x4D4B, ProductId = 0x175D, ProfileId = 0x1000, FirmwareVersion = version
         };
 
+        private static Page Shown(AppSession app) => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage;
+
         private static async Task<ManageFirmwareListPage> OpenFirmwareListAsync(AppSession app)
         {
             await app.TapAsync(app.Host.App.MainPage, "MenuManage_Tapped");
             await app.TapAsync(await app.CurrentPageAsync(), "MenuFirmware_Tapped");
-            await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage is ManageFirmwareListPage);
+            await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareListPage);
             var list = (ManageFirmwareListPage)await app.CurrentPageAsync();
             await app.WaitUntilAsync(() => list.ViewModel.Devices != null && list.ViewModel.Devices.All(x => x.IsUpToDate != null));
             return list;
@@ -45,7 +56,7 @@ namespace Syrivan.Tests.Jobs
         private static async Task<ManageFirmwareBatchUpgradeViewModel> OpenBatchAsync(AppSession app)
         {
             await app.TapAsync(await OpenFirmwareListAsync(app), "TbBatch_Clicked");
-            await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage is ManageFirmwareBatchUpgradePage);
+            await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareBatchUpgradePage);
             return ((ManageFirmwareBatchUpgradePage)await app.CurrentPageAsync()).ViewModel;
         }
 
@@ -56,8 +67,6 @@ namespace Syrivan.Tests.Jobs
         [Fact]
         public async Task ListShowsTheNewestVersionAndPullToRefreshReadsTheDevices()
         {
-            using var cloud = new CloudServerProcess();
-            CloudServer.BaseAddress = cloud.BaseAddress;
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101), Node(2, Version102) });
             await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, 0), Row(2, 0));
             var list = await OpenFirmwareListAsync(app);
@@ -73,8 +82,6 @@ namespace Syrivan.Tests.Jobs
         [Fact]
         public async Task UpgradingOneDeviceSendsTheNewestImageAndTheDeviceRunsIt()
         {
-            using var cloud = new CloudServerProcess();
-            CloudServer.BaseAddress = cloud.BaseAddress;
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101) });
             await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, Version101));
             var list = await OpenFirmwareListAsync(app);
@@ -86,7 +93,7 @@ namespace Syrivan.Tests.Jobs
                     list.IsPlatformEnabled = true;
                     list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]);
                 });
-                await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage is ManageFirmwareUpgradePage);
+                await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareUpgradePage);
             }
             finally
             {
@@ -100,14 +107,12 @@ namespace Syrivan.Tests.Jobs
 
             Assert.Equal(Version102, SimulatedMeshRadio.Find(0x00300001).FirmwareVersion);
             Assert.Equal(Version102, await app.RunAsync(() => StoredVersion(app, 1)));
-            await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage == list);
+            await app.WaitUntilAsync(() => Shown(app) == list);
         }
 
         [Fact]
         public async Task BatchUpgradeBringsEveryOutdatedDeviceToTheNewestVersion()
         {
-            using var cloud = new CloudServerProcess();
-            CloudServer.BaseAddress = cloud.BaseAddress;
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101), Node(2, Version101) });
             await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, Version101), Row(2, Version101));
             var batch = await OpenBatchAsync(app);
@@ -122,8 +127,6 @@ namespace Syrivan.Tests.Jobs
         [Fact]
         public async Task AbortingABatchStopsItBeforeTheNextDevice()
         {
-            using var cloud = new CloudServerProcess();
-            CloudServer.BaseAddress = cloud.BaseAddress;
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101), Node(2, Version101) });
             await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, Version101), Row(2, Version101));
             var batch = await OpenBatchAsync(app);
