@@ -2,15 +2,4 @@
 namespace Syrivan.Smart.Views
 {
     public partial class ManageDeviceConfigureKmSwitchView { private void InitializeComponent() { } }
-    public partial class ManageGroupConfigurePage
-    {
-        private void InitializeComponent() { }
-        private Xamarin.CustomControls.AccordionView ConfigurationAccordionView;
-        private Xamarin.CustomControls.AccordionItemView BaseAccordionItemView;
-        private Xamarin.CustomControls.AccordionItemView MotionSensorAccordionItemView;
-    }
-}
-namespace Syrivan.Smart.Views
-{
-    public partial class ManageGroupDeviceAddPage { private void TbDeviceLocator_Clicked(object sender, System.EventArgs e) { } }
 }

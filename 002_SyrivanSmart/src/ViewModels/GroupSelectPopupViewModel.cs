@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading.Tasks;
 using Syrivan.Smart.Common;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Localization;
@@ -47,5 +49,44 @@ namespace Syrivan.Smart.ViewModels
         {
             DbModel = dbModel;
         }
+    }
+
+    /// <summary>
+    /// Group picker popup. Task completes with the chosen ZdbGroup or is cancelled; each instance
+    /// serves one pick.
+    /// </summary>
+    public class GroupSelectPopupViewModel : ViewModelBase
+    {
+        ZdbZone ActiveZone => App.GetActiveZone();
+
+        VerboseObservableCollection<GroupSelectPopupItemViewModel> groups;
+        public VerboseObservableCollection<GroupSelectPopupItemViewModel> Groups { get => groups; set => SetProperty(ref groups, value); }
+
+        public void OnAppearing()
+        {
+            Groups = new VerboseObservableCollection<GroupSelectPopupItemViewModel>(ActiveZone.Groups.Select(x => new GroupSelectPopupItemViewModel(x)));
+        }
+
+        TaskCompletionSource<ZdbGroup> selectTcs = new TaskCompletionSource<ZdbGroup>();
+        public Command CancelCommand => new Command(() => selectTcs.TrySetCanceled());
+
+        SingleTapEnforcer selectSingleTap = new SingleTapEnforcer();
+        public Command<GroupSelectPopupItemViewModel> TapCommand => new Command<GroupSelectPopupItemViewModel>((item) =>
+        {
+            // The enforcer is never left, so only the first tap selects.
+            if (!selectSingleTap.TryEnter()) return;
+            selectTcs.TrySetResult(item.DbModel);
+            Close();
+        });
+
+        /// <summary>
+        /// Identifies the group's members as the group list does.
+        /// </summary>
+        public Command<GroupSelectPopupItemViewModel> IdentifyCommand => new Command<GroupSelectPopupItemViewModel>((item) =>
+        {
+            new ManageGroupListViewModel().GroupIdentifyCommand.Execute(new ManageGroupListItemViewModel(item.DbModel));
+        });
+
+        public Task<ZdbGroup> Task => selectTcs.Task;
     }
 }

@@ -1,4 +1,5 @@
 using Syrivan.Smart.Common;
+using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Localization;
 using Syrivan.Smart.ViewModels;
 using Syrivan.Zdb.Models;
@@ -61,6 +62,26 @@ namespace Syrivan.Smart.Views
             // ManageGroupDeviceAddItemViewModel.
             var groupDevices = DeviceListView.SelectedItems.Select(x => x as ManageGroupDeviceAddItemViewModel);
             ViewModel.GroupDeviceAddCommand.Execute(groupDevices);
+        }
+
+        async void TbDeviceLocator_Clicked(object sender, EventArgs e)
+        {
+            if (!deviceLocatorSingleTap.TryEnter())
+                return;
+
+            var vm = new DeviceLocatorPopupViewModel();
+            try
+            {
+                var device = await DeviceLocatorPopupHelper.ShowSelectableAsync(vm, true);
+                // The rows here have no layout to animate, so the located device is only scrolled
+                // to; a device that is not offered here gives null and nothing is scrolled.
+                var item = ViewModel.Devices.SingleOrDefault(x => x.DbModel.DeviceId == device.DeviceId);
+                if (item != null)
+                    DeviceListView.LayoutManager.ScrollToRowIndex(DeviceListView.DataSource.DisplayItems.IndexOf(item), false);
+            }
+            catch (System.Threading.Tasks.TaskCanceledException) { }
+
+            deviceLocatorSingleTap.Leave();
         }
 
         private async void TbFilter_Clicked(object sender, EventArgs e)
