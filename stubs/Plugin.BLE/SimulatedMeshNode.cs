@@ -28,6 +28,8 @@ namespace Plugin.BLE.Simulation
         public int Rssi { get; set; } = -60;
         /// <summary>Minutes of level history the statistics start with.</summary>
         public int StatisticsMinutes { get; set; }
+        /// <summary>The levels of that history, oldest first, one a minute; when given, they are the history instead.</summary>
+        public List<byte> StatisticsLevels { get; set; }
     }
 
     /// <summary>
@@ -141,7 +143,7 @@ namespace Plugin.BLE.Simulation
             MeshName = spec.MeshName;
             MeshPassword = spec.MeshPassword;
             MeshAddress = spec.MeshAddress;
-            history.AddRange(Enumerable.Repeat((byte)0, spec.StatisticsMinutes));
+            history.AddRange(spec.StatisticsLevels ?? Enumerable.Repeat((byte)0, spec.StatisticsMinutes));
             historyEnd = DateTime.Now;
             Device = new SimulatedDevice(this);
         }
@@ -355,7 +357,16 @@ namespace Plugin.BLE.Simulation
                 case MeshOpcode.BS_CMD_ACTION_REQUEST:
                     var priority = reader.ReadByte();
                     reader.ReadByte();
-                    SetLevel(reader.ReadByte(), priority, replies);
+                    var level = reader.ReadByte();
+                    // A scene level takes the level held in that scene's slot; a device that takes no part (0xF0) stays as it is.
+                    if (level >= (byte)BsLevel.SceneIndexMin && level <= (byte)BsLevel.SceneIndexMax)
+                    {
+                        level = (byte)GetValue(MeshOpcode.BS_VENDOR_ID, true, (byte)(BsConfigType.SceneLevelMin + level - (byte)BsLevel.SceneIndexMin));
+                    }
+                    if (level != (byte)BsLevel.Ignore)
+                    {
+                        SetLevel(level, priority, replies);
+                    }
                     return false;
                 case MeshOpcode.BS_CMD_PRIORITY_SET:
                     Priority = reader.ReadByte();

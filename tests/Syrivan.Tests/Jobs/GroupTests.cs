@@ -35,26 +35,16 @@ namespace Syrivan.Tests.Jobs
         }
 
         /// <summary>
-        /// Answers the next action sheet the shown page (or the main page, for the view models' sheets)
-        /// shows with the button of this key, as the user's tap. A page holds its sheets back until a
-        /// renderer has marked it platform-enabled; the host does not do that part yet.
+        /// Answers the next action sheet with the button of this key, as the user's tap.
         /// </summary>
-        static async Task AnswerNextActionSheetAsync(AppSession app, string buttonKey)
+        static void AnswerNextActionSheet(string buttonKey)
         {
-            var isPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled");
-            await RunAsync(app, () =>
-            {
-                isPlatformEnabled.SetValue(app.Host.App.MainPage, true);
-                isPlatformEnabled.SetValue(Current(app), true);
-            });
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(actionSheetAnswerer, Page.ActionSheetSignalName, (page, arguments) =>
             {
                 MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(actionSheetAnswerer, Page.ActionSheetSignalName);
                 arguments.SetResult(Translator.GetString(buttonKey));
             });
         }
-
-        static Task RunAsync(AppSession app, System.Action action) => app.RunAsync(() => { action(); return Task.CompletedTask; });
 
         /// <summary>
         /// Two lamps set up in the active zone; Manage → Groups → "+" adds a group, a tap on its row
@@ -70,7 +60,7 @@ namespace Syrivan.Tests.Jobs
 
             await app.TapAsync(groups, "TbAdd_Clicked");
             var add = await WaitForPageAsync<ManageGroupAddPage>(app);
-            await RunAsync(app, () =>
+            await app.RunAsync(() =>
             {
                 add.ViewModel.Name = "Hall";
                 add.ViewModel.GroupTypeString = configuration ? "Configuration" : "Control";
@@ -79,15 +69,15 @@ namespace Syrivan.Tests.Jobs
             await app.AnswerAlertAsync(true);
             await WaitForPageAsync<ManageGroupListPage>(app);
 
-            await RunAsync(app, () => groups.FindByName<SfListView>("GroupListView").PlayTap(groups.ViewModel.Groups.Single()));
+            await app.RunAsync(() => groups.FindByName<SfListView>("GroupListView").PlayTap(groups.ViewModel.Groups.Single()));
             var members = await WaitForPageAsync<ManageGroupDeviceListPage>(app);
-            await AnswerNextActionSheetAsync(app, "ButtonIndividualDevices");
+            AnswerNextActionSheet("ButtonIndividualDevices");
             await app.TapAsync(members, "TbAdd_Clicked");
             var deviceAdd = await WaitForPageAsync<ManageGroupDeviceAddPage>(app);
             foreach (var spec in new[] { Lamp1, Lamp2 })
             {
                 // Selecting a device identifies it.
-                await RunAsync(app, () => deviceAdd.FindByName<SfListView>("DeviceListView").PlayTap(deviceAdd.ViewModel.Devices.Single(x => x.DbModel.DeviceId == spec.DeviceId)));
+                await app.RunAsync(() => deviceAdd.FindByName<SfListView>("DeviceListView").PlayTap(deviceAdd.ViewModel.Devices.Single(x => x.DbModel.DeviceId == spec.DeviceId)));
                 await app.WaitUntilAsync(() => SimulatedMeshRadio.Find(spec.DeviceId).IdentifyCount == 1 && !PopupNavigation.Instance.PopupStack.Any());
             }
             await app.TapAsync(deviceAdd, "ButtonAddDevices_Clicked");
@@ -112,11 +102,11 @@ namespace Syrivan.Tests.Jobs
             await app.TapAsync(app.Host.App.MainPage, "MenuControl_Tapped");
             var control = await WaitForPageAsync<ControlPage>(app);
             var groupTab = await app.RunAsync(() => control.Children.OfType<ControlGroupPage>().Single());
-            await RunAsync(app, () => control.CurrentPage = groupTab);
+            await app.RunAsync(() => control.CurrentPage = groupTab);
             await app.WaitUntilAsync(() => app.Host.App.MeshService.Session != null && groupTab.ViewModel.Groups?.Count == 1);
-            await RunAsync(app, () => groupTab.FindByName<SfListView>("GroupListView").PlayTap(groupTab.ViewModel.Groups.Single()));
+            await app.RunAsync(() => groupTab.FindByName<SfListView>("GroupListView").PlayTap(groupTab.ViewModel.Groups.Single()));
             await app.WaitUntilAsync(() => PopupNavigation.Instance.PopupStack.OfType<ControlPopupPage>().Any());
-            await RunAsync(app, () =>
+            await app.RunAsync(() =>
             {
                 var popup = PopupNavigation.Instance.PopupStack.OfType<ControlPopupPage>().Single().ViewModel;
                 popup.Priority = BsActionPriority.Override;
@@ -132,20 +122,20 @@ namespace Syrivan.Tests.Jobs
         {
             var (app, groups, _) = await GroupOfTwoLampsAsync(true);
             await using var started = app;
-            await RunAsync(app, () => groups.Navigation.PopAsync());
+            await app.RunAsync(() => groups.Navigation.PopAsync());
             await WaitForPageAsync<ManageGroupListPage>(app);
 
-            await AnswerNextActionSheetAsync(app, "ButtonConfigure");
-            await RunAsync(app, () => groups.FindByName<SfListView>("GroupListView").PlaySwipe(groups.ViewModel.Groups.Single(), SwipeDirection.Right));
+            AnswerNextActionSheet("ButtonConfigure");
+            await app.RunAsync(() => groups.FindByName<SfListView>("GroupListView").PlaySwipe(groups.ViewModel.Groups.Single(), SwipeDirection.Right));
             var configure = await WaitForPageAsync<ManageGroupConfigurePage>(app);
             await app.WaitUntilAsync(() => configure.ViewModel.IsInitialized);
-            await RunAsync(app, () =>
+            await app.RunAsync(() =>
             {
                 // A new group enforces nothing until its switch is turned on.
                 configure.ViewModel.IsLevelActiveEnforced = true;
                 configure.ViewModel.LevelActive = 70;
             });
-            await AnswerNextActionSheetAsync(app, "ButtonEnforceAll");
+            AnswerNextActionSheet("ButtonEnforceAll");
             await app.TapAsync(configure, "TbApply_Clicked");
 
             await WaitForPageAsync<ManageGroupListPage>(app);
@@ -161,7 +151,7 @@ namespace Syrivan.Tests.Jobs
             await using var started = app;
             var address = await app.RunAsync(() => Group(app).MeshAddress);
 
-            await RunAsync(app, () => members.ViewModel.DeviceRemoveCommand.Execute(members.ViewModel.Devices.Single(x => x.DbModel.DeviceId == Lamp1.DeviceId)));
+            await app.RunAsync(() => members.ViewModel.DeviceRemoveCommand.Execute(members.ViewModel.Devices.Single(x => x.DbModel.DeviceId == Lamp1.DeviceId)));
             await app.AnswerAlertAsync(true);
 
             await app.WaitUntilAsync(() => members.ViewModel.Devices.Count == 1);
@@ -175,11 +165,11 @@ namespace Syrivan.Tests.Jobs
         {
             var (app, groups, _) = await GroupOfTwoLampsAsync(false);
             await using var started = app;
-            await RunAsync(app, () => groups.Navigation.PopAsync());
+            await app.RunAsync(() => groups.Navigation.PopAsync());
             await WaitForPageAsync<ManageGroupListPage>(app);
 
-            await AnswerNextActionSheetAsync(app, "ButtonDelete");
-            await RunAsync(app, () => groups.FindByName<SfListView>("GroupListView").PlaySwipe(groups.ViewModel.Groups.Single(), SwipeDirection.Right));
+            AnswerNextActionSheet("ButtonDelete");
+            await app.RunAsync(() => groups.FindByName<SfListView>("GroupListView").PlaySwipe(groups.ViewModel.Groups.Single(), SwipeDirection.Right));
             await app.AnswerAlertAsync(true);
 
             await app.WaitUntilAsync(() => groups.ViewModel.IsEmpty);
