@@ -90,7 +90,11 @@ namespace Syrivan.Tests
         public async Task ZoneMaxRssiIsTheStrongestAdvertOrMinusOneWhenNobodyAdvertises()
         {
             await meshService.SetScan(true);
-            await Task.Delay(1000);
+            var stopwatch = Stopwatch.StartNew();
+            while (meshService.GetScanZoneMaxRssi(zone) != -50 && stopwatch.ElapsedMilliseconds < 10000)
+            {
+                await Task.Delay(100);
+            }
 
             Assert.Equal(-50, meshService.GetScanZoneMaxRssi(zone));
             Assert.Equal(-1, meshService.GetScanZoneMaxRssi(new ZdbZone { MeshName = "Nobody Here" }));
