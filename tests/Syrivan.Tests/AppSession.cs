@@ -101,6 +101,24 @@ namespace Syrivan.Tests
         }
 
         /// <summary>
+        /// Runs the user's tap and picks the button with this text key in the action sheet it shows.
+        /// </summary>
+        public async Task ChooseAsync(string buttonKey, Func<Task> tap)
+        {
+            var subscriber = new object();
+            var button = Smart.Localization.Translator.GetString(buttonKey);
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(button));
+            try
+            {
+                await tap();
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(subscriber, Page.ActionSheetSignalName);
+            }
+        }
+
+        /// <summary>
         /// Waits for the alert popup and answers it as the user taps its accept or cancel button; gives its message.
         /// </summary>
         public async Task<string> AnswerAlertAsync(bool accept)

@@ -11,7 +11,6 @@ using Syrivan.Smart.ViewModels;
 using Syrivan.Smart.Views;
 using Syrivan.Zdb.Models;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xunit;
 using SwipeDirection = Syncfusion.ListView.XForms.SwipeDirection;
 
@@ -101,27 +100,8 @@ namespace Syrivan.Tests.Jobs
         /// <summary>
         /// Swipes the row left and picks the action sheet's button with this text key.
         /// </summary>
-        private static async Task SwipeAndChooseAsync(AppSession app, SfListView list, object row, string button)
-        {
-            var subscriber = new object();
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(Translator.GetString(button)));
-            try
-            {
-                await app.RunAsync(() =>
-                {
-                    // A page's renderer enables it on the platform; only then does it send its action sheet.
-                    Element page = list;
-                    while (!(page is ContentPage)) page = page.Parent;
-                    typeof(VisualElement).GetProperty("IsPlatformEnabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).SetValue(page, true);
-                    list.PlaySwipe(row, SwipeDirection.Left);
-                    return true;
-                });
-            }
-            finally
-            {
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(subscriber, Page.ActionSheetSignalName);
-            }
-        }
+        private static Task SwipeAndChooseAsync(AppSession app, SfListView list, object row, string button) =>
+            app.ChooseAsync(button, () => app.RunAsync(() => list.PlaySwipe(row, SwipeDirection.Left)));
 
         [Fact]
         public async Task LevelSetOnADeviceAndOnAGroupReachesTheLampsAndTheRows()

@@ -8,7 +8,6 @@ using Syrivan.Smart.ViewModels;
 using Syrivan.Smart.Views;
 using Syrivan.Zdb.Models;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace Syrivan.Tests.Jobs
@@ -86,20 +85,11 @@ namespace Syrivan.Tests.Jobs
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101) });
             await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, Version101));
             var list = await OpenFirmwareListAsync(app);
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(Translator.GetString("ButtonUpgradeFirmware")));
-            try
+            await app.ChooseAsync("ButtonUpgradeFirmware", async () =>
             {
-                await PlayAsync(app, () =>
-                {
-                    list.IsPlatformEnabled = true;
-                    list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]);
-                });
+                await PlayAsync(app, () => list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]));
                 await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareUpgradePage);
-            }
-            finally
-            {
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
-            }
+            });
             var upgrade = (ManageFirmwareUpgradeViewModel)(await app.CurrentPageAsync()).BindingContext;
 
             await PlayAsync(app, () => upgrade.UpgradeCommand.Execute(null));

@@ -9,7 +9,6 @@ using Syrivan.Smart.ViewModels;
 using Syrivan.Smart.Views;
 using Syrivan.Zdb.Models;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace Syrivan.Tests.Jobs
@@ -44,7 +43,7 @@ namespace Syrivan.Tests.Jobs
             await app.AddZoneAsync("Home Mesh", "homepw");
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => app.TapAsync(list, "TbAdd_Clicked"), "ButtonMeshMode");
+            await app.ChooseAsync("ButtonMeshMode", () => app.TapAsync(list, "TbAdd_Clicked"));
             var add = await WaitForPageAsync<ManageDeviceAddMeshPage>(app);
             await app.WaitUntilAsync(() => add.ViewModel.Devices?.Count == 2, 30000);
             foreach (var item in await app.RunAsync(() => add.ViewModel.Devices.ToList()))
@@ -65,7 +64,7 @@ namespace Syrivan.Tests.Jobs
             await app.AddZoneAsync("Home Mesh", "homepw");
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => app.TapAsync(list, "TbAdd_Clicked"), "ButtonDirectMode");
+            await app.ChooseAsync("ButtonDirectMode", () => app.TapAsync(list, "TbAdd_Clicked"));
             var add = await WaitForPageAsync<ManageDeviceAddDirectPage>(app);
             await app.WaitUntilAsync(() => add.ViewModel.Devices?.Count == 2, 30000);
             await app.RunAsync(() =>
@@ -88,7 +87,7 @@ namespace Syrivan.Tests.Jobs
             await app.AddZoneAsync("Home Mesh", "homepw", StartTests.LampRow());
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => TapRowAsync(app, list), "ButtonInformation");
+            await app.ChooseAsync("ButtonInformation", () => TapRowAsync(app, list));
 
             Assert.Contains("Firmware Version = 1.23", await app.AnswerAlertAsync(true));
             var row = await app.RunAsync(() => app.Host.App.DbContext.Devices.Single());
@@ -103,7 +102,7 @@ namespace Syrivan.Tests.Jobs
             await app.AddZoneAsync("Home Mesh", "homepw", StartTests.LampRow());
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => TapRowAsync(app, list), "ButtonEdit");
+            await app.ChooseAsync("ButtonEdit", () => TapRowAsync(app, list));
             var edit = await WaitForPageAsync<ManageDeviceEditPage>(app);
             await app.RunAsync(() =>
             {
@@ -131,7 +130,7 @@ namespace Syrivan.Tests.Jobs
             });
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => TapRowAsync(app, list), "ButtonGroups");
+            await app.ChooseAsync("ButtonGroups", () => TapRowAsync(app, list));
             var groups = await WaitForPageAsync<ManageDeviceGroupListPage>(app);
             await app.RunAsync(() =>
             {
@@ -152,7 +151,7 @@ namespace Syrivan.Tests.Jobs
             await app.AddZoneAsync("Home Mesh", "homepw", StartTests.LampRow());
             var list = await OpenDeviceListAsync(app);
 
-            await ChooseAsync(app, list, () => TapRowAsync(app, list), "ButtonDelete");
+            await app.ChooseAsync("ButtonDelete", () => TapRowAsync(app, list));
             await app.AnswerAlertAsync(true);
 
             await app.WaitUntilAsync(() => !app.Host.App.DbContext.Devices.Any() && list.ViewModel.Devices.Count == 0, 30000);
@@ -213,25 +212,6 @@ namespace Syrivan.Tests.Jobs
         {
             await app.WaitUntilAsync(() => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage is T, timeout);
             return (T)await app.CurrentPageAsync();
-        }
-
-        /// <summary>
-        /// Runs the tap and picks the choice in the action sheet the page shows; the page has a
-        /// platform, as on the phone, so the sheet is shown at once.
-        /// </summary>
-        private static async Task ChooseAsync(AppSession app, Page page, System.Func<Task> tap, string choiceKey)
-        {
-            var choice = Translator.GetString(choiceKey);
-            await app.RunAsync(() => { page.IsPlatformEnabled = true; return Task.CompletedTask; });
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(app, Page.ActionSheetSignalName, (sender, arguments) => arguments.SetResult(choice));
-            try
-            {
-                await tap();
-            }
-            finally
-            {
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(app, Page.ActionSheetSignalName);
-            }
         }
 
         private static async Task EnterPasswordAsync(AppSession app, string password)

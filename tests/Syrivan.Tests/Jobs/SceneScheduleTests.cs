@@ -133,8 +133,6 @@ namespace Syrivan.Tests.Jobs
             await app.TapAsync(manage, "MenuScenes_Tapped");
             await app.WaitUntilAsync(() => Shown(app) is ManageSceneListPage);
             var list = (ManageSceneListPage)await app.CurrentPageAsync();
-            // A page sends its action sheets to the platform only once a renderer has enabled it.
-            await PlayAsync(app, () => app.Host.App.MainPage.IsPlatformEnabled = list.IsPlatformEnabled = true);
             return list;
         }
 

@@ -38,23 +38,10 @@ namespace Syrivan.Tests.Jobs
         }
 
         /// <summary>
-        /// Swipes the zone's row left and picks the action sheet's button, as the user does; the page shows
-        /// the sheet once the platform (here the test) has enabled it, as the phone's renderer does.
+        /// Swipes the zone's row left and picks the action sheet's button, as the user does.
         /// </summary>
-        private static async Task SwipeAsync(AppSession app, ZoneListPage list, string zoneName, string buttonKey)
-        {
-            var button = Translator.GetString(buttonKey);
-            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(app, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(button));
-            try
-            {
-                await RunAsync(app, () => list.IsPlatformEnabled = true);
-                await RunAsync(app, () => list.FindByName<SfListView>("ZoneListView").PlaySwipe(list.ViewModel.Zones.Single(zone => zone.Name == zoneName), Syncfusion.ListView.XForms.SwipeDirection.Left));
-            }
-            finally
-            {
-                MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(app, Page.ActionSheetSignalName);
-            }
-        }
+        private static Task SwipeAsync(AppSession app, ZoneListPage list, string zoneName, string buttonKey) =>
+            app.ChooseAsync(buttonKey, () => RunAsync(app, () => list.FindByName<SfListView>("ZoneListView").PlaySwipe(list.ViewModel.Zones.Single(zone => zone.Name == zoneName), Syncfusion.ListView.XForms.SwipeDirection.Left)));
 
         private static async Task EnterPasswordAsync(AppSession app, string password, string confirmation = null)
         {
