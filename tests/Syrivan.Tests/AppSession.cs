@@ -67,9 +67,11 @@ namespace Syrivan.Tests
         public Task<T> RunAsync<T>(Func<T> function) => Host.RunAsync(() => Task.FromResult(function()));
 
         /// <summary>
-        /// The page the user sees in the detail area.
+        /// The page the user sees in the detail area; read it on the main thread.
         /// </summary>
-        public Task<Page> CurrentPageAsync() => RunAsync(() => ((NavigationPage)((MainPage)Host.App.MainPage).Detail).CurrentPage);
+        public Page ShownPage => ((NavigationPage)((MainPage)Host.App.MainPage).Detail).CurrentPage;
+
+        public Task<Page> CurrentPageAsync() => RunAsync(() => ShownPage);
 
         /// <summary>
         /// The elements of this type below the element, as a user would find them on the screen.

@@ -41,13 +41,11 @@ namespace Syrivan.Tests.Jobs
             ManufacturerId = 0x4D4B, ProductId = 0x175D, ProfileId = 0x1000, FirmwareVersion = version
         };
 
-        private static Page Shown(AppSession app) => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage;
-
         private static async Task<ManageFirmwareListPage> OpenFirmwareListAsync(AppSession app)
         {
             await app.TapAsync(app.Host.App.MainPage, "MenuManage_Tapped");
             await app.TapAsync(await app.CurrentPageAsync(), "MenuFirmware_Tapped");
-            await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareListPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageFirmwareListPage);
             var list = (ManageFirmwareListPage)await app.CurrentPageAsync();
             await app.WaitUntilAsync(() => list.ViewModel.Devices != null && list.ViewModel.Devices.All(x => x.IsUpToDate != null));
             return list;
@@ -56,11 +54,11 @@ namespace Syrivan.Tests.Jobs
         private static async Task<ManageFirmwareBatchUpgradeViewModel> OpenBatchAsync(AppSession app)
         {
             await app.TapAsync(await OpenFirmwareListAsync(app), "TbBatch_Clicked");
-            await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareBatchUpgradePage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageFirmwareBatchUpgradePage);
             return ((ManageFirmwareBatchUpgradePage)await app.CurrentPageAsync()).ViewModel;
         }
 
-        private static Task PlayAsync(AppSession app, System.Action gesture) => app.RunAsync(() => { gesture(); return Task.CompletedTask; });
+        private static Task PlayAsync(AppSession app, System.Action gesture) => app.RunAsync(gesture);
 
         private static uint StoredVersion(AppSession app, ushort address) => app.Host.App.DbContext.Devices.Single(x => x.MeshAddress == address).FirmwareVersion;
 
@@ -88,7 +86,7 @@ namespace Syrivan.Tests.Jobs
             await app.ChooseAsync("ButtonUpgradeFirmware", async () =>
             {
                 await PlayAsync(app, () => list.FindByName<Syncfusion.ListView.XForms.SfListView>("DeviceListView").PlayTap(list.ViewModel.Devices[0]));
-                await app.WaitUntilAsync(() => Shown(app) is ManageFirmwareUpgradePage);
+                await app.WaitUntilAsync(() => app.ShownPage is ManageFirmwareUpgradePage);
             });
             var upgrade = (ManageFirmwareUpgradeViewModel)(await app.CurrentPageAsync()).BindingContext;
 
@@ -98,7 +96,7 @@ namespace Syrivan.Tests.Jobs
 
             Assert.Equal(Version102, SimulatedMeshRadio.Find(0x00300001).FirmwareVersion);
             Assert.Equal(Version102, await app.RunAsync(() => StoredVersion(app, 1)));
-            await app.WaitUntilAsync(() => Shown(app) == list);
+            await app.WaitUntilAsync(() => app.ShownPage == list);
         }
 
         [Fact]

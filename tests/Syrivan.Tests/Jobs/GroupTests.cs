@@ -26,12 +26,10 @@ namespace Syrivan.Tests.Jobs
 
         static ZdbDevice Row(SimulatedDeviceSpec spec) => new ZdbDevice { DeviceId = spec.DeviceId, Name = "Lamp " + spec.MeshAddress, Icon = "Lamp", MeshAddress = spec.MeshAddress, ProfileId = 0x1000 };
 
-        static Page Current(AppSession app) => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage;
-
         static async Task<T> WaitForPageAsync<T>(AppSession app) where T : Page
         {
-            await app.WaitUntilAsync(() => Current(app) is T && !PopupNavigation.Instance.PopupStack.Any());
-            return (T)await app.RunAsync(() => Current(app));
+            await app.WaitUntilAsync(() => app.ShownPage is T && !PopupNavigation.Instance.PopupStack.Any());
+            return (T)await app.RunAsync(() => app.ShownPage);
         }
 
         /// <summary>

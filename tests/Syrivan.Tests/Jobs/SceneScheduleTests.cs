@@ -49,7 +49,7 @@ namespace Syrivan.Tests.Jobs
             await AddAsync(app, list, viewModel => viewModel.AddSceneCommand, "Evening");
             var scene = await app.RunAsync(() => list.ViewModel.Scenes.Single());
             await PlayAsync(app, () => list.FindByName<SfListView>("SceneListView").PlayTap(scene));
-            await app.WaitUntilAsync(() => Shown(app) is ManageSceneConfigurePage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageSceneConfigurePage);
             var configure = (ManageSceneConfigurePage)await app.CurrentPageAsync();
 
             await AddMemberAsync<ManageSceneLevelPopupPage>(app, configure.ViewModel.AddCommand, Lamps[0].DeviceId, 30);
@@ -71,7 +71,7 @@ namespace Syrivan.Tests.Jobs
             await AddAsync(app, list, Schedule, "Morning");
             var schedule = await app.RunAsync(() => list.ViewModel.Schedules.Single());
             await PlayAsync(app, () => list.FindByName<SfListView>("ScheduleListView").PlayTap(schedule));
-            await app.WaitUntilAsync(() => Shown(app) is ManageScheduleConfigurePage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageScheduleConfigurePage);
             var configure = (ManageScheduleConfigurePage)await app.CurrentPageAsync();
 
             await AddMemberAsync<ManageScheduleLevelPopupPage>(app, configure.ViewModel.AddCommand, Lamps[0].DeviceId, 40);
@@ -96,11 +96,11 @@ namespace Syrivan.Tests.Jobs
             await AddAsync(app, list, Schedule, "Morning");
             var scene = await app.RunAsync(() => list.ViewModel.Scenes.Single());
             await PlayAsync(app, () => list.FindByName<SfListView>("SceneListView").PlayTap(scene));
-            await app.WaitUntilAsync(() => Shown(app) is ManageSceneConfigurePage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageSceneConfigurePage);
             var configure = (ManageSceneConfigurePage)await app.CurrentPageAsync();
             await AddMemberAsync<ManageSceneLevelPopupPage>(app, configure.ViewModel.AddCommand, Lamps[0].DeviceId, 30);
             await app.RunAsync(() => configure.Navigation.PopAsync());
-            await app.WaitUntilAsync(() => Shown(app) == list);
+            await app.WaitUntilAsync(() => app.ShownPage == list);
 
             await DeleteAsync(app, list, "SceneListView", await app.RunAsync(() => (object)list.ViewModel.Scenes.Single()));
             await DeleteAsync(app, list, "ScheduleListView", await app.RunAsync(() => (object)list.ViewModel.Schedules.Single()));
@@ -131,7 +131,7 @@ namespace Syrivan.Tests.Jobs
             var manage = (ManagePage)await app.CurrentPageAsync();
             await PlayAsync(app, () => manage.ViewModel.SignInCommand.Execute(null));
             await app.TapAsync(manage, "MenuScenes_Tapped");
-            await app.WaitUntilAsync(() => Shown(app) is ManageSceneListPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageSceneListPage);
             var list = (ManageSceneListPage)await app.CurrentPageAsync();
             return list;
         }
@@ -142,7 +142,7 @@ namespace Syrivan.Tests.Jobs
         private static async Task AddAsync(AppSession app, ManageSceneListPage list, Func<ManageSceneAddViewModel, Command> button, string name)
         {
             await app.TapAsync(list, "TbAdd_Clicked");
-            await app.WaitUntilAsync(() => Shown(app) is ManageSceneAddPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ManageSceneAddPage);
             var add = (ManageSceneAddViewModel)(await app.CurrentPageAsync()).BindingContext;
             await PlayAsync(app, () =>
             {
@@ -150,7 +150,7 @@ namespace Syrivan.Tests.Jobs
                 button(add).Execute(null);
             });
             Assert.Contains(name, await app.AnswerAlertAsync(true));
-            await app.WaitUntilAsync(() => Shown(app) == list);
+            await app.WaitUntilAsync(() => app.ShownPage == list);
         }
 
         /// <summary>
@@ -192,13 +192,7 @@ namespace Syrivan.Tests.Jobs
         /// <summary>
         /// Runs what the user's tap runs, on the main thread.
         /// </summary>
-        private static Task PlayAsync(AppSession app, Action action) => app.RunAsync(() =>
-        {
-            action();
-            return Task.CompletedTask;
-        });
-
-        private static Page Shown(AppSession app) => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage;
+        private static Task PlayAsync(AppSession app, Action action) => app.RunAsync(action);
 
         private static Command Schedule(ManageSceneAddViewModel viewModel)
         {

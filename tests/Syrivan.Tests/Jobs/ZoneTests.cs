@@ -23,9 +23,7 @@ namespace Syrivan.Tests.Jobs
 
         private static ZdbDevice LampRow() => new ZdbDevice { DeviceId = Lamp.DeviceId, Name = "Lamp", Icon = "Lamp", MeshAddress = 1, ProfileId = 0x1000 };
 
-        private static Page Shown(AppSession app) => ((NavigationPage)((MainPage)app.Host.App.MainPage).Detail).CurrentPage;
-
-        private static Task RunAsync(AppSession app, Action action) => app.RunAsync(() => { action(); return Task.CompletedTask; });
+        private static Task RunAsync(AppSession app, Action action) => app.RunAsync(action);
 
         /// <summary>
         /// Opens Zones from the menu and waits for the list to load its zones.
@@ -33,7 +31,7 @@ namespace Syrivan.Tests.Jobs
         private static async Task<ZoneListPage> OpenZoneListAsync(AppSession app)
         {
             await app.TapAsync(app.Host.App.MainPage, "MenuZone_Tapped");
-            await app.WaitUntilAsync(() => Shown(app) is ZoneListPage page && page.ViewModel.Zones != null);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneListPage page && page.ViewModel.Zones != null);
             return (ZoneListPage)await app.CurrentPageAsync();
         }
 
@@ -59,7 +57,7 @@ namespace Syrivan.Tests.Jobs
         {
             var list = (ZoneListPage)await app.CurrentPageAsync();
             await app.TapAsync(list, "TbAdd_Clicked");
-            await app.WaitUntilAsync(() => Shown(app) is ZoneAddPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneAddPage);
             var add = (ZoneAddPage)await app.CurrentPageAsync();
             await RunAsync(app, () => { add.ViewModel.Name = name; add.ViewModel.Location = "Berlin"; add.ViewModel.MeshPassword = "meshpw"; });
             return add;
@@ -80,7 +78,7 @@ namespace Syrivan.Tests.Jobs
             await RunAsync(app, () => { add.ViewModel.MeshName = "Office 1"; add.ViewModel.AddZoneCommand.Execute(null); });
             await app.AnswerAlertAsync(true);
 
-            await app.WaitUntilAsync(() => Shown(app) is ZoneListPage page && page.ViewModel.Zones?.Count == 1);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneListPage page && page.ViewModel.Zones?.Count == 1);
             var zone = await app.RunAsync(() => app.Host.App.DbContext.Zones.Single());
             Assert.Equal(("Office", "Berlin", "Office 1", "meshpw"), (zone.Name, zone.Location, zone.MeshName, zone.MeshPassword));
             Assert.Equal(Convert.FromBase64String(add.ViewModel.MeshLtk), zone.MeshLtk);
@@ -101,7 +99,7 @@ namespace Syrivan.Tests.Jobs
             await app.AnswerAlertAsync(true);
             await app.AnswerAlertAsync(true);
 
-            await app.WaitUntilAsync(() => Shown(app) is ZoneListPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneListPage);
             var zone = await app.RunAsync(() => app.Host.App.DbContext.Zones.Single());
             Assert.Equal("A shop with a ve", zone.MeshName);
             Assert.Null(zone.ManagerPasswordHash);
@@ -115,7 +113,7 @@ namespace Syrivan.Tests.Jobs
             await RunAsync(app, () => { zone.ManagerPasswordHash = PasswordHashService.Hash("secret"); app.Host.App.DbContext.SaveChanges(); });
             var list = await OpenZoneListAsync(app);
             await SwipeAsync(app, list, "Home Mesh", "ButtonEdit");
-            await app.WaitUntilAsync(() => Shown(app) is ZoneEditPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneEditPage);
             var edit = (ZoneEditPage)await app.CurrentPageAsync();
 
             await RunAsync(app, () => edit.ViewModel.InputPasswordCommand.Execute(null));
@@ -125,7 +123,7 @@ namespace Syrivan.Tests.Jobs
             await RunAsync(app, () => { edit.ViewModel.Name = "Home"; edit.ViewModel.UpdateZoneCommand.Execute(null); });
             await app.AnswerAlertAsync(true);
 
-            await app.WaitUntilAsync(() => Shown(app) is ZoneListPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneListPage);
             var stored = await app.RunAsync(() => app.Host.App.DbContext.Zones.AsNoTracking().Single());
             Assert.Equal("Home", stored.Name);
             Assert.True(PasswordHashService.Verify("secret", stored.ManagerPasswordHash));
@@ -144,7 +142,7 @@ namespace Syrivan.Tests.Jobs
             Assert.Equal(new[] { "Home Mesh", "Away Mesh" }, await app.RunAsync(() => rows.Groups.Single().Items.Cast<Smart.ViewModels.ZoneListItemViewModel>().Select(zone => zone.Name).ToArray()));
 
             await RunAsync(app, () => list.FindByName<SfListView>("ZoneListView").PlayTap(list.ViewModel.Zones.Single(zone => zone.Name == "Home Mesh")));
-            await app.WaitUntilAsync(() => Shown(app) is ControlPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ControlPage);
             Assert.Null(await app.RunAsync(() => app.Host.App.ActiveZoneManagerPassword));
             await using var restarted = await app.RestartAsync();
 
@@ -175,12 +173,12 @@ namespace Syrivan.Tests.Jobs
         {
             await using var app = await AppSession.StartAsync(new SimulatedDeviceSpec[0]);
             await app.TapAsync(await app.CurrentPageAsync(), "TbImport_Clicked");
-            await app.WaitUntilAsync(() => Shown(app) is ZoneImportPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneImportPage);
             var import = (ZoneImportPage)await app.CurrentPageAsync();
             await RunAsync(app, () => giveToken(import));
             await RunAsync(app, () => import.ViewModel.ImportCommand.Execute(null));
             Assert.Equal(Translator.GetFormattedString("AlertMessageZoneImportSuccessful", "Home Mesh"), await app.AnswerAlertAsync(true));
-            await app.WaitUntilAsync(() => Shown(app) is ZoneListPage);
+            await app.WaitUntilAsync(() => app.ShownPage is ZoneListPage);
 
             var zone = await app.RunAsync(() => app.Host.App.DbContext.Zones.Include(x => x.Devices).Include(x => x.Groups).Single());
             Assert.Equal(Lamp.DeviceId, zone.Devices.Single().DeviceId);
@@ -207,7 +205,7 @@ namespace Syrivan.Tests.Jobs
                 });
                 var list = await OpenZoneListAsync(app);
                 await SwipeAsync(app, list, "Home Mesh", "ButtonExport");
-                await app.WaitUntilAsync(() => Shown(app) is ZoneExportPage page && page.ViewModel.Token != null);
+                await app.WaitUntilAsync(() => app.ShownPage is ZoneExportPage page && page.ViewModel.Token != null);
                 var export = (ZoneExportPage)await app.CurrentPageAsync();
                 token = await app.RunAsync(() => export.ViewModel.Token);
 
