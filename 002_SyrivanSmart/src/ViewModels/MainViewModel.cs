@@ -34,12 +34,10 @@ namespace Syrivan.Smart.ViewModels
 
         public double ManageMenuOpacity => Zone != null ? 1.0 : 0.4;
 
-        private string controlAlertCount;
-        public string ControlAlertCount
-        {
-            get => controlAlertCount;
-            set => SetProperty(ref controlAlertCount, value);
-        }
+        /// <summary>
+        /// Nothing in the app counts Control alerts, so the menu's alert label stays empty.
+        /// </summary>
+        public string ControlAlertCount { get; }
 
         public bool IsDebugEnabled => SettingsStorageService.IsDebugEnabled;
 

@@ -9,8 +9,6 @@ using Syrivan.Smart.Services;
 using Syrivan.Zdb.Models;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -20,22 +18,16 @@ namespace Syrivan.Smart.ViewModels
     /// Luminance sensor settings of one device, wired to the template entries like the motion
     /// sensor panel.
     /// </summary>
-    public class ManageDeviceConfigureKmLuminanceSensorViewModel : ViewModelBase, IManageDeviceConfigureTypeViewModel
+    public class ManageDeviceConfigureKmLuminanceSensorViewModel : ManageDeviceConfigurePanelViewModel<DeviceLsConfiguration>
     {
         private const int ConnectionTimeout = 3000;
         private const int RetryCount = 10;
 
-        private List<DeviceLsConfiguration> Configurations;
-        private Dictionary<DeviceConfiguration, uint> ConfigurationInitialValues;
         private SingleTapEnforcer detectSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer calibrateSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer targetSelectSingleTap = new SingleTapEnforcer();
 
         private MeshService MeshService => App.GetMeshService();
-
-        public bool IsLoaded { get; private set; }
-        public bool IsModified { get; private set; }
-        public ZdbDevice DbModel { get; }
 
         private bool enabled;
         public bool Enabled
@@ -111,10 +103,9 @@ namespace Syrivan.Smart.ViewModels
         public string TargetName => MeshHelper.GetObjectName(App.GetActiveZone(), target);
 
         public ManageDeviceConfigureKmLuminanceSensorViewModel(ZdbDevice dbModel)
+            : base(dbModel, DeviceConfigurationHelper.GetLsConfigurationTemplate())
         {
             DeviceLsConfiguration findConfiguration(LsConfigType type) => Configurations.Find((x) => x.NativeType == type);
-            DbModel = dbModel;
-            Configurations = DeviceConfigurationHelper.GetLsConfigurationTemplate();
             findConfiguration(LsConfigType.Enabled).SetValue((result) => Enabled = result != 0, () => Convert.ToUInt32(Enabled));
             findConfiguration(LsConfigType.Model).SetValue((result) => ModelType = DeviceConfigurationHelper.ConvertLsModelToLsModelType((byte)result), () => DeviceConfigurationHelper.ConvertLsModelTypeToLsModel(ModelType));
             findConfiguration(LsConfigType.Reference).SetValue((result) => Reference = result, () => Reference);
@@ -123,34 +114,6 @@ namespace Syrivan.Smart.ViewModels
             findConfiguration(LsConfigType.Interval).SetValue((result) => Interval = result, () => Interval);
             findConfiguration(LsConfigType.Target).SetValue((result) => Target = (ushort)result, () => Target);
         }
-
-        public async Task LoadConfiguration(MeshSession meshSession)
-        {
-            ConfigurationInitialValues = await DeviceConfigurationHelper.LoadConfigurations(meshSession, DbModel, Configurations);
-            IsLoaded = true;
-            PropertyChanged += OnModified;
-        }
-
-        public async Task<bool> ValidateConfiguration()
-        {
-            await Task.Yield();
-            return true;
-        }
-
-        public Task SaveConfiguration(MeshSession meshSession) => DeviceConfigurationHelper.SaveConfigurations(meshSession, DbModel, Configurations);
-
-        public IList<DeviceConfiguration> GetConfigurations() => Configurations.Select<DeviceLsConfiguration, DeviceConfiguration>(x => x).ToList();
-
-        public void UndoAllModifications()
-        {
-            foreach (var configuration in Configurations)
-            {
-                configuration.Value = ConfigurationInitialValues[configuration];
-            }
-            IsModified = false;
-        }
-
-        private void OnModified(object sender, PropertyChangedEventArgs e) => IsModified = true;
 
         /// <summary>
         /// Asks the sensor which model it detects and selects it; 0 means none was found.

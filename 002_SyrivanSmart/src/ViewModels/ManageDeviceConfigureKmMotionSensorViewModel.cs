@@ -9,8 +9,6 @@ using Syrivan.Smart.Services;
 using Syrivan.Zdb.Models;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -20,22 +18,16 @@ namespace Syrivan.Smart.ViewModels
     /// Motion sensor settings of one device. Each template entry is wired to a property, so
     /// assigning a configuration's Value updates the matching property.
     /// </summary>
-    public class ManageDeviceConfigureKmMotionSensorViewModel : ViewModelBase, IManageDeviceConfigureTypeViewModel
+    public class ManageDeviceConfigureKmMotionSensorViewModel : ManageDeviceConfigurePanelViewModel<DeviceMsConfiguration>
     {
         private const int ConnectionTimeout = 3000;
         private const int RetryCount = 10;
 
-        private List<DeviceMsConfiguration> Configurations;
-        private Dictionary<DeviceConfiguration, uint> ConfigurationInitialValues;
         private SingleTapEnforcer detectSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer calibrateSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer targetSelectSingleTap = new SingleTapEnforcer();
 
         private MeshService MeshService => App.GetMeshService();
-
-        public bool IsLoaded { get; private set; }
-        public bool IsModified { get; private set; }
-        public ZdbDevice DbModel { get; }
 
         private bool enabled;
         public bool Enabled
@@ -122,10 +114,9 @@ namespace Syrivan.Smart.ViewModels
         }
 
         public ManageDeviceConfigureKmMotionSensorViewModel(ZdbDevice dbModel)
+            : base(dbModel, DeviceConfigurationHelper.GetMsConfigurationTemplate())
         {
             DeviceMsConfiguration findConfiguration(MsConfigType type) => Configurations.Find((x) => x.NativeType == type);
-            DbModel = dbModel;
-            Configurations = DeviceConfigurationHelper.GetMsConfigurationTemplate();
             findConfiguration(MsConfigType.Enabled).SetValue((result) => Enabled = result != 0, () => Convert.ToUInt32(Enabled));
             findConfiguration(MsConfigType.Model).SetValue((result) => ModelType = DeviceConfigurationHelper.ConvertMsModelToMsModelType((byte)result), () => DeviceConfigurationHelper.ConvertMsModelTypeToMsModel(ModelType));
             findConfiguration(MsConfigType.Sensitivity).SetValue((result) => Sensitivity = (ushort)result, () => Sensitivity);
@@ -133,34 +124,6 @@ namespace Syrivan.Smart.ViewModels
             findConfiguration(MsConfigType.Level).SetValue((result) => Level = (byte)result, () => Level);
             findConfiguration(MsConfigType.Time).SetValue((result) => Time = (ushort)result, () => Time);
         }
-
-        public async Task LoadConfiguration(MeshSession meshSession)
-        {
-            ConfigurationInitialValues = await DeviceConfigurationHelper.LoadConfigurations(meshSession, DbModel, Configurations);
-            IsLoaded = true;
-            PropertyChanged += OnModified;
-        }
-
-        public async Task<bool> ValidateConfiguration()
-        {
-            await Task.Yield();
-            return true;
-        }
-
-        public Task SaveConfiguration(MeshSession meshSession) => DeviceConfigurationHelper.SaveConfigurations(meshSession, DbModel, Configurations);
-
-        public IList<DeviceConfiguration> GetConfigurations() => Configurations.Select<DeviceMsConfiguration, DeviceConfiguration>(x => x).ToList();
-
-        public void UndoAllModifications()
-        {
-            foreach (var configuration in Configurations)
-            {
-                configuration.Value = ConfigurationInitialValues[configuration];
-            }
-            IsModified = false;
-        }
-
-        private void OnModified(object sender, PropertyChangedEventArgs e) => IsModified = true;
 
         /// <summary>
         /// Asks the sensor which model it detects and selects it; 0 means none was found.

@@ -1,12 +1,9 @@
-using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.Smart.Common;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Models;
 using Syrivan.Zdb.Models;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -17,15 +14,9 @@ namespace Syrivan.Smart.ViewModels
     /// Targets, four level bytes each in Levels1 and Levels2, four scene numbers in Scenes, the
     /// first item in the low bits.
     /// </summary>
-    public class ManageDeviceConfigureKmSwitchViewModel : ViewModelBase, IManageDeviceConfigureTypeViewModel
+    public class ManageDeviceConfigureKmSwitchViewModel : ManageDeviceConfigurePanelViewModel<DeviceSwConfiguration>
     {
-        private List<DeviceSwConfiguration> Configurations;
-        private Dictionary<DeviceConfiguration, uint> ConfigurationInitialValues;
         private SingleTapEnforcer targetSelectSingleTap = new SingleTapEnforcer();
-
-        public bool IsLoaded { get; private set; }
-        public bool IsModified { get; private set; }
-        public ZdbDevice DbModel { get; }
 
         private ushort target1;
         public ushort Target1
@@ -80,10 +71,9 @@ namespace Syrivan.Smart.ViewModels
         }
 
         public ManageDeviceConfigureKmSwitchViewModel(ZdbDevice dbModel)
+            : base(dbModel, DeviceConfigurationHelper.GetSwConfigurationTemplate())
         {
             DeviceSwConfiguration findConfiguration(SwConfigType type) => Configurations.Find((x) => x.NativeType == type);
-            DbModel = dbModel;
-            Configurations = DeviceConfigurationHelper.GetSwConfigurationTemplate();
             findConfiguration(SwConfigType.Targets).SetValue((result) =>
             {
                 Target1 = (ushort)result;
@@ -112,34 +102,6 @@ namespace Syrivan.Smart.ViewModels
             }, () => Scene1 | (uint)Scene2 << 8 | (uint)Scene3 << 16 | (uint)Scene4 << 24);
             findConfiguration(SwConfigType.Time).SetValue((result) => Time = result, () => Time);
         }
-
-        public async Task LoadConfiguration(MeshSession meshSession)
-        {
-            ConfigurationInitialValues = await DeviceConfigurationHelper.LoadConfigurations(meshSession, DbModel, Configurations);
-            IsLoaded = true;
-            PropertyChanged += OnModified;
-        }
-
-        public async Task<bool> ValidateConfiguration()
-        {
-            await Task.Yield();
-            return true;
-        }
-
-        public Task SaveConfiguration(MeshSession meshSession) => DeviceConfigurationHelper.SaveConfigurations(meshSession, DbModel, Configurations);
-
-        public IList<DeviceConfiguration> GetConfigurations() => Configurations.Select<DeviceSwConfiguration, DeviceConfiguration>(x => x).ToList();
-
-        public void UndoAllModifications()
-        {
-            foreach (var configuration in Configurations)
-            {
-                configuration.Value = ConfigurationInitialValues[configuration];
-            }
-            IsModified = false;
-        }
-
-        private void OnModified(object sender, PropertyChangedEventArgs e) => IsModified = true;
 
         public Command Target1SelectCommand => new Command(async () =>
         {
