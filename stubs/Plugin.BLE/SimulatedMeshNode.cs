@@ -30,6 +30,8 @@ namespace Plugin.BLE.Simulation
         public int StatisticsMinutes { get; set; }
         /// <summary>The levels of that history, oldest first, one a minute; when given, they are the history instead.</summary>
         public List<byte> StatisticsLevels { get; set; }
+        /// <summary>The motion sensor model the module carries (MsModel code), 0 for none.</summary>
+        public byte SensorModel { get; set; }
     }
 
     /// <summary>
@@ -165,13 +167,24 @@ namespace Plugin.BLE.Simulation
         }
 
         /// <summary>
-        /// A stored value, else 0; a DALI interface is never busy commissioning.
+        /// A stored value, else 0; a DALI interface is never busy commissioning, the motion sensor detects the
+        /// model it carries and the luminance sensor reads 10 lux a level of the light its target gives.
         /// </summary>
         private uint GetValue(ushort vendorId, bool isConfig, byte type)
         {
             if (values.TryGetValue((vendorId, isConfig, type), out var value))
             {
                 return value;
+            }
+            if (vendorId == MeshOpcode.MS_VENDOR_ID && !isConfig && type == (byte)MsPropertyType.DetectedModel)
+            {
+                return spec.SensorModel;
+            }
+            if (vendorId == MeshOpcode.LS_VENDOR_ID && !isConfig && type == (byte)LsPropertyType.RealtimeValue)
+            {
+                var target = (ushort)GetValue(vendorId, true, (byte)LsConfigType.Target);
+                var lamps = SimulatedMeshRadio.MeshOf(this).Where(n => n.IsAddressed(target, false)).ToList();
+                return lamps.Count == 0 ? 0 : (uint)(lamps.Average(n => n.Level) * 10);
             }
             return vendorId == MeshOpcode.DL_VENDOR_ID && !isConfig && type == (byte)DlPropertyType.CommissioningState ? (uint)DlCommissioningState.Success : 0;
         }
@@ -356,12 +369,26 @@ namespace Plugin.BLE.Simulation
                     return true;
                 case MeshOpcode.BS_CMD_ACTION_REQUEST:
                     var priority = reader.ReadByte();
-                    reader.ReadByte();
+                    var actionType = (BsActionType)reader.ReadByte();
                     var level = reader.ReadByte();
-                    // A scene level takes the level held in that scene's slot; a device that takes no part (0xF0) stays as it is.
-                    if (level >= (byte)BsLevel.SceneIndexMin && level <= (byte)BsLevel.SceneIndexMax)
+                    // A blink counts as an identify and keeps the level; "active" takes the configured active level.
+                    if (actionType == BsActionType.OnOffBlinkShort)
+                    {
+                        IdentifyCount++;
+                        return false;
+                    }
+                    if (actionType == BsActionType.SetLevelActive)
+                    {
+                        level = (byte)GetValue(MeshOpcode.BS_VENDOR_ID, true, (byte)BsConfigType.LevelActive);
+                    }
+                    // A scene or schedule level takes the level held in its slot; a device that takes no part (0xF0) stays as it is.
+                    else if (level >= (byte)BsLevel.SceneIndexMin && level <= (byte)BsLevel.SceneIndexMax)
                     {
                         level = (byte)GetValue(MeshOpcode.BS_VENDOR_ID, true, (byte)(BsConfigType.SceneLevelMin + level - (byte)BsLevel.SceneIndexMin));
+                    }
+                    else if (level >= (byte)BsLevel.ScheduleIndexMin && level <= (byte)BsLevel.ScheduleIndexMax)
+                    {
+                        level = (byte)GetValue(MeshOpcode.BS_VENDOR_ID, true, (byte)(BsConfigType.ScheduleLevelMin + level - (byte)BsLevel.ScheduleIndexMin));
                     }
                     if (level != (byte)BsLevel.Ignore)
                     {
@@ -509,9 +536,10 @@ namespace Plugin.BLE.Simulation
             if (opcode == MeshOpcode.ST_CMD_SNAPSHOT_REQUEST)
             {
                 RecordHistory();
-                lastSnapshot++;
-                snapshots[lastSnapshot] = Enumerable.Reverse(history).ToList();
-                writer.Write(lastSnapshot);
+                // Snapshot 0xFFFF: the device holds no records.
+                var snapshot = history.Count == 0 ? (ushort)0xFFFF : ++lastSnapshot;
+                snapshots[snapshot] = Enumerable.Reverse(history).ToList();
+                writer.Write(snapshot);
                 return true;
             }
             if (!snapshots.TryGetValue(reader.ReadUInt16(), out var records))

@@ -38,8 +38,8 @@ namespace Syrivan.Smart.Helpers
         {
             if ((scheduleNumber >= 1) && (scheduleNumber <= 16))
             {
-                // 0xD8 is 216, so schedule 1 gives 216 and schedule 16 gives 231.
-                return (byte)(0xD8 + scheduleNumber - 1);
+                // 0xD9 is 217, so schedule 1 gives 217 and schedule 16 gives 232.
+                return (byte)(0xD9 + scheduleNumber - 1);
             }
             else
             {

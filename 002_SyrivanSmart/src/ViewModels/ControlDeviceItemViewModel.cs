@@ -207,8 +207,8 @@ namespace Syrivan.Smart.ViewModels
                         await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                             DbModel.MeshAddress,
                             BsActionPriority.Override,
-                            BsActionType.SetLevelUser,
-                            LastLevel,
+                            BsActionType.SetLevelActive,
+                            0,
                             LastTime * 60u,
                             false));
 

@@ -322,7 +322,8 @@ namespace Syrivan.Smart.ViewModels
         });
 
         /// <summary>
-        /// Toggles on or off using the last priority-independent time; on sends the last level.
+        /// Toggles on or off using the last priority-independent time. SwitchOn is sent with level
+        /// 0, so the level the device uses is not set from here.
         /// </summary>
         public Command SwitchCommand => new Command(async () =>
         {
@@ -355,8 +356,8 @@ namespace Syrivan.Smart.ViewModels
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbDevice).MeshAddress,
                                 BsActionPriority.Override,
-                                BsActionType.SetLevelUser,
-                                LastLevel,
+                                BsActionType.SetLevelActive,
+                                0,
                                 LastTime * 60,
                                 false));
                         }
@@ -381,8 +382,8 @@ namespace Syrivan.Smart.ViewModels
                             await MeshService.Session?.SendCommandAsync(new BsActionRequestCommand(
                                 (DbModel as ZdbGroup).MeshAddress,
                                 BsActionPriority.Override,
-                                BsActionType.SetLevelUser,
-                                LastLevel,
+                                BsActionType.SetLevelActive,
+                                0,
                                 LastTime * 60,
                                 false));
 

@@ -244,7 +244,7 @@ namespace Syrivan.Smart.ViewModels
                             {
                                 // Turn on this group immediately using NORMAL PRIORITY with the last used time.
                                 await MeshService.Session?.SendCommandAsync(
-                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, LastLevel, LastTime * 60, false));
+                                    new BsActionRequestCommand(DbModel.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelActive, 0, LastTime * 60, false));
                                 IsOn = true;
                             }
                             IsOverride = true;

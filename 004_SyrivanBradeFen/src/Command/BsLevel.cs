@@ -43,12 +43,12 @@ namespace Syrivan.BradeFen.Command
         /// <summary>
         /// Level 스케쥴.
         /// </summary>
-        ScheduleIndexMin = 0xD8,
+        ScheduleIndexMin = 0xD9,
 
         /// <summary>
         /// Level 스케쥴.
         /// </summary>
-        ScheduleIndexMax = 0xE7,
+        ScheduleIndexMax = 0xE8,
 
         /// <summary>
         /// Level 무시.

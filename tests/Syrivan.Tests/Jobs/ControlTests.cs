@@ -20,6 +20,7 @@ namespace Syrivan.Tests.Jobs
     public class ControlTests
     {
         private const ushort GroupAddress = 0x8001;
+        private const byte ActiveLevel = 60;
 
         private static readonly SimulatedDeviceSpec[] Lamps =
         {
@@ -79,18 +80,38 @@ namespace Syrivan.Tests.Jobs
         }
 
         /// <summary>
+        /// Gives both lamps their active level, as their configuration panel does.
+        /// </summary>
+        private static async Task SetActiveLevelAsync(AppSession app)
+        {
+            await app.RunAsync(async () =>
+            {
+                foreach (var lamp in Lamps.Take(2))
+                {
+                    await app.Host.App.MeshService.Session.SendCommandAsync(new BsConfigSetRequestCommand(lamp.MeshAddress, BsConfigType.LevelActive, ActiveLevel, false));
+                }
+            });
+            await app.WaitUntilAsync(() => Node(0).GetConfig(0x4D81, (byte)BsConfigType.LevelActive) == ActiveLevel && Node(1).GetConfig(0x4D81, (byte)BsConfigType.LevelActive) == ActiveLevel);
+        }
+
+        /// <summary>
         /// Plays the user's gesture on the list, then sets the control popup as the user does and taps Set.
         /// </summary>
-        private static async Task SetLevelAsync(AppSession app, Action gesture, byte level)
+        private static Task SetLevelAsync(AppSession app, Action gesture, byte level) => SetAsync(app, gesture, popup =>
+        {
+            popup.IsPriorityOverride = true;
+            popup.IsLevelDiscrete = true;
+            popup.DiscreteLevel = level;
+        });
+
+        private static async Task SetAsync(AppSession app, Action gesture, Action<ControlPopupViewModel> choose)
         {
             await app.RunAsync(() => { gesture(); return true; });
             await app.WaitUntilAsync(() => PopupNavigation.Instance.PopupStack.OfType<ControlPopupPage>().Any());
             await app.RunAsync(() =>
             {
                 var popup = PopupNavigation.Instance.PopupStack.OfType<ControlPopupPage>().Single();
-                popup.ViewModel.IsPriorityOverride = true;
-                popup.ViewModel.IsLevelDiscrete = true;
-                popup.ViewModel.DiscreteLevel = level;
+                choose(popup.ViewModel);
                 popup.ViewModel.IsTimeOneHour = true;
                 popup.GetType().GetMethod("ButtonSet_Clicked", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(popup, new object[] { popup, EventArgs.Empty });
                 return true;
@@ -123,18 +144,37 @@ namespace Syrivan.Tests.Jobs
         }
 
         [Fact]
-        public async Task SwitchTurnsADeviceOnAndOff()
+        public async Task SwitchTurnsADeviceOnAtItsActiveLevelAndOff()
         {
             var (app, control) = await OpenControlAsync(false);
             await using var _ = app;
             var (_, lamp) = await DeviceRowAsync(app, control, 0);
+            await SetActiveLevelAsync(app);
 
             await app.RunAsync(() => { lamp.SwitchCommand.Execute(null); return true; });
-            await app.WaitUntilAsync(() => Node(0).Level == ControlDeviceItemViewModel.LastLevel && lamp.IsOn);
+            await app.WaitUntilAsync(() => Node(0).Level == ActiveLevel && lamp.IsOn);
             await app.RunAsync(() => { lamp.SwitchCommand.Execute(null); return true; });
             await app.WaitUntilAsync(() => Node(0).Level == 0 && !lamp.IsOn);
             await app.RunAsync(() => { lamp.SwitchCommand.Execute(null); return true; });
-            await app.WaitUntilAsync(() => Node(0).Level > 0 && lamp.IsOn);
+            await app.WaitUntilAsync(() => Node(0).Level == ActiveLevel && lamp.IsOn);
+        }
+
+        [Fact]
+        public async Task AutomaticWithSetActivePutsAGroupsLampsAtTheirActiveLevel()
+        {
+            var (app, control) = await OpenControlAsync(true);
+            await using var _ = app;
+            await SetActiveLevelAsync(app);
+            var groupPage = await TabAsync<ControlGroupPage>(app, control);
+            var hall = groupPage.ViewModel.Groups.Single();
+
+            await SetAsync(app, () => groupPage.FindByName<SfListView>("GroupListView").PlayTap(hall), popup =>
+            {
+                popup.IsPriorityAutonomous = true;
+                popup.IsSetActive = true;
+            });
+
+            await app.WaitUntilAsync(() => Node(0).Level == ActiveLevel && Node(1).Level == ActiveLevel && hall.IsOn && !hall.IsOverride);
         }
 
         [Fact]

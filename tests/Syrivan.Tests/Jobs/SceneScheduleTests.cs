@@ -64,7 +64,7 @@ namespace Syrivan.Tests.Jobs
         }
 
         [Fact]
-        public async Task ScheduleIsAddedWithItsAlarmAndItsMemberLevelGoesToTheLamp()
+        public async Task ScheduleIsAddedWithItsAlarmAndItsMemberLevelGoesToTheLampAndIsPreviewed()
         {
             await using var app = await StartAsync();
             var list = await OpenSceneListAsync(app);
@@ -85,6 +85,16 @@ namespace Syrivan.Tests.Jobs
             Assert.Equal((byte)55, await app.RunAsync(() => app.Host.App.DbContext.ScheduleDevices.Single().Level));
             Assert.Equal(55u, SimulatedMeshRadio.Find(Lamps[0].DeviceId).GetConfig(MeshOpcode.BS_VENDOR_ID, (byte)BsConfigType.ScheduleLevelMin));
             Assert.Equal(240u, SimulatedMeshRadio.Find(Lamps[1].DeviceId).GetConfig(MeshOpcode.BS_VENDOR_ID, (byte)BsConfigType.ScheduleLevelMin));
+
+            // Preview: the member goes to its schedule level, the other lamp keeps its own; OK hands both back to automatic.
+            await app.RunAsync(() => app.Host.App.MeshService.Session.SendCommandAsync(new BsActionRequestCommand(Lamps[1].MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, 20, 0, false)));
+            await app.WaitUntilAsync(() => SimulatedMeshRadio.Find(Lamps[1].DeviceId).Level == 20);
+            await PlayAsync(app, () => configure.ViewModel.PreviewCommand.Execute(null));
+            await app.AnswerAlertAsync(true);
+            await app.WaitUntilAsync(() => SimulatedMeshRadio.Find(Lamps[0].DeviceId).Level == 55);
+            Assert.Equal(20, SimulatedMeshRadio.Find(Lamps[1].DeviceId).Level);
+            await app.AnswerAlertAsync(true);
+            await app.WaitUntilAsync(() => SimulatedMeshRadio.Nodes.All(x => x.Priority == (byte)BsActionPriority.Autonomous));
         }
 
         [Fact]
