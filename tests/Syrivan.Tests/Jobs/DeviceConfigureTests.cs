@@ -124,13 +124,26 @@ namespace Syrivan.Tests.Jobs
         public async Task MotionSensorCalibrationSetsTheSensitivityTheSensorIsTestedWith()
         {
             var spec = Spec("Lamp", 1);
+            spec.SensorModel = 3;
             var (app, page, panel) = await OpenPanelAsync<ManageDeviceConfigureKmMotionSensorViewModel>(spec);
             await using (app)
             {
                 var node = SimulatedMeshRadio.Find(spec.DeviceId);
-                await app.RunAsync(() => { panel.CalibrateCommand.Execute(null); return 0; });
-                await app.WaitUntilAsync(() => node.GetProperty(MeshOpcode.MS_VENDOR_ID, (byte)MsPropertyType.TestEnabled) == 1);
+                await app.RunAsync(() => { panel.DetectCommand.Execute(null); return 0; });
+                Assert.Contains("PYD1788", await app.AnswerAlertAsync(true));
+                await app.RunAsync(() =>
+                {
+                    panel.Target = spec.MeshAddress;
+                    panel.CalibrateCommand.Execute(null);
+                    return app.Host.App.MeshService.Session.SendCommandAsync(new BsActionRequestCommand(spec.MeshAddress, BsActionPriority.Override, BsActionType.SetLevelUser, 50, 0, false));
+                });
+                await app.WaitUntilAsync(() => node.GetProperty(MeshOpcode.MS_VENDOR_ID, (byte)MsPropertyType.TestEnabled) == 1 && node.Level == 50);
+                Assert.Equal(3u, node.GetProperty(MeshOpcode.MS_VENDOR_ID, (byte)MsPropertyType.TestModel));
                 var popup = await app.RunAsync(() => PopupNavigation.Instance.PopupStack.OfType<ManageDeviceConfigureKmMotionSensorCalibrationPopupPage>().Single());
+
+                await app.RunAsync(() => { popup.ViewModel.TestCommand.Execute(null); return 0; });
+                await app.WaitUntilAsync(() => node.IdentifyCount == 1);
+                Assert.Equal(50, node.Level);
 
                 await app.RunAsync(() => { popup.ViewModel.Sensitivity = 500; return 0; });
                 await app.WaitUntilAsync(() => node.GetProperty(MeshOpcode.MS_VENDOR_ID, (byte)MsPropertyType.TestSensitivity) == 500);
@@ -140,6 +153,44 @@ namespace Syrivan.Tests.Jobs
 
                 await AssertConfigurationAsync(app, spec, MeshOpcode.MS_VENDOR_ID, (byte)MsConfigType.Sensitivity, "MsSensitivity", 500);
             }
+        }
+
+        [Fact]
+        public async Task LuminanceCalibrationTakesTheReferenceTheSensorReadsAtTheControlLevel()
+        {
+            var sensor = Spec("Lamp", 1);
+            var target = Spec("Lamp", 2);
+            var (app, page, panel) = await OpenPanelAsync<ManageDeviceConfigureKmLuminanceSensorViewModel>(sensor, target);
+            await using (app)
+            {
+                // The sensor watches the lamp it controls; the user picks that lamp as the panel's target.
+                await app.RunAsync(() => app.Host.App.MeshService.Session.SendCommandAsync(new LsConfigSetRequestCommand(sensor.MeshAddress, LsConfigType.Target, target.MeshAddress, false)));
+                await app.RunAsync(() => { panel.Target = target.MeshAddress; return 0; });
+
+                var bright = await CalibrateLuminanceAsync(app, panel, SimulatedMeshRadio.Find(target.DeviceId), 60);
+                var dim = await CalibrateLuminanceAsync(app, panel, SimulatedMeshRadio.Find(target.DeviceId), 10);
+                Assert.True(bright > dim, $"{bright} > {dim}");
+                await ApplyAsync(app, page);
+
+                await AssertConfigurationAsync(app, sensor, MeshOpcode.LS_VENDOR_ID, (byte)LsConfigType.Reference, "LsReference", dim);
+            }
+        }
+
+        /// <summary>
+        /// Calibrate → the control level on the slider → Calibrate in the popup → Done; the panel's new reference.
+        /// </summary>
+        private static async Task<uint> CalibrateLuminanceAsync(AppSession app, ManageDeviceConfigureKmLuminanceSensorViewModel panel, SimulatedMeshNode target, byte level)
+        {
+            await app.RunAsync(() => { panel.CalibrateCommand.Execute(null); return 0; });
+            await app.WaitUntilAsync(() => PopupNavigation.Instance.PopupStack.OfType<ManageDeviceConfigureKmLuminanceSensorCalibrationPopupPage>().Any() && target.Level == 100);
+            var popup = await app.RunAsync(() => PopupNavigation.Instance.PopupStack.OfType<ManageDeviceConfigureKmLuminanceSensorCalibrationPopupPage>().Single());
+            await app.RunAsync(() => { popup.ViewModel.ControlLevel = level; return 0; });
+            await app.WaitUntilAsync(() => target.Level == level);
+            await app.RunAsync(() => { popup.ViewModel.CalibrateCommand.Execute(null); return 0; });
+            await app.WaitUntilAsync(() => popup.ViewModel.CanExecuteDone);
+            await app.RunAsync(() => { popup.ViewModel.DoneCommand.Execute(null); return 0; });
+            await app.WaitUntilAsync(() => !PopupNavigation.Instance.PopupStack.Contains(popup) && panel.Reference.ToString() == popup.ViewModel.ReferenceValueText);
+            return panel.Reference;
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using ClosedXML.Excel;
 using Plugin.BLE.Simulation;
 using Plugin.Messaging;
+using Syrivan.Smart.Localization;
 using Syrivan.Smart.Models;
 using Syrivan.Smart.Views;
 using Syrivan.Zdb.Models;
@@ -56,6 +57,18 @@ namespace Syrivan.Tests.Jobs
                 var message = await app.AnswerAlertAsync(true);
 
                 Assert.Equal(new[] { "Records: 90", "Average: 17", "Minimum: 0", "Maximum: 100", "Duty ratio: 34" }, message.Split('\n').Select(x => x.Trim()));
+            }
+        }
+
+        [Fact]
+        public async Task SummaryOfADeviceWithNoRecordsSaysSo()
+        {
+            var (app, page) = await OpenStatisticsAsync(new List<byte>());
+            await using (app)
+            {
+                await app.RunAsync(() => { page.ViewModel.SummaryCommand.Execute(page.ViewModel.Devices[0]); return Task.CompletedTask; });
+
+                Assert.Equal(Translator.GetString("AlertMessageNoStatisticsDataRecordsExistForDevice"), await app.AnswerAlertAsync(true));
             }
         }
 
