@@ -14,6 +14,8 @@ var app = builder.Build();
 string data = Path.GetFullPath(builder.Configuration["data"] ?? "data");
 string exports = Path.Combine(data, "exports");
 var jsonWithComments = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
+// The firmware routes answer "not found" with a short message that is not hex: the app's version query fails on it instead of reading 0.
+var noFirmware = Results.NotFound("No firmware");
 
 // Zone export: a multipart/mixed body whose one part is the zone's SQLite file; it is kept as exports/{token}.zdb.
 app.MapPost("/v1/exports", async (HttpRequest request) =>
@@ -39,20 +41,23 @@ app.MapGet("/v1/device/{id}/firmware", (string id) =>
 {
     var devices = JsonSerializer.Deserialize<Dictionary<string, DeviceFirmwareInfo[]>>(File.ReadAllText(Path.Combine(data, "devices.json")), jsonWithComments);
     var types = devices.GetValueOrDefault(id) ?? devices.GetValueOrDefault("*");
-    return types == null ? Results.NotFound() : Results.Ok(types);
+    return types == null ? noFirmware : Results.Ok(types);
 });
 
 // Firmware images: firmware/{manufacturer:x4}/{product:x4}/{profile:x4}/{version:x8}.hex, a comment line, then the image in hex.
 // The image's first 4 bytes hold its version (uint, little-endian): the simulated device takes that version after the OTA.
+// The newest is the highest version as it reads: the file name's bytes in reverse are its ASCII text ("31302e31" is "1.01").
 app.MapGet("/v2/firmware/{manufacturer}/{product}/{profile}", (string manufacturer, string product, string profile) =>
 {
     string folder = Path.Combine(data, "firmware", manufacturer, product, profile);
-    return Directory.Exists(folder) ? Results.Json(Directory.GetFiles(folder, "*.hex").Select(Path.GetFileNameWithoutExtension).Max()) : Results.NotFound();
+    string newest = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.hex").Select(Path.GetFileNameWithoutExtension)
+        .MaxBy(name => Version.Parse(new string(Convert.FromHexString(name).Select(b => (char)b).Reverse().ToArray()))) : null;
+    return newest == null ? noFirmware : Results.Json(newest);
 });
 Func<string, string, string, string, IResult> image = (manufacturer, product, profile, version) =>
 {
     string path = Path.Combine(data, "firmware", manufacturer, product, profile, version + ".hex");
-    return File.Exists(path) ? Results.Bytes(Convert.FromHexString(string.Concat(File.ReadLines(path).Skip(1))), "application/octet-stream") : Results.NotFound();
+    return File.Exists(path) ? Results.Bytes(Convert.FromHexString(string.Concat(File.ReadLines(path).Skip(1))), "application/octet-stream") : noFirmware;
 };
 app.MapGet("/v2/firmware/{manufacturer}/{product}/{profile}/{version}", image);
 // The image for one device: the stand-in has no per-device encryption and serves the same image.
