@@ -22,6 +22,14 @@ namespace Syrivan.Tests.Mesh
         }
 
         [Fact]
+        public void ActionRequestCarriesPriorityTypeLevelLittleEndianSecondsAndResponseFlag()
+        {
+            // The simulated node reads only the priority and the level, so no job test sees the type or the time.
+            var command = new BsActionRequestCommand(0x0012, BsActionPriority.Override, BsActionType.SetLevelUser, 80, 15 * 60, false);
+            Assert.Equal(new byte[] { 0x80, 0x31, 80, 0x84, 0x03, 0, 0, 0 }, command.Parameters);
+        }
+
+        [Fact]
         public void StatusResponseReadsLevelPriorityTypeAndHopCountAtTheirOffsets()
         {
             var bytes = new byte[] { 1, 0, 0, 0x05, 0x00, 0, 0, 0xDC, 0x11, 0x02, 77, 2, 3, 0, 0, 0, 0, 0, 40, 5 };
