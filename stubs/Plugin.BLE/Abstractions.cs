@@ -12,9 +12,9 @@ namespace Plugin.BLE
     public static class CrossBluetoothLE
     {
         /// <summary>
-        /// The simulated radio; a host or test may put another in its place.
+        /// The simulated radio.
         /// </summary>
-        public static IBluetoothLE Current { get; set; } = new Simulation.SimulatedBluetoothLE();
+        public static IBluetoothLE Current { get; } = new Simulation.SimulatedBluetoothLE();
     }
 }
 
@@ -23,41 +23,28 @@ namespace Plugin.BLE.Abstractions
     public enum AdvertisementRecordType
     {
         Flags = 0x01,
-        ShortLocalName = 0x08,
         CompleteLocalName = 0x09,
         ManufacturerSpecificData = 0xFF
     }
 
     public enum BluetoothState
     {
-        Unknown,
-        Unavailable,
-        Unauthorized,
-        TurningOn,
-        On,
-        TurningOff,
-        Off
+        On
     }
 
     public enum DeviceState
     {
         Disconnected,
-        Connecting,
-        Connected,
-        Limited
+        Connected
     }
 
     public enum ScanMode
     {
-        Passive,
-        LowPower,
-        Balanced,
         LowLatency
     }
 
     public enum CharacteristicWriteType
     {
-        Default,
         WithResponse,
         WithoutResponse
     }
@@ -76,14 +63,8 @@ namespace Plugin.BLE.Abstractions
 
     public struct ConnectParameters
     {
-        public bool AutoConnect { get; }
-        public bool ForceBleTransport { get; }
-        public static ConnectParameters None => new ConnectParameters();
-
         public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
     }
 }
@@ -93,25 +74,19 @@ namespace Plugin.BLE.Abstractions.Contracts
     public interface IBluetoothLE
     {
         BluetoothState State { get; }
-        bool IsOn { get; }
-        bool IsAvailable { get; }
         IAdapter Adapter { get; }
-        event EventHandler<BluetoothStateChangedArgs> StateChanged;
     }
 
     public interface IAdapter
     {
         event EventHandler<DeviceEventArgs> DeviceAdvertised;
         event EventHandler<DeviceEventArgs> DeviceDiscovered;
-        event EventHandler<DeviceEventArgs> DeviceConnected;
         event EventHandler<DeviceEventArgs> DeviceDisconnected;
         event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
-        event EventHandler ScanTimeoutElapsed;
 
         bool IsScanning { get; }
         int ScanTimeout { get; set; }
         ScanMode ScanMode { get; set; }
-        IReadOnlyList<IDevice> ConnectedDevices { get; }
 
         Task StartScanningForDevicesAsync(Guid[] serviceUuids = null, Func<IDevice, bool> deviceFilter = null, bool allowDuplicatesKey = false, CancellationToken cancellationToken = default);
         Task StopScanningForDevicesAsync();
@@ -124,15 +99,12 @@ namespace Plugin.BLE.Abstractions.Contracts
         Guid Id { get; }
         string Name { get; }
         int Rssi { get; }
-        DeviceState State { get; }
-        object NativeDevice { get; }
         IList<AdvertisementRecord> AdvertisementRecords { get; }
         Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default);
     }
 
     public interface IService : IDisposable
     {
-        Guid Id { get; }
         IDevice Device { get; }
         Task<ICharacteristic> GetCharacteristicAsync(Guid id);
     }
@@ -142,12 +114,10 @@ namespace Plugin.BLE.Abstractions.Contracts
         Guid Id { get; }
         byte[] Value { get; }
         CharacteristicWriteType WriteType { get; set; }
-        IService Service { get; }
         event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
         Task<byte[]> ReadAsync(CancellationToken cancellationToken = default);
         Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default);
         Task StartUpdatesAsync(CancellationToken cancellationToken = default);
-        Task StopUpdatesAsync(CancellationToken cancellationToken = default);
     }
 }
 
@@ -160,7 +130,6 @@ namespace Plugin.BLE.Abstractions.EventArgs
 
     public class DeviceErrorEventArgs : DeviceEventArgs
     {
-        public string ErrorMessage { get; set; }
     }
 
     public class CharacteristicUpdatedEventArgs : System.EventArgs
@@ -172,31 +141,14 @@ namespace Plugin.BLE.Abstractions.EventArgs
             Characteristic = characteristic;
         }
     }
-
-    public class BluetoothStateChangedArgs : System.EventArgs
-    {
-        public BluetoothState OldState { get; }
-        public BluetoothState NewState { get; }
-
-        public BluetoothStateChangedArgs(BluetoothState oldState, BluetoothState newState)
-        {
-            OldState = oldState;
-            NewState = newState;
-        }
-    }
 }
 
 namespace Plugin.BLE.Abstractions.Exceptions
 {
     public class DeviceConnectionException : Exception
     {
-        public Guid DeviceId { get; }
-        public string DeviceName { get; }
-
-        public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
+        public DeviceConnectionException(string message) : base(message)
         {
-            DeviceId = deviceId;
-            DeviceName = deviceName;
         }
     }
 }

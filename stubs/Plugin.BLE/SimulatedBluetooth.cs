@@ -18,15 +18,7 @@ namespace Plugin.BLE.Simulation
     public class SimulatedBluetoothLE : IBluetoothLE
     {
         public BluetoothState State => BluetoothState.On;
-        public bool IsOn => true;
-        public bool IsAvailable => true;
         public IAdapter Adapter { get; } = new SimulatedAdapter();
-
-        public event EventHandler<BluetoothStateChangedArgs> StateChanged
-        {
-            add { }
-            remove { }
-        }
     }
 
     public class SimulatedAdapter : IAdapter
@@ -36,15 +28,12 @@ namespace Plugin.BLE.Simulation
 
         public event EventHandler<DeviceEventArgs> DeviceAdvertised;
         public event EventHandler<DeviceEventArgs> DeviceDiscovered;
-        public event EventHandler<DeviceEventArgs> DeviceConnected;
         public event EventHandler<DeviceEventArgs> DeviceDisconnected;
         public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
-        public event EventHandler ScanTimeoutElapsed;
 
         public bool IsScanning { get; private set; }
         public int ScanTimeout { get; set; } = 10000;
         public ScanMode ScanMode { get; set; }
-        public IReadOnlyList<IDevice> ConnectedDevices => SimulatedMeshRadio.Nodes.Select(n => n.Device).Where(d => d.State == DeviceState.Connected).ToList();
 
         /// <summary>
         /// Raises DeviceDiscovered once and DeviceAdvertised every interval for each powered node, until the timeout or a stop.
@@ -84,7 +73,6 @@ namespace Plugin.BLE.Simulation
                     }
                     if (DateTime.UtcNow >= end)
                     {
-                        ScanTimeoutElapsed?.Invoke(this, System.EventArgs.Empty);
                         break;
                     }
                     await Task.Delay(AdvertisingInterval, token);
@@ -111,9 +99,8 @@ namespace Plugin.BLE.Simulation
             var simulated = (SimulatedDevice)device;
             if (!simulated.Connect(this))
             {
-                throw new DeviceConnectionException(device.Id, device.Name, "The device does not answer.");
+                throw new DeviceConnectionException("The device does not answer.");
             }
-            DeviceConnected?.Invoke(this, new DeviceEventArgs { Device = device });
         }
 
         public Task DisconnectDeviceAsync(IDevice device)
@@ -127,7 +114,7 @@ namespace Plugin.BLE.Simulation
 
         internal void RaiseConnectionLost(IDevice device)
         {
-            DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device, ErrorMessage = "The device dropped the link." });
+            DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device });
         }
     }
 
@@ -153,8 +140,7 @@ namespace Plugin.BLE.Simulation
         public Guid Id { get; }
         public string Name { get; private set; }
         public int Rssi { get; private set; }
-        public DeviceState State { get; private set; }
-        public object NativeDevice => node;
+        internal DeviceState State { get; private set; }
         public IList<AdvertisementRecord> AdvertisementRecords { get; private set; } = new List<AdvertisementRecord>();
 
         internal SimulatedDevice(SimulatedMeshNode node)
@@ -414,7 +400,6 @@ namespace Plugin.BLE.Simulation
     {
         private readonly Dictionary<Guid, SimulatedCharacteristic> characteristics;
 
-        public Guid Id => MeshConnection.GattProxyService;
         public IDevice Device { get; }
         internal SimulatedCharacteristic Notify { get; }
 
@@ -446,7 +431,7 @@ namespace Plugin.BLE.Simulation
         public Guid Id { get; }
         public byte[] Value { get; private set; }
         public CharacteristicWriteType WriteType { get; set; }
-        public IService Service { get; }
+        internal IService Service { get; }
         public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
         internal bool IsUpdating { get; set; }
 
@@ -472,12 +457,6 @@ namespace Plugin.BLE.Simulation
         public Task StartUpdatesAsync(CancellationToken cancellationToken = default)
         {
             IsUpdating = true;
-            return Task.CompletedTask;
-        }
-
-        public Task StopUpdatesAsync(CancellationToken cancellationToken = default)
-        {
-            IsUpdating = false;
             return Task.CompletedTask;
         }
 
