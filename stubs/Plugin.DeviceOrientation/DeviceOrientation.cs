@@ -1,15 +1,11 @@
-// Stand-in for Plugin.DeviceOrientation: keeps the orientation and its lock in memory.
+// Stand-in for Plugin.DeviceOrientation: the phone is held upright, and a lock changes nothing here.
 using Plugin.DeviceOrientation.Abstractions;
 
 namespace Plugin.DeviceOrientation.Abstractions
 {
     public enum DeviceOrientations
     {
-        Undefined,
-        Landscape,
-        Portrait,
-        LandscapeFlipped,
-        PortraitFlipped
+        Portrait
     }
 
     public interface IDeviceOrientation
@@ -31,22 +27,14 @@ namespace Plugin.DeviceOrientation
 
     public class DeviceOrientationState : IDeviceOrientation
     {
-        /// <summary>The way the phone is held; a locked screen keeps showing LockedOrientation.</summary>
-        public DeviceOrientations CurrentOrientation { get; set; } = DeviceOrientations.Portrait;
-
-        public bool IsLocked { get; private set; }
-
-        public DeviceOrientations LockedOrientation { get; private set; }
+        public DeviceOrientations CurrentOrientation { get; } = DeviceOrientations.Portrait;
 
         public void LockOrientation(DeviceOrientations orientation)
         {
-            IsLocked = true;
-            LockedOrientation = orientation;
         }
 
         public void UnlockOrientation()
         {
-            IsLocked = false;
         }
     }
 }

@@ -6,15 +6,11 @@ namespace Plugin.Messaging
     public interface IEmailAttachment
     {
         string FilePath { get; }
-
-        string ContentType { get; }
     }
 
     public interface IEmailMessage
     {
         string Subject { get; }
-
-        string Message { get; }
 
         IReadOnlyList<IEmailAttachment> Attachments { get; }
     }
@@ -62,13 +58,12 @@ namespace Plugin.Messaging
 
         public EmailMessageBuilder Body(string body)
         {
-            message.Message = body;
             return this;
         }
 
         public EmailMessageBuilder WithAttachment(string filePath, string contentType)
         {
-            message.AttachmentList.Add(new EmailAttachment { FilePath = filePath, ContentType = contentType });
+            message.AttachmentList.Add(new EmailAttachment { FilePath = filePath });
             return this;
         }
 
@@ -83,16 +78,12 @@ namespace Plugin.Messaging
 
             public string Subject { get; set; }
 
-            public string Message { get; set; }
-
             public IReadOnlyList<IEmailAttachment> Attachments => AttachmentList;
         }
 
         private class EmailAttachment : IEmailAttachment
         {
             public string FilePath { get; set; }
-
-            public string ContentType { get; set; }
         }
     }
 }

@@ -1,11 +1,11 @@
-// Stand-in for Plugin.Multilingual: the phone's current culture, settable.
+// Stand-in for Plugin.Multilingual: the phone's current culture.
 using System.Globalization;
 
 namespace Plugin.Multilingual
 {
     public interface IMultilingual
     {
-        CultureInfo CurrentCultureInfo { get; set; }
+        CultureInfo CurrentCultureInfo { get; }
     }
 
     public static class CrossMultilingual
@@ -15,6 +15,6 @@ namespace Plugin.Multilingual
 
     public class MultilingualState : IMultilingual
     {
-        public CultureInfo CurrentCultureInfo { get; set; } = CultureInfo.CurrentUICulture;
+        public CultureInfo CurrentCultureInfo { get; } = CultureInfo.CurrentUICulture;
     }
 }

@@ -7,16 +7,12 @@ namespace Plugin.Permissions.Abstractions
 {
     public enum Permission
     {
-        Unknown,
         Camera
     }
 
     public enum PermissionStatus
     {
-        Denied,
-        Disabled,
         Granted,
-        Restricted,
         Unknown
     }
 
@@ -38,11 +34,11 @@ namespace Plugin.Permissions
     /// <summary>Nothing is granted until asked; the prompt is answered with Granted.</summary>
     public class GrantingPermissions : IPermissions
     {
-        public readonly Dictionary<Permission, PermissionStatus> Statuses = new Dictionary<Permission, PermissionStatus>();
+        private readonly Dictionary<Permission, PermissionStatus> statuses = new Dictionary<Permission, PermissionStatus>();
 
         public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
         {
-            return Task.FromResult(Statuses.TryGetValue(permission, out var status) ? status : PermissionStatus.Unknown);
+            return Task.FromResult(statuses.TryGetValue(permission, out var status) ? status : PermissionStatus.Unknown);
         }
 
         public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
@@ -50,7 +46,7 @@ namespace Plugin.Permissions
             var result = new Dictionary<Permission, PermissionStatus>();
             foreach (var permission in permissions)
             {
-                Statuses[permission] = PermissionStatus.Granted;
+                statuses[permission] = PermissionStatus.Granted;
                 result[permission] = PermissionStatus.Granted;
             }
             return Task.FromResult(result);

@@ -42,11 +42,6 @@ namespace Rg.Plugins.Popup.Services
         private static IPopupNavigation instance = new PopupStackNavigation();
 
         public static IPopupNavigation Instance => instance;
-
-        public static void SetInstance(IPopupNavigation navigation)
-        {
-            instance = navigation;
-        }
     }
 
     /// <summary>

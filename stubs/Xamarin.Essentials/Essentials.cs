@@ -7,7 +7,7 @@ namespace Xamarin.Essentials
 {
     public static class AppInfo
     {
-        public static string VersionString { get; set; } = "1.0";
+        public static string VersionString { get; } = "1.0";
     }
 
     public static class Clipboard
@@ -54,11 +54,8 @@ namespace Xamarin.Essentials
 
     public static class Vibration
     {
-        public static double LastDuration { get; private set; }
-
         public static void Vibrate(double duration)
         {
-            LastDuration = duration;
         }
     }
 
