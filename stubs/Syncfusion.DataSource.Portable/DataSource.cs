@@ -112,8 +112,6 @@ namespace Syncfusion.DataSource
         public object Key { get; }
 
         public IList<object> Items { get; }
-
-        public int Count => Items.Count;
     }
 }
 

@@ -71,13 +71,11 @@ namespace Syncfusion.SfAutoComplete.XForms
     public enum AutoCompleteMode
     {
         Suggest,
-        Append,
         SuggestAppend
     }
 
     public enum SuggestionMode
     {
-        StartsWith,
         Contains
     }
 
@@ -89,7 +87,6 @@ namespace Syncfusion.SfAutoComplete.XForms
 
     public enum TokensWrapMode
     {
-        None,
         Wrap
     }
 }

@@ -42,21 +42,12 @@ namespace Syncfusion.SfChart.XForms
 
     public enum EdgeLabelsDrawingMode
     {
-        Center,
-        Shift,
-        Fit,
-        Hide
+        Shift
     }
 
     public enum DateTimeIntervalType
     {
-        Auto,
-        Milliseconds,
-        Seconds,
-        Minutes,
         Hours,
-        Days,
-        Months,
-        Years
+        Days
     }
 }

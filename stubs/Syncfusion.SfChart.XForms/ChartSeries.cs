@@ -49,9 +49,6 @@ namespace Syncfusion.SfChart.XForms
 
     public enum SplineType
     {
-        Natural,
-        Monotonic,
-        Cardinal,
-        Clamped
+        Monotonic
     }
 }

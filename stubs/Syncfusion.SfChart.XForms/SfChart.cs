@@ -93,8 +93,6 @@ namespace Syncfusion.SfChart.XForms
 
     public enum TrackballLabelDisplayMode
     {
-        FloatAllPoints,
-        NearestPoint,
-        GroupAllPoints
+        FloatAllPoints
     }
 }

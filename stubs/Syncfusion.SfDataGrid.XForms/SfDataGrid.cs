@@ -56,7 +56,6 @@ namespace Syncfusion.SfDataGrid.XForms
 
     public enum ColumnSizer
     {
-        None,
         Star,
         Auto
     }

@@ -145,7 +145,6 @@ namespace Syncfusion.ListView.XForms
 
     public enum AutoFitMode
     {
-        None,
         Height,
     }
 

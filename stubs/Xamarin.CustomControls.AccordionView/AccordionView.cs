@@ -7,9 +7,7 @@ namespace Xamarin.CustomControls
     public enum TextPosition
     {
         Left,
-        Leading,
-        Center,
-        Right
+        Leading
     }
 
     public class AccordionView : StackLayout
