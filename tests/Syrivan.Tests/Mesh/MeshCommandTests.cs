@@ -24,7 +24,7 @@ namespace Syrivan.Tests.Mesh
         [Fact]
         public void ActionRequestCarriesPriorityTypeLevelLittleEndianSecondsAndResponseFlag()
         {
-            // The simulated node reads only the priority and the level, so no job test sees the type or the time.
+            // The simulated node ignores the time and the response flag, so no job test sees them.
             var command = new BsActionRequestCommand(0x0012, BsActionPriority.Override, BsActionType.SetLevelUser, 80, 15 * 60, false);
             Assert.Equal(new byte[] { 0x80, 0x31, 80, 0x84, 0x03, 0, 0, 0 }, command.Parameters);
         }
