@@ -20,14 +20,8 @@ namespace Syrivan.Smart.ViewModels
     /// </summary>
     public class ManageDeviceConfigureKmLuminanceSensorViewModel : ManageDeviceConfigurePanelViewModel<DeviceLsConfiguration>
     {
-        private const int ConnectionTimeout = 3000;
-        private const int RetryCount = 10;
-
-        private SingleTapEnforcer detectSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer calibrateSingleTap = new SingleTapEnforcer();
         private SingleTapEnforcer targetSelectSingleTap = new SingleTapEnforcer();
-
-        private MeshService MeshService => App.GetMeshService();
 
         private bool enabled;
         public bool Enabled
@@ -118,53 +112,19 @@ namespace Syrivan.Smart.ViewModels
         /// <summary>
         /// Asks the sensor which model it detects and selects it; 0 means none was found.
         /// </summary>
-        public Command DetectCommand => new Command(async () =>
+        public Command DetectCommand => DetectModelCommand(async meshSession =>
         {
-            if (!detectSingleTap.TryEnter())
-            {
-                return;
-            }
-
-            var busyPopup = new BusyPopupViewModel(Translator.GetString("StatusMessageConnecting"));
-            await BusyPopupHelper.ShowAsync(busyPopup);
-            try
-            {
-                var meshSession = await MeshService.EnsureConnected(ConnectionTimeout);
-                if (meshSession == null)
-                {
-                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageConnectionFailed"));
-                    return;
-                }
-
-                busyPopup.Message = Translator.GetString("StatusMessageQueryingSensorModel");
-                var queryProcess = new RequestResponseProcess<LsPropertyQueryResponseCommand>(
-                    meshSession,
-                    new LsPropertyQueryRequestCommand(DbModel.MeshAddress, LsPropertyType.DetectedModel),
-                    (session, handler) => session.LsPropertyQueryResponseReceived += handler,
-                    (session, handler) => session.LsPropertyQueryResponseReceived -= handler,
-                    response => response.PropertyType == LsPropertyType.DetectedModel,
-                    RetryCount,
-                    500);
-                await queryProcess.NextAsync();
-                var model = (byte)queryProcess.ResponseCommand.PropertyValue;
-                if (model == 0)
-                {
-                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInformation"), Translator.GetString("AlertMessageSensorModelNotDetected"));
-                    return;
-                }
-                ModelType = DeviceConfigurationHelper.ConvertLsModelToLsModelType(model);
-                await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInformation"), Translator.GetFormattedString("AlertMessageSensorModelDetected", ModelType));
-            }
-            catch
-            {
-                await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDeviceNotResponding"));
-            }
-            finally
-            {
-                await BusyPopupHelper.HideAsync();
-                detectSingleTap.Leave();
-            }
-        });
+            var queryProcess = new RequestResponseProcess<LsPropertyQueryResponseCommand>(
+                meshSession,
+                new LsPropertyQueryRequestCommand(DbModel.MeshAddress, LsPropertyType.DetectedModel),
+                (session, handler) => session.LsPropertyQueryResponseReceived += handler,
+                (session, handler) => session.LsPropertyQueryResponseReceived -= handler,
+                response => response.PropertyType == LsPropertyType.DetectedModel,
+                RetryCount,
+                500);
+            await queryProcess.NextAsync();
+            return (byte)queryProcess.ResponseCommand.PropertyValue;
+        }, model => ModelType = DeviceConfigurationHelper.ConvertLsModelToLsModelType(model));
 
         public Command CalibrateCommand => new Command(async () =>
         {

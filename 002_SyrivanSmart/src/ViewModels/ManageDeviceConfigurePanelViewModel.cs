@@ -1,12 +1,16 @@
 using Syrivan.BradeFen;
 using Syrivan.Smart.Common;
 using Syrivan.Smart.Helpers;
+using Syrivan.Smart.Localization;
 using Syrivan.Smart.Models;
+using Syrivan.Smart.Services;
 using Syrivan.Zdb.Models;
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using Xamarin.Forms;
 
 namespace Syrivan.Smart.ViewModels
 {
@@ -17,8 +21,12 @@ namespace Syrivan.Smart.ViewModels
     public abstract class ManageDeviceConfigurePanelViewModel<TConfiguration> : ViewModelBase, IManageDeviceConfigureTypeViewModel
         where TConfiguration : DeviceConfiguration
     {
+        protected const int RetryCount = 10;
+        private const int ConnectionTimeout = 3000;
+
         protected List<TConfiguration> Configurations { get; }
         private Dictionary<DeviceConfiguration, uint> configurationInitialValues;
+        private SingleTapEnforcer detectSingleTap = new SingleTapEnforcer();
 
         public bool IsLoaded { get; private set; }
         public bool IsModified { get; private set; }
@@ -57,5 +65,47 @@ namespace Syrivan.Smart.ViewModels
         }
 
         private void OnModified(object sender, PropertyChangedEventArgs e) => IsModified = true;
+
+        /// <summary>
+        /// The sensor panels' Detect: connects, asks the sensor for the model it detects and, unless
+        /// it is 0 (none found), selects it and names the selected model.
+        /// </summary>
+        protected Command DetectModelCommand(Func<MeshSession, Task<byte>> queryModel, Func<byte, string> selectModel) => new Command(async () =>
+        {
+            if (!detectSingleTap.TryEnter())
+            {
+                return;
+            }
+
+            var busyPopup = new BusyPopupViewModel(Translator.GetString("StatusMessageConnecting"));
+            await BusyPopupHelper.ShowAsync(busyPopup);
+            try
+            {
+                var meshSession = await App.GetMeshService().EnsureConnected(ConnectionTimeout);
+                if (meshSession == null)
+                {
+                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageConnectionFailed"));
+                    return;
+                }
+
+                busyPopup.Message = Translator.GetString("StatusMessageQueryingSensorModel");
+                var model = await queryModel(meshSession);
+                if (model == 0)
+                {
+                    await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInformation"), Translator.GetString("AlertMessageSensorModelNotDetected"));
+                    return;
+                }
+                await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInformation"), Translator.GetFormattedString("AlertMessageSensorModelDetected", selectModel(model)));
+            }
+            catch
+            {
+                await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleError"), Translator.GetString("AlertMessageDeviceNotResponding"));
+            }
+            finally
+            {
+                await BusyPopupHelper.HideAsync();
+                detectSingleTap.Leave();
+            }
+        });
     }
 }
