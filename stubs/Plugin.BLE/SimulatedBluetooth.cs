@@ -44,8 +44,8 @@ namespace Plugin.BLE.Simulation
             {
                 return;
             }
-            scanCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            var token = scanCts.Token;
+            var cts = scanCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var token = cts.Token;
             var end = DateTime.UtcNow.AddMilliseconds(ScanTimeout);
             var seen = new HashSet<Guid>();
             IsScanning = true;
@@ -83,13 +83,21 @@ namespace Plugin.BLE.Simulation
             }
             finally
             {
-                IsScanning = false;
+                // A scan started after this one was stopped keeps its flag.
+                if (scanCts == cts)
+                {
+                    IsScanning = false;
+                }
             }
         }
 
+        /// <summary>
+        /// The scan has stopped when this returns, so a scan started right after it runs.
+        /// </summary>
         public Task StopScanningForDevicesAsync()
         {
             scanCts?.Cancel();
+            IsScanning = false;
             return Task.CompletedTask;
         }
 
