@@ -32,6 +32,8 @@ namespace Plugin.BLE.Simulation
         public List<byte> StatisticsLevels { get; set; }
         /// <summary>The motion sensor model the module carries (MsModel code), 0 for none.</summary>
         public byte SensorModel { get; set; }
+        /// <summary>The active level (BsConfigType.LevelActive) the device leaves the factory with.</summary>
+        public byte LevelActive { get; set; }
     }
 
     /// <summary>
@@ -167,8 +169,8 @@ namespace Plugin.BLE.Simulation
         }
 
         /// <summary>
-        /// A stored value, else 0; a DALI interface is never busy commissioning, the motion sensor detects the
-        /// model it carries and the luminance sensor reads 10 lux a level of the light its target gives.
+        /// A stored value, else 0; the active level is the factory one, a DALI interface is never busy commissioning,
+        /// the motion sensor detects the model it carries and the luminance sensor reads 10 lux a level of the light its mesh gives.
         /// </summary>
         private uint GetValue(ushort vendorId, bool isConfig, byte type)
         {
@@ -176,14 +178,17 @@ namespace Plugin.BLE.Simulation
             {
                 return value;
             }
+            if (vendorId == MeshOpcode.BS_VENDOR_ID && isConfig && type == (byte)BsConfigType.LevelActive)
+            {
+                return spec.LevelActive;
+            }
             if (vendorId == MeshOpcode.MS_VENDOR_ID && !isConfig && type == (byte)MsPropertyType.DetectedModel)
             {
                 return spec.SensorModel;
             }
             if (vendorId == MeshOpcode.LS_VENDOR_ID && !isConfig && type == (byte)LsPropertyType.RealtimeValue)
             {
-                var target = (ushort)GetValue(vendorId, true, (byte)LsConfigType.Target);
-                var lamps = SimulatedMeshRadio.MeshOf(this).Where(n => n.IsAddressed(target, false)).ToList();
+                var lamps = SimulatedMeshRadio.MeshOf(this);
                 return lamps.Count == 0 ? 0 : (uint)(lamps.Average(n => n.Level) * 10);
             }
             return vendorId == MeshOpcode.DL_VENDOR_ID && !isConfig && type == (byte)DlPropertyType.CommissioningState ? (uint)DlCommissioningState.Success : 0;

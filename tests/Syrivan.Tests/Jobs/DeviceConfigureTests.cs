@@ -163,8 +163,7 @@ namespace Syrivan.Tests.Jobs
             var (app, page, panel) = await OpenPanelAsync<ManageDeviceConfigureKmLuminanceSensorViewModel>(sensor, target);
             await using (app)
             {
-                // The sensor watches the lamp it controls; the user picks that lamp as the panel's target.
-                await app.RunAsync(() => app.Host.App.MeshService.Session.SendCommandAsync(new LsConfigSetRequestCommand(sensor.MeshAddress, LsConfigType.Target, target.MeshAddress, false)));
+                // The user picks the lamp the sensor watches as the panel's target and calibrates before Save.
                 await app.RunAsync(() => { panel.Target = target.MeshAddress; return 0; });
 
                 var bright = await CalibrateLuminanceAsync(app, panel, SimulatedMeshRadio.Find(target.DeviceId), 60);
