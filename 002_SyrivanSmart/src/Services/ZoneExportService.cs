@@ -38,29 +38,31 @@ namespace Syrivan.Smart.Services
         /// </summary>
         public static async Task<string> MergeZoneImageAsync(string zoneImagePath)
         {
-            ZdbContext dbContext = new ZdbContext(zoneImagePath);
-            await dbContext.Database.MigrateAsync();
-            dbContext.Preload();
-            // The image must contain exactly one zone. An empty image and an image with several
-            // zones are both rejected.
-            if (dbContext.Zones.Count() == 0)
+            using (ZdbContext dbContext = new ZdbContext(zoneImagePath))
             {
-                throw new Exception("Zone database image does not contain any zones");
+                await dbContext.Database.MigrateAsync();
+                dbContext.Preload();
+                // The image must contain exactly one zone. An empty image and an image with several
+                // zones are both rejected.
+                if (dbContext.Zones.Count() == 0)
+                {
+                    throw new Exception("Zone database image does not contain any zones");
+                }
+                if (dbContext.Zones.Count() > 1)
+                {
+                    throw new Exception("Zone database image contains more than one zone");
+                }
+                ZdbContext localDbContext = App.GetDbContext();
+                ZdbZone zone = dbContext.Zones.First();
+                // A zone whose ZoneId already exists locally is rejected rather than overwritten.
+                if (localDbContext.Zones.Count(x => x.ZoneId == zone.ZoneId) != 0)
+                {
+                    throw new Exception("The imported zone already exists in the local database");
+                }
+                await localDbContext.AddAsync(zone);
+                await localDbContext.SaveChangesAsync();
+                return zone.Name;
             }
-            if (dbContext.Zones.Count() > 1)
-            {
-                throw new Exception("Zone database image contains more than one zone");
-            }
-            ZdbContext localDbContext = App.GetDbContext();
-            ZdbZone zone = dbContext.Zones.First();
-            // A zone whose ZoneId already exists locally is rejected rather than overwritten.
-            if (localDbContext.Zones.Count(x => x.ZoneId == zone.ZoneId) != 0)
-            {
-                throw new Exception("The imported zone already exists in the local database");
-            }
-            await localDbContext.AddAsync(zone);
-            await localDbContext.SaveChangesAsync();
-            return zone.Name;
         }
 
         /// <summary>
@@ -69,17 +71,21 @@ namespace Syrivan.Smart.Services
         /// </summary>
         public static async Task<ExportResult> UploadZoneImageAsync(string zoneImagePath)
         {
-            FileStream zoneImage = new FileStream(zoneImagePath, FileMode.Open, FileAccess.Read);
-            MultipartContent requestContent = new MultipartContent();
-            requestContent.Add(new StreamContent(zoneImage));
-            HttpClient httpClient = new HttpClient();
-            var responseMessage = await httpClient.PostAsync(ApiUri, requestContent);
-            if (responseMessage.StatusCode != System.Net.HttpStatusCode.OK)
+            using (FileStream zoneImage = new FileStream(zoneImagePath, FileMode.Open, FileAccess.Read))
+            using (MultipartContent requestContent = new MultipartContent())
+            using (HttpClient httpClient = new HttpClient())
             {
-                throw new Exception("POST on 'exports' failed.");
+                requestContent.Add(new StreamContent(zoneImage));
+                using (var responseMessage = await httpClient.PostAsync(ApiUri, requestContent))
+                {
+                    if (responseMessage.StatusCode != System.Net.HttpStatusCode.OK)
+                    {
+                        throw new Exception("POST on 'exports' failed.");
+                    }
+                    ExportResult result = await responseMessage.Content.ReadAsAsync<ExportResult>();
+                    return result;
+                }
             }
-            ExportResult result = await responseMessage.Content.ReadAsAsync<ExportResult>();
-            return result;
         }
 
         /// <summary>
