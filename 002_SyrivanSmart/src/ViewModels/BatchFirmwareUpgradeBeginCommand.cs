@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -141,6 +142,7 @@ namespace Syrivan.Smart.ViewModels
                     MeshService.ProxyConnectionStateValidationEnabled = false;
 
                     int completionCount = 0;
+                    var failedDevices = new List<string>();
                     while (true)
                     {
                         ViewModel.AppendMessageLine();
@@ -197,6 +199,10 @@ namespace Syrivan.Smart.ViewModels
                         foreach (var device in filteredDevices)
                         {
                             var deviceIdString = device.Advertisement.DeviceId.ToString("X08");
+                            if (failedDevices.Count(x => x == deviceIdString) >= RetryCount)
+                            {
+                                continue;
+                            }
                             ViewModel.AppendMessage("Querying server version for " + deviceIdString + " ... ");
 
                             uint version;
@@ -268,8 +274,10 @@ namespace Syrivan.Smart.ViewModels
                         {
                             ViewModel.Message += "Failed";
                             ViewModel.AppendMessageLine();
+                            failedDevices.Add(targetDeviceIdString);
                             // Connection failures do not count toward the completion limit, so the
-                            // batch rescans and may pick the same device again.
+                            // batch rescans and may pick the same device again, until it has failed
+                            // RetryCount times.
                             continue;
                         }
 
@@ -362,6 +370,7 @@ namespace Syrivan.Smart.ViewModels
                         {
                             ViewModel.AppendMessageLine();
                             ViewModel.AppendMessageLine("Firmware image download failed: " + ex.Message);
+                            failedDevices.Add(targetDeviceIdString);
                             // A failed download abandons this device and starts a new scan, still
                             // connected until the next scan disconnects.
                             continue;
@@ -391,6 +400,7 @@ namespace Syrivan.Smart.ViewModels
                         catch (Exception ex)
                         {
                             ViewModel.AppendMessageLine("Transfer failed: " + ex.Message);
+                            failedDevices.Add(targetDeviceIdString);
                             continue;
                         }
 
@@ -435,7 +445,10 @@ namespace Syrivan.Smart.ViewModels
                             {
                                 // The handler reads the captured variable, so it completes
                                 // whichever source the current attempt has just created.
-                                responseTcs.SetResult(e.Command.PropertyValue);
+                                if (e.Command.DeviceId == targetZdbDevice.DeviceId && e.Command.PropertyType == Command.BsPropertyType.FirmwareVersion)
+                                {
+                                    responseTcs.TrySetResult(e.Command.PropertyValue);
+                                }
                             };
                             meshSession.BsPropertyQueryResponseReceived += responseHandler;
 

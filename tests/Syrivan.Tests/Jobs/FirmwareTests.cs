@@ -121,6 +121,21 @@ namespace Syrivan.Tests.Jobs
         }
 
         [Fact]
+        public async Task BatchUpgradeEndsWhenAnOutdatedDeviceKeepsRefusingTheConnection()
+        {
+            var node = Node(1, Version101);
+            node.MeshPassword = "otherpw";
+            await using var app = await AppSession.StartAsync(new[] { node });
+            await app.AddZoneAsync("Firm Mesh", "firmpw", Row(1, Version101));
+            var batch = await OpenBatchAsync(app);
+
+            await PlayAsync(app, () => batch.BeginCommand.Execute(null));
+            await app.WaitUntilAsync(() => batch.Message.Contains("Batch firmware upgrade completed"), 240000);
+
+            Assert.Equal(Version101, SimulatedMeshRadio.Find(0x00300001).FirmwareVersion);
+        }
+
+        [Fact]
         public async Task AbortingABatchStopsItBeforeTheNextDevice()
         {
             await using var app = await AppSession.StartAsync(new[] { Node(1, Version101), Node(2, Version101) });
