@@ -392,8 +392,8 @@ namespace Syrivan.Smart.ViewModels
                         IsOverride = true;
                     }
                     // Vibrates only after a send that did not throw, so one tap gives at most one
-                    // vibration.
-                    Vibration.Vibrate(100);
+                    // vibration; a vibration failure is ignored so it does not lead to a retry.
+                    try { Vibration.Vibrate(100); } catch { }
                 }
                 catch
                 {

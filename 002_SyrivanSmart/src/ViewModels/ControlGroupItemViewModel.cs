@@ -248,9 +248,9 @@ namespace Syrivan.Smart.ViewModels
                                 IsOn = true;
                             }
                             IsOverride = true;
-                            // The vibration runs only after a successful send, inside the try, so
-                            // a failure here also leads to a retry.
-                            Vibration.Vibrate(100);
+                            // The vibration runs only after a successful send; a vibration
+                            // failure is ignored so it does not lead to a retry.
+                            try { Vibration.Vibrate(100); } catch { }
                         }
                         catch { continue; }
                         // Reached only when the send succeeded, because a failure jumps to
