@@ -102,12 +102,12 @@ namespace Syrivan.Smart.ViewModels
 
         /// <summary>
         /// The device value is in thousandths of a volt, and the UI edits volts. Example: 12500 is
-        /// shown as 12.5, and 12.5 is sent back as 12500. The cast truncates, so 3.3339 is sent as
-        /// 3333.
+        /// shown as 12.5, and 12.5 is sent back as 12500. The value is rounded to the nearest
+        /// thousandth, so 3.3339 is sent as 3334.
         /// </summary>
         public uint OutputVoltage
         {
-            get => (uint)(outputVoltageDouble * 1000);
+            get => (uint)System.Math.Round(outputVoltageDouble * 1000);
             set
             {
                 // This writes the field directly, so the notification for OutputVoltageDouble is

@@ -105,6 +105,10 @@ namespace Syrivan.Tests.Jobs
             "LightInterface", panel => panel.FadeTimeOut = 30, MeshOpcode.LI_VENDOR_ID, (byte)LiConfigType.FadeTimeOut, "LiFadeTimeOut", 30);
 
         [Fact]
+        public Task LightInterfacePanelKeepsTheMillivoltsOfTheOutputVoltage() => ChangeApplyAndCheckAsync<ManageDeviceConfigureKmLightInterfaceViewModel>(
+            "LightInterface", panel => panel.OutputVoltage = 2002, MeshOpcode.LI_VENDOR_ID, (byte)LiConfigType.OutputVoltage, "LiOutputVoltage", 2002);
+
+        [Fact]
         public Task DaliLightInterfacePanelAppliesTheFadeTime() => ChangeApplyAndCheckAsync<ManageDeviceConfigureKmDaliLightInterfaceViewModel>(
             "DaliInterface", panel => panel.FadeTime = 7, MeshOpcode.DL_VENDOR_ID, (byte)DlConfigType.FadeTime, "DlFadeTime", 7);
 
