@@ -76,7 +76,15 @@ namespace Syrivan.Smart.ViewModels
         {
             // Prefills the address for display, formatted as at least four uppercase hex digits,
             // so 0x1A becomes "0x001A".
-            MeshAddress = "0x" + MeshAddressHelper.GetFreeGroupAddress(ActiveZone).ToString("X04");
+            // When no address is free the field stays empty and adding reports the maximum count.
+            try
+            {
+                MeshAddress = "0x" + MeshAddressHelper.GetFreeGroupAddress(ActiveZone).ToString("X04");
+            }
+            catch
+            {
+                MeshAddress = string.Empty;
+            }
         }
 
         public Command AddGroupCommand
