@@ -1015,7 +1015,7 @@ namespace Syrivan.Smart.ViewModels
                 else
                 {
                     value = ConfigurationInitialValues[configuration];
-                    isEnforced = value.HasValue;
+                    isEnforced = value.HasValue && value.Value != uint.MaxValue;
                 }
 
                 // Set configuration object's value
