@@ -87,6 +87,7 @@ namespace Syrivan.Smart.ViewModels
         public ManageSceneAddViewModel()
         {
             SceneNumber = 1;
+            ScheduleNumber = 1;
         }
 
         public Command AddSceneCommand

@@ -8,6 +8,7 @@ using Syncfusion.ListView.XForms;
 using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.Smart.Localization;
+using Syrivan.Smart.Services;
 using Syrivan.Smart.ViewModels;
 using Syrivan.Smart.Views;
 using Syrivan.Zdb.Models;
@@ -95,6 +96,17 @@ namespace Syrivan.Tests.Jobs
             Assert.Equal(20, SimulatedMeshRadio.Find(Lamps[1].DeviceId).Level);
             await app.AnswerAlertAsync(true);
             await app.WaitUntilAsync(() => SimulatedMeshRadio.Nodes.All(x => x.Priority == (byte)BsActionPriority.Autonomous));
+        }
+
+        [Fact]
+        public async Task ScheduleAddedInAdvancedModeWithItsNumberUntouchedIsScheduleOne()
+        {
+            await using var app = await StartAsync();
+            await app.RunAsync(() => SettingsStorageService.IsAdvancedMode = true);
+            var list = await OpenSceneListAsync(app);
+            await AddAsync(app, list, Schedule, "Morning");
+
+            Assert.Equal((byte)1, await app.RunAsync(() => app.Host.App.DbContext.Schedules.Single().ScheduleNumber));
         }
 
         [Fact]
