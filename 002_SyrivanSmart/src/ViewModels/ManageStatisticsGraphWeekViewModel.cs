@@ -88,11 +88,11 @@ namespace Syrivan.Smart.ViewModels
 
                     var series = new List<StatisticsRecord>();
 
-                    // Truncates RangeStart to midnight by subtracting hours and minutes; seconds
-                    // and ticks are kept, so a start of 14:35:20 gives 00:00:20 on the same day.
-                    var beginTime = RangeStart.AddHours(-RangeStart.Hour).AddMinutes(-RangeStart.Minute);
+                    // Truncates RangeStart to midnight of the same day, so a start of 14:35:20
+                    // gives 00:00:00 on that day.
+                    var beginTime = RangeStart.Date;
 
-                    var endTime = RangeEnd.AddHours(-RangeEnd.Hour).AddMinutes(-RangeEnd.Minute);
+                    var endTime = RangeEnd.Date;
 
                     var error = 0;
 
@@ -110,7 +110,7 @@ namespace Syrivan.Smart.ViewModels
                             if (time < RangeStart)
                             {
                                 start = RangeStart;
-                                end = time.AddHours(23).AddMinutes(59);
+                                end = time.AddHours(23).AddMinutes(59) > RangeEnd ? RangeEnd : time.AddHours(23).AddMinutes(59);
                             }
                             else if (time.AddHours(23).AddMinutes(59) > RangeEnd)
                             {

@@ -359,8 +359,7 @@ namespace Syrivan.Smart.ViewModels
 						ushort count = countProcess.ResponseCommand.Count;
 
 						var endTime = DateTime.Now;
-						// Only the seconds are dropped, so the milliseconds remain.
-						endTime = endTime.AddSeconds(-endTime.Second); // truncate to minute
+						endTime = endTime.AddTicks(-(endTime.Ticks % TimeSpan.TicksPerMinute)); // truncate to minute
 						// One record per minute, with the newest at endTime; for example count 60
 						// gives a start 59 minutes before the end.
 						var startTime = endTime.AddMinutes(-count + 1);
