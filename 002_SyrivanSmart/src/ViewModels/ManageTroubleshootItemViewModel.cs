@@ -35,11 +35,16 @@ namespace Syrivan.Smart.ViewModels
 					if (!singleTapEnforcer.TryEnter())
 						return;
 
-					await Action();
-
-					// Leave is reached only when the action completes; if the action throws, the
-					// enforcer is never released.
-					singleTapEnforcer.Leave();
+					try
+					{
+						await Action();
+					}
+					finally
+					{
+						// Leave is reached whether the action completes or throws, so the
+						// enforcer is always released.
+						singleTapEnforcer.Leave();
+					}
 				});
 			}
 		}
