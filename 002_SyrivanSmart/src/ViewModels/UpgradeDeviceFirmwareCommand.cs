@@ -391,6 +391,11 @@ namespace Syrivan.Smart.ViewModels
                 singleTap.Leave();
                 return;
             }
+            catch
+            {
+                singleTap.Leave();
+                throw;
+            }
             finally
             {
                 IsEnabled = true;
@@ -402,6 +407,7 @@ namespace Syrivan.Smart.ViewModels
 
             await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleSuccess"), Translator.GetFormattedString("AlertMessageFirmwareUpgradeSuccessful", ViewModel.Name));
             ViewModel.Close();
+            singleTap.Leave();
         }
     }
 }
