@@ -43,6 +43,7 @@ namespace Syrivan.Smart.Views
         {
             // Set before the delay so that Apply taps made while the page is closing are ignored
             // by TbApply_Clicked.
+            if (this.isCloseRequested) return;
             this.isCloseRequested = true;
             await Task.Delay(500);
             await this.Navigation.PopAsync();
