@@ -39,6 +39,13 @@ namespace Syrivan.Smart.Views
             DeviceOrientationHelper.LockOrientation();
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            DeviceOrientationHelper.UnlockOrientation();
+        }
+
         protected override void OnBindingContextChanged()
         {
             DeviceOrientationHelper.UnlockOrientation();
