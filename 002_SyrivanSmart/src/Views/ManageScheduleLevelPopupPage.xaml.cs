@@ -32,6 +32,12 @@ namespace Syrivan.Smart.Views
             DeviceOrientationHelper.LockOrientation(default(DeviceOrientations?));
         }
 
+        protected override void OnDisappearing()
+        {
+            DeviceOrientationHelper.UnlockOrientation();
+            base.OnDisappearing();
+        }
+
         protected override void OnBindingContextChanged()
         {
             DeviceOrientationHelper.UnlockOrientation();
