@@ -63,7 +63,6 @@ namespace Syrivan.Smart.Views
             if (e.ItemType == ItemType.Record)
             {
                 ViewModel.TapCommand.Execute(e.ItemData);
-                if (e.ItemType == ItemType.Record) ViewModel.TapCommand.Execute(null);
             }
         }
 
