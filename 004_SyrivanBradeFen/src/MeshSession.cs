@@ -342,6 +342,8 @@ namespace Syrivan.BradeFen
                 {
                     throw new TimeoutException();
                 }
+
+                await task;
             }
             finally
             {

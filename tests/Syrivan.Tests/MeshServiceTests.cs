@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
 using Plugin.BLE.Simulation;
 using Syrivan.BradeFen;
@@ -84,6 +85,20 @@ namespace Syrivan.Tests
             Assert.Equal(70, SimulatedMeshRadio.Find(0x00100001).Level);
             Assert.Equal(1, response.SourceAddress);
             Assert.Equal(70, response.Level);
+        }
+
+        [Fact]
+        public async Task CommandOnALinkThatTheProxyHasDroppedFails()
+        {
+            await meshService.SetPersistentZone(zone);
+            var session = await meshService.EnsureConnected(3000);
+            var dropped = new TaskCompletionSource<bool>();
+            session.Connection.Disconnected += (sender, e) => dropped.TrySetResult(true);
+
+            await session.SendCommandAsync(new BsControlRequestCommand(2, uint.MaxValue, BsControlOperation.Reboot));
+            await dropped.Task.WaitAsync(TimeSpan.FromSeconds(3));
+
+            await Assert.ThrowsAsync<IOException>(() => session.SendCommandAsync(new BsActionRequestCommand(1, BsActionPriority.Override, BsActionType.SetLevelDiscrete, 70, 0, false)));
         }
 
         [Fact]
