@@ -42,12 +42,12 @@ namespace Syrivan.BradeFen.Process
         {
             byte[] packet = GetNextPacket();
             await Session.Connection.WriteOtaAsync(packet, cancellationToken);
-            // GetNextPacket has already moved BlockIndex past the packet just sent, so one is
+            // GetNextPacket has already moved BlockIndex past a data packet just sent, so one is
             // subtracted to get that packet's index.
             int sentPacketIndex = BlockIndex - 1; // Be careful, since index got already incremented.
             // The device is read back after every eighth data packet (index 8, 16, ...), but not
             // after packet 0.
-            if (sentPacketIndex > 0 && sentPacketIndex % 8 == 0)
+            if (packet.Length != 4 && sentPacketIndex > 0 && sentPacketIndex % 8 == 0)
             {
                 byte[] response = await Session.Connection.ReadOtaAsync(cancellationToken);
                 if (response[0] != 0xE0)
