@@ -297,18 +297,18 @@ namespace Syrivan.Smart.ViewModels
                 }
                 else
                 {
-                    var unusedSceneNumber = (byte?)null;
+                    var unusedScheduleNumber = (byte?)null;
                     // Schedules share the 1 to 16 limit and the lowest free number rule with
                     // scenes, and reuse the scene limit alert.
                     for (byte number = 1; number <= 16; number++)
                     {
                         if (ActiveZone.Schedules.Count(schedule => schedule.ScheduleNumber == number) == 0)
                         {
-                            unusedSceneNumber = number;
+                            unusedScheduleNumber = number;
                             break;
                         }
                     }
-                    if (unusedSceneNumber == null)
+                    if (unusedScheduleNumber == null)
                     {
                         await AlertService.DisplayOkAsync(
                             Translator.GetString("AlertTitleError"),
@@ -316,7 +316,7 @@ namespace Syrivan.Smart.ViewModels
                         addScheduleSingleTap.Leave();
                         return;
                     }
-                    ScheduleNumber = unusedSceneNumber.Value;
+                    ScheduleNumber = unusedScheduleNumber.Value;
                 }
 
                 var busyPopup = new BusyPopupViewModel(Translator.GetString("StatusMessageConnecting"));
