@@ -77,15 +77,15 @@ namespace Syrivan.Smart.ViewModels
 
         public uint BroadcastMode
         {
-            get => broadcasstMode;
-            set => SetProperty(ref broadcasstMode, value);
+            get => broadcastMode;
+            set => SetProperty(ref broadcastMode, value);
         }
 
         private ushort fadeTime;
 
         private byte daliSlaveAddress;
 
-        private uint broadcasstMode;
+        private uint broadcastMode;
 
         private List<DeviceDlConfiguration> Configurations;
 

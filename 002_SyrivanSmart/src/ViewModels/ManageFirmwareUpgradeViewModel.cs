@@ -127,8 +127,8 @@ namespace Syrivan.Smart.ViewModels
             // targets unchanged.
             try
             {
-                var fimrwareTypeVm = new DeviceFirmwareTypeSelectViewModel(DbModel);
-                var selectedFirmwareType = await SelectPopupHelper.ShowDeviceFirmwareTypeSelectAsync(fimrwareTypeVm);
+                var firmwareTypeVm = new DeviceFirmwareTypeSelectViewModel(DbModel);
+                var selectedFirmwareType = await SelectPopupHelper.ShowDeviceFirmwareTypeSelectAsync(firmwareTypeVm);
 
                 await BusyPopupHelper.ShowAsync(new BusyPopupViewModel(Translator.GetString("StatusMessageQuerying")));
 

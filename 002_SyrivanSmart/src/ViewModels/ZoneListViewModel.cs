@@ -161,7 +161,7 @@ namespace Syrivan.Smart.ViewModels
             }
         }
 
-        public Command<ZoneListItemViewModel> ZoneDeleteComand
+        public Command<ZoneListItemViewModel> ZoneDeleteCommand
         {
             get
             {

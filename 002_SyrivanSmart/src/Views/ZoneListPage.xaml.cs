@@ -119,7 +119,7 @@ namespace Syrivan.Smart.Views
                 }
                 else if (action == Localization.Translator.GetString("ButtonDelete"))
                 {
-                    this.ViewModel.ZoneDeleteComand.Execute(zone);
+                    this.ViewModel.ZoneDeleteCommand.Execute(zone);
                 }
             }
         }
