@@ -158,8 +158,8 @@ namespace Syrivan.BradeFen
 		{
 			#region // データを取得する。
 			byte[] seq = command.Take(3).ToArray();
-			byte[] auth = command.Skip(3).Take(2).ToArray();
-			byte[] auth2 = command.Skip(5).Take(2).ToArray();
+			byte[] sourceAddress = command.Skip(3).Take(2).ToArray();
+			byte[] receivedAuthCode = command.Skip(5).Take(2).ToArray();
 			byte[] encrypted = command.Skip(7).ToArray();
 			#endregion
 
@@ -201,14 +201,14 @@ namespace Syrivan.BradeFen
 			#endregion
 
 			// コードが違ったら、復号失敗
-			if (!auth2.SequenceEqual(authCode))
+			if (!receivedAuthCode.SequenceEqual(authCode))
 			{
 				return null;
 			}
 
 			return seq
-						.Concat(auth)
-						.Concat(auth2)
+						.Concat(sourceAddress)
+						.Concat(receivedAuthCode)
 						.Concat(subcommand)
 						.ToArray();
 		}
