@@ -253,21 +253,21 @@ namespace Syrivan.Smart.ViewModels
 
         public Command<ControlFavoriteItemViewModel> IdentifyCommand => new Command<ControlFavoriteItemViewModel>(async (favoriteItem) =>
         {
-            var sdkModel = favoriteItem.DbModel;
-            if (sdkModel is ZdbDevice)
+            var dbModel = favoriteItem.DbModel;
+            if (dbModel is ZdbDevice)
             {
                 // 기기 Identify
-                var device = sdkModel as ZdbDevice;
+                var device = dbModel as ZdbDevice;
                 try
                 {
                     await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(device.MeshAddress, device.DeviceId, BsControlOperation.Commission));
                 }
                 catch { }
             }
-            else if (sdkModel is ZdbGroup)
+            else if (dbModel is ZdbGroup)
             {
                 // 그룹 Identify
-                var group = sdkModel as ZdbGroup;
+                var group = dbModel as ZdbGroup;
                 try
                 {
                     // 0xFFFFFFFF stands in for the device ID when the target is a whole group.
