@@ -18,8 +18,8 @@ namespace Syrivan.Smart.Helpers
 			// to build and push.
 			await PopupNavigation.Instance.PushAsync(busyPopup, false);
 
-			var pageTask = new ControlPopupPage(viewModel);
-			await PopupNavigation.Instance.PushAsync(pageTask, animate);
+			var page = new ControlPopupPage(viewModel);
+			await PopupNavigation.Instance.PushAsync(page, animate);
 
 			await PopupNavigation.Instance.RemovePageAsync(busyPopup, false);
 
