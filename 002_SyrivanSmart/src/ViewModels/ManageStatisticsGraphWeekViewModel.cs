@@ -384,25 +384,25 @@ namespace Syrivan.Smart.ViewModels
 
                             chart.Series[3].Name = "Duty Ratio";
 
-                            var uniqueDirectoryPath = Path.Combine(Path.GetTempPath(), "exports");
+                            var rootPath = Path.Combine(Path.GetTempPath(), "exports");
 
                             // The device name goes into the file name unchanged, so characters not
                             // allowed in a path make the export fail; an earlier export with the
                             // same name and dates is overwritten.
-                            var uniqueFilePath = Path.Combine(uniqueDirectoryPath, $"Export_Week_{deviceName}_{beginDate}_{endDate}.xlsx");
+                            var filePath = Path.Combine(rootPath, $"Export_Week_{deviceName}_{beginDate}_{endDate}.xlsx");
 
                             using (var stream = new MemoryStream())
                             {
                                 workbook.SaveAs(stream);
 
-                                if (!Directory.Exists(uniqueDirectoryPath))
+                                if (!Directory.Exists(rootPath))
                                 {
-                                    Directory.CreateDirectory(uniqueDirectoryPath);
+                                    Directory.CreateDirectory(rootPath);
                                 }
 
                                 // The workbook is fully saved to memory before anything is written
                                 // to disk.
-                                File.WriteAllBytes(uniqueFilePath, stream.ToArray());
+                                File.WriteAllBytes(filePath, stream.ToArray());
                             }
 
                             var body = new StringBuilder();
@@ -417,7 +417,7 @@ namespace Syrivan.Smart.ViewModels
 
                             var email = new EmailMessageBuilder()
                                 .Subject($"SmartLuco Statistics Week View Export for {deviceName} @ {beginDate} - {endDate}")
-                                .Body(body.ToString()).WithAttachment(uniqueFilePath, "application/msexcel")
+                                .Body(body.ToString()).WithAttachment(filePath, "application/msexcel")
                                 .Build();
 
                             // Sending only hands the message to the platform mail composer;
