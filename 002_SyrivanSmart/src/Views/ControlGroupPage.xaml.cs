@@ -59,7 +59,7 @@ namespace Syrivan.Smart.Views
             {
                 var group = e.ItemData as ControlGroupItemViewModel;
                 var isFavorite = group.DbModel.IsFavorite;
-                var args = await this.DisplayActionSheet(Translator.GetString("ActionTitleGroupAction"),
+                var action = await this.DisplayActionSheet(Translator.GetString("ActionTitleGroupAction"),
                         Translator.GetString("ButtonCancel"),
                         null,
                         new List<string>
@@ -70,15 +70,15 @@ namespace Syrivan.Smart.Views
 
                 // The choice is matched by its translated label. Cancel, or dismissing the sheet,
                 // matches no branch and does nothing.
-                if (args == Translator.GetString("ButtonIdentify"))
+                if (action == Translator.GetString("ButtonIdentify"))
                 {
                     ViewModel.IdentifyCommand.Execute(group);
                 }
-                else if (args == Translator.GetString("ButtonRemoveFromFavorite"))
+                else if (action == Translator.GetString("ButtonRemoveFromFavorite"))
                 {
                     ViewModel.RemoveFromFavoriteCommand.Execute(group);
                 }
-                else if (args == Translator.GetString("ButtonAddToFavorite"))
+                else if (action == Translator.GetString("ButtonAddToFavorite"))
                 {
                     ViewModel.AddToFavoriteCommand.Execute(group);
                 }
