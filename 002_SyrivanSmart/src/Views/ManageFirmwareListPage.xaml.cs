@@ -109,9 +109,9 @@ namespace Syrivan.Smart.Views
                     // every device shows.
                     DeviceListView.DataSource.Filter = item =>
                     {
-                        var dbModel = item as ManageFirmwareListItemViewModel;
+                        var deviceItem = item as ManageFirmwareListItemViewModel;
 
-                        return dbModel.DbModel.GroupDevices.Any(x => ViewModel.FilterSelectedGroups.Any(y =>
+                        return deviceItem.DbModel.GroupDevices.Any(x => ViewModel.FilterSelectedGroups.Any(y =>
                         {
                             var groupViewModel = y as FilterGroupViewModel;
                             return x.GroupId == groupViewModel.DbModel.GroupId;
