@@ -18,7 +18,7 @@ using Microsoft.AppCenter.Crashes;
 namespace Syrivan.Smart.ViewModels
 {
     /// <summary>
-    /// <see cref="ViewModelBase"/> for the <see cref="Views.ManageGroupConfigureView"/>
+    /// <see cref="ViewModelBase"/> for the <see cref="Views.ManageGroupConfigurePage"/>
     /// </summary>
     public class ManageGroupConfigureViewModel : ViewModelBase
     {
