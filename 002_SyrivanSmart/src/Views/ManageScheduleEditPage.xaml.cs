@@ -55,7 +55,7 @@ namespace Syrivan.Smart.Views
             // released.
             try
             {
-                ViewModel.Icon = (string)await iconPicker.Task;
+                ViewModel.Icon = await iconPicker.Task;
             }
             catch
             {
