@@ -149,14 +149,13 @@ namespace Syrivan.Smart.Views
             try
             {
                 var device = await DeviceLocatorPopupHelper.ShowSelectableAsync(popupViewModel, true);
-                var result = ViewModel.Devices.SingleOrDefault(x => (x as ManageStatisticsListItemViewModel).DbModel.DeviceId == device.DeviceId);
+                var result = ViewModel.Devices.SingleOrDefault(x => x.DbModel.DeviceId == device.DeviceId);
                 if (result != null)
                 {
                     // The index is taken from DisplayItems, which follows the grouping, sorting
                     // and filter of the data source, not from the raw Devices collection.
                     DeviceListView.LayoutManager.ScrollToRowIndex(DeviceListView.DataSource.DisplayItems.IndexOf(result), false);
-                    var layout = result.Layout;
-                    if (layout is ListViewItem listViewItem)
+                    if (result.Layout is ListViewItem listViewItem)
                     {
                         // Shrinks the row and then restores it so the located device stands out;
                         // rows whose Layout is not a ListViewItem are scrolled to without this
