@@ -204,15 +204,11 @@ namespace Syrivan.Smart.ViewModels
                                     rangeEnd = time.AddMinutes(59);
                                 }
 
-                                var rangeTime = time;
-                                var rangeStart2 = rangeStart;
-                                var rangeEnd2 = rangeEnd;
-
                                 var value = await RequestRangeDataAsync(rangeStart, rangeEnd);
 
                                 // The record's time is the full hour, while its range holds the
                                 // clipped bounds.
-                                AppendResult(rangeTime, rangeStart2, rangeEnd2, value);
+                                AppendResult(time, rangeStart, rangeEnd, value);
 
                                 time = time.AddHours(1);
                             }
