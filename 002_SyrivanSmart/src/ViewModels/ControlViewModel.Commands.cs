@@ -36,14 +36,14 @@ namespace Syrivan.Smart.ViewModels
             if (!autoConnectSingleTap.TryEnter())
                 return;
 
-            // Step 1.1. Show 'Connecting' Indicator
+            // Show 'Connecting' Indicator
             await BusyPopupHelper.ShowAsync(new BusyPopupViewModel(Translator.GetString("StatusMessageScanning")), true);
 
             // Every exit below, including the early returns, passes through the finally block,
             // which hides the indicator, resets the session and releases the tap guard.
             try
             {
-                // Step 2.1. Start Scanning.
+                // Start Scanning.
                 try
                 {
                     // Missing permission or a cancelled scan ends the command quietly; the finally
@@ -53,15 +53,15 @@ namespace Syrivan.Smart.ViewModels
                 catch (UnauthorizedAccessException) { return; }
                 catch (TaskCanceledException) { return; }
 
-                // Step 2.2. Wait for awhile until finding devices in closed Zone.
+                // Wait for awhile until finding devices in closed Zone.
                 await Task.Delay(AutoConnectScanTime);
 
-                // Step 2.3. Get all Zones which are not currently active.
+                // Get all Zones which are not currently active.
                 var availableZones = MeshService.GetScanDevices()
                     .GroupBy(d => d.Advertisement.Name)
                     .OrderByDescending(g => g.Average(d => d.Device.Rssi));
 
-                // Step 2.4. Test whether Zone exists in database first.
+                // Test whether Zone exists in database first.
                 var matchingZoneGroup = availableZones.Where(g => DbContext.Zones.SingleOrDefault(z => z.MeshName == g.Key) != null).FirstOrDefault();
                 // No advertised mesh name matches a stored zone, so there is nothing to connect
                 // to.
@@ -83,34 +83,34 @@ namespace Syrivan.Smart.ViewModels
                     return;
                 }
 
-                // Step 2.6. Show confirm popup.
+                // Show confirm popup.
                 if (await AlertService.DisplayYesNoAsync(Translator.GetString("AlertTitleConfirmation"), Translator.GetFormattedString("AlertMessageConfirmAutoConnect", matchingZone.Name)))
                 {
                     // After this call ActiveZone returns the new zone, so the finally block
                     // re-binds the mesh session to it.
                     App.SetActiveZone(matchingZone);
 
-                    // Step 2.7. Wait for 100ms to refresh the UI.
+                    // Wait for 100ms to refresh the UI.
                     await Task.Delay(100);
 
                     if (matchingZone.Devices.Count() > 0)
                     {
-                        // Step 2.8.1 If devices exist, show 'Control' and 'Manage' Tabs.
+                        // If devices exist, show 'Control' and 'Manage' Tabs.
                         NavigationService.SetDetailPage(NavigationTarget.ControlPage);
                     }
                     else
                     {
-                        // Step 2.8.2 If no devices exist, show only 'Manage' Tab.
+                        // If no devices exist, show only 'Manage' Tab.
                         NavigationService.SetDetailPage(NavigationTarget.ManagePage);
                     }
                 };
             }
             finally
             {
-                // Step 3.1. Hide 'Connecting' Indicator
+                // Hide 'Connecting' Indicator
                 await BusyPopupHelper.HideAsync(true);
 
-                // Step 3.2. Reset the Mesh session using the current Zone.
+                // Reset the Mesh session using the current Zone.
                 await MeshService.SetPersistentZone(ActiveZone);
 
                 // Must stay last so a second tap cannot start while the previous run is still

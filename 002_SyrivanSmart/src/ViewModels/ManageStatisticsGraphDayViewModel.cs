@@ -113,10 +113,10 @@ namespace Syrivan.Smart.ViewModels
                         {
                             async Task<byte[]> call()
                             {
-                                // 0. request id
+                                // request id
                                 var requestId = (byte)rng.Next();
 
-                                // 1. request parameters
+                                // request parameters
                                 var offset = (UInt16)(Reference - rangeEnd).TotalMinutes;
                                 // Offset counts minutes back from Reference to the sub-range end.
                                 // Count includes both ends, so 10:00 to 10:59 gives 60. Both
@@ -126,7 +126,7 @@ namespace Syrivan.Smart.ViewModels
                                 // request; AppendResult reads them as bytes 0 to 3 in that order.
                                 var type = StComputeType.AvgMinMaxDty;
 
-                                // 2. enqueue
+                                // enqueue
                                 var requestResponseProcess = new Syrivan.BradeFen.Process.RequestResponseProcess<StComputeResponseCommand>(
                                     meshSession,
                                     new StComputeRequestCommand(Device.MeshAddress, requestId, Snapshot, offset, count, type),
@@ -146,7 +146,7 @@ namespace Syrivan.Smart.ViewModels
                                 // which stops the whole day.
                                 await requestResponseProcess.NextAsync();
 
-                                // 10. reply with value
+                                // reply with value
                                 return requestResponseProcess.ResponseCommand.Value;
                             }
                             return call();
