@@ -99,8 +99,7 @@ namespace Syrivan.Smart
                 try
                 {
                     // Find returns null for a missing key, so ActiveZone may be set to null here.
-                    var zone = DbContext.Zones.Find(SettingsStorageService.DefaultZone.Value); // Eğer alan veritabanında varsa
-                    ActiveZone = zone;
+                    ActiveZone = DbContext.Zones.Find(SettingsStorageService.DefaultZone.Value); // Eğer alan veritabanında varsa
                 }
                 catch(Exception ex)
                 {

@@ -82,8 +82,7 @@ namespace Syrivan.Smart.Services
                     {
                         throw new Exception("POST on 'exports' failed.");
                     }
-                    ExportResult result = await responseMessage.Content.ReadAsAsync<ExportResult>();
-                    return result;
+                    return await responseMessage.Content.ReadAsAsync<ExportResult>();
                 }
             }
         }

@@ -72,8 +72,7 @@ namespace Syrivan.Smart.ViewModels
 
             try
             {
-                var keyword = SearchKeyword;
-                var response = await HelpService.SearchAsync(keyword);
+                var response = await HelpService.SearchAsync(SearchKeyword);
                 if (number == searchNumber)
                 {
                     SearchResults = new ObservableCollection<HelpSearchListItemViewModel>(response.results.Select(result => new HelpSearchListItemViewModel
