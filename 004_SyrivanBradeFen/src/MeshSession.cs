@@ -196,7 +196,7 @@ namespace Syrivan.BradeFen
             // underfill the buffer.
             var blbRequestCommand = new byte[17];
             var requestCommandWriter = new BinaryWriter(new MemoryStream(blbRequestCommand));
-            requestCommandWriter.Write((byte)0x0C);
+            requestCommandWriter.Write(MeshOpcode.PAIR_ENC_REQ);
             requestCommandWriter.Write(clientSeed);
             requestCommandWriter.Write(encryptedSecret.Take(8).ToArray());
 
@@ -212,7 +212,7 @@ namespace Syrivan.BradeFen
                 // Opcode 0x0D carries the device seed and the device's proof. The proof must equal
                 // the first 8 bytes of our secret encrypted with the device seed, otherwise the
                 // device holds other credentials.
-                case 0x0B + 2:
+                case MeshOpcode.PAIR_ENC_RSP:
                     {
                         deviceSeed = challengeResponseCommandReader.ReadBytes(8);
                         deviceSecret = challengeResponseCommandReader.ReadBytes(8);
@@ -226,7 +226,7 @@ namespace Syrivan.BradeFen
                 // Opcode 0x0E means the device refused the name or password. This is an expected
                 // outcome, so it returns false rather than throwing, and SessionKey stays
                 // unchanged.
-                case 0x0C + 2:
+                case MeshOpcode.PAIR_ENC_FAIL:
                     return false;
                 default:
                     throw new Exception("Unknown response opcode received.");
@@ -282,13 +282,13 @@ namespace Syrivan.BradeFen
 
             // The three fields go out as opcodes 0x04, 0x05 and 0x06 in this order, and the device
             // answers only once, after the last one.
-            var commandByteMeshName = new byte[] { 0x04 }.Concat(encryptedMeshName).ToArray();
+            var commandByteMeshName = new byte[] { MeshOpcode.PAIR_NETWORK_NAME }.Concat(encryptedMeshName).ToArray();
             await Connection.WritePairAsync(commandByteMeshName, cancellationToken);
 
-            var commandByteMeshPassword = new byte[] { 0x05 }.Concat(encryptedMeshPassword).ToArray();
+            var commandByteMeshPassword = new byte[] { MeshOpcode.PAIR_PASS }.Concat(encryptedMeshPassword).ToArray();
             await Connection.WritePairAsync(commandByteMeshPassword, cancellationToken);
             
-            var commandByteLtk = new byte[] { 0x06 }.Concat(encryptedLtk).ToArray();
+            var commandByteLtk = new byte[] { MeshOpcode.PAIR_LTK }.Concat(encryptedLtk).ToArray();
             await Connection.WritePairAsync(commandByteLtk, cancellationToken);
 
             // The expected reply is computed byte by byte as name XOR password XOR LTK. For
@@ -305,7 +305,7 @@ namespace Syrivan.BradeFen
             var configSetResponseReader = new BinaryReader(new MemoryStream(await Connection.ReadPairAsync(cancellationToken)));
             // Any opcode other than 0x07 throws, while a 0x07 reply whose 16 bytes differ from the
             // expected value returns false.
-            if (configSetResponseReader.ReadByte() != 0x07)
+            if (configSetResponseReader.ReadByte() != MeshOpcode.PAIR_CONFIRM)
             {
                 throw new Exception("Invalid response opcode.");
             }
@@ -372,39 +372,39 @@ namespace Syrivan.BradeFen
                 // dropped silently.
                 switch (command.VendorId)
                 {
-                    case 0x0211:
+                    case MeshOpcode.LGT_VENDOR_ID:
                         ProcessLgt(command, blbRawCommand);
                         break;
 
-                    case 0x4D81:
+                    case MeshOpcode.BS_VENDOR_ID:
                         ProcessKmBase(command, blbRawCommand);
                         break;
 
-                    case 0x4D82:
+                    case MeshOpcode.LT_VENDOR_ID:
                         ProcessKmLight(command, blbRawCommand);
                         break;
 
-                    case 0x4F81:
+                    case MeshOpcode.LI_VENDOR_ID:
                         ProcessKmLightInterface(command, blbRawCommand);
                         break;
 
-                    case 0x4F82:
+                    case MeshOpcode.DL_VENDOR_ID:
                         ProcessKmDaliLightInterface(command, blbRawCommand);
                         break;
 
-                    case 0x4E81:
+                    case MeshOpcode.SW_VENDOR_ID:
                         ProcessKmSwitch(command, blbRawCommand);
                         break;
 
-                    case 0x4DF0:
+                    case MeshOpcode.ST_VENDOR_ID:
                         ProcessKmStatistics(command, blbRawCommand);
                         break;
 
-                    case 0x4D83:
+                    case MeshOpcode.MS_VENDOR_ID:
                         ProcessKmMotionSensor(command, blbRawCommand);
                         break;
 
-                    case 0x4D84:
+                    case MeshOpcode.LS_VENDOR_ID:
                         ProcessKmLuminanceSensor(command, blbRawCommand);
                         break;
                 }
@@ -425,7 +425,7 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xC8:
+                case MeshOpcode.LGT_CMD_MESH_OTA_READ_RSP:
                     {
                         // The generic parse only reads the query type. The raw bytes are then
                         // parsed again as the specific reply, and unknown query types raise no
@@ -444,13 +444,13 @@ namespace Syrivan.BradeFen
                     }
                     break;
 
-                case 0xDB:
+                case MeshOpcode.LGT_CMD_DEVICE_STATUS_RESPONSE:
                     DeviceStatusResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DeviceStatusResponseCommand>(new Command.DeviceStatusResponseCommand(rawCommand)));
                     break;
 
                 // One notification carries two device slots. A slot with address 0 is empty, so at
                 // most two events are raised and possibly none.
-                case 0xDC:
+                case MeshOpcode.LGT_CMD_DEVICE_ONLINE_STATUS:
                     var status = new Command.DeviceOnlineStatusCommand(rawCommand);
 
                     if (status.Device1.Address != 0)
@@ -474,43 +474,43 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xC4:
+                case MeshOpcode.BS_CMD_PROPERTY_QUERY_RESPONSE:
                     BsPropertyQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsPropertyQueryResponseCommand>(new Command.BsPropertyQueryResponseCommand(rawCommand)));
                     break;
-                case 0xD1:
+                case MeshOpcode.BS_CMD_CONTROL_RESPONSE:
                     BsControlResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsControlResponseCommand>(new Command.BsControlResponseCommand(rawCommand)));
                     break;
-                case 0xFB:
+                case MeshOpcode.BS_CMD_SCAN_RESPONSE:
                     BsScanResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsScanResponseCommand>(new Command.BsScanResponseCommand(rawCommand)));
                     break;
-                case 0xFF:
+                case MeshOpcode.BS_CMD_PING_RESPONSE:
                     BsPingResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsPingResponseCommand>(new Command.BsPingResponseCommand(rawCommand)));
                     break;
-                case 0xFD:
+                case MeshOpcode.BS_CMD_PROPERTY_SET_RESPONSE:
                     BsPropertySetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsPropertySetResponseCommand>(new Command.BsPropertySetResponseCommand(rawCommand)));
                     break;
-                case 0xF5:
+                case MeshOpcode.BS_CMD_CONFIG_QUERY_RESPONSE:
                     BsConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsConfigQueryResponseCommand>(new Command.BsConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.BS_CMD_CONFIG_SET_RESPONSE:
                     BsConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsConfigSetResponseCommand>(new Command.BsConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.BS_CMD_CONFIG_VALIDATE_RESPONSE:
                     BsConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsConfigValidateResponseCommand>(new Command.BsConfigValidateResponseCommand(rawCommand)));
                     break;
-                case 0xE2:
+                case MeshOpcode.BS_CMD_MESHADDR_SET_RESPONSE:
                     BsMeshAddressSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsMeshAddressSetResponseCommand>(new Command.BsMeshAddressSetResponseCommand(rawCommand)));
                     break;
-                case 0xE4:
+                case MeshOpcode.BS_CMD_MESHINFO_SET_RESPONSE:
                     BsMeshInformationSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsMeshInformationSetResponseCommand>(new Command.BsMeshInformationSetResponseCommand(rawCommand)));
                     break;
-                case 0xE6:
+                case MeshOpcode.BS_CMD_KICKOUT_RESPONSE:
                     BsKickoutResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsKickoutResponseCommand>(new Command.BsKickoutResponseCommand(rawCommand)));
                     break;
-                case 0xF1:
+                case MeshOpcode.BS_CMD_GROUP_CONFIG_RESPONSE:
                     BsGroupConfigResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsGroupConfigResponseCommand>(new Command.BsGroupConfigResponseCommand(rawCommand)));
                     break;
-                case 0xF3:
+                case MeshOpcode.BS_CMD_GROUP_QUERY_RESPONSE:
                     BsGroupQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.BsGroupQueryResponseCommand>(new Command.BsGroupQueryResponseCommand(rawCommand)));
                     break;
 
@@ -524,13 +524,13 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF5:
+                case MeshOpcode.LT_CMD_CONFIG_QUERY_RESPONSE:
                     LtConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LtConfigQueryResponseCommand>(new Command.LtConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.LT_CMD_CONFIG_SET_RESPONSE:
                     LtConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LtConfigSetResponseCommand>(new Command.LtConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.LT_CMD_CONFIG_VALIDATE_RESPONSE:
                     LtConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LtConfigValidateResponseCommand>(new Command.LtConfigValidateResponseCommand(rawCommand)));
                     break;
             }
@@ -543,13 +543,13 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF5:
+                case MeshOpcode.LI_CMD_CONFIG_QUERY_RESPONSE:
                     LiConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LiConfigQueryResponseCommand>(new Command.LiConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.LI_CMD_CONFIG_SET_RESPONSE:
                     LiConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LiConfigSetResponseCommand>(new Command.LiConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.LI_CMD_CONFIG_VALIDATE_RESPONSE:
                     LiConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LiConfigValidateResponseCommand>(new Command.LiConfigValidateResponseCommand(rawCommand)));
                     break;
             }
@@ -562,19 +562,19 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF1:
+                case MeshOpcode.DL_CMD_PROPERTY_QUERY_RESPONSE:
                     DlPropertyQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DlPropertyQueryResponseCommand>(new Command.DlPropertyQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF3:
+                case MeshOpcode.DL_CMD_PROPERTY_SET_RESPONSE:
                     DlPropertySetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DlPropertySetResponseCommand>(new Command.DlPropertySetResponseCommand(rawCommand)));
                     break;
-                case 0xF5:
+                case MeshOpcode.DL_CMD_CONFIG_QUERY_RESPONSE:
                     DlConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DlConfigQueryResponseCommand>(new Command.DlConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.DL_CMD_CONFIG_SET_RESPONSE:
                     DlConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DlConfigSetResponseCommand>(new Command.DlConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.DL_CMD_CONFIG_VALIDATE_RESPONSE:
                     DlConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.DlConfigValidateResponseCommand>(new Command.DlConfigValidateResponseCommand(rawCommand)));
                     break;
             }
@@ -587,19 +587,19 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF1:
+                case MeshOpcode.SW_CMD_PROPERTY_QUERY_RESPONSE:
                     SwPropertyQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.SwPropertyQueryResponseCommand>(new Command.SwPropertyQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF3:
+                case MeshOpcode.SW_CMD_PROPERTY_SET_RESPONSE:
                     SwPropertySetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.SwPropertySetResponseCommand>(new Command.SwPropertySetResponseCommand(rawCommand)));
                     break;
-                case 0xF5:
+                case MeshOpcode.SW_CMD_CONFIG_QUERY_RESPONSE:
                     SwConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.SwConfigQueryResponseCommand>(new Command.SwConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.SW_CMD_CONFIG_SET_RESPONSE:
                     SwConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.SwConfigSetResponseCommand>(new Command.SwConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.SW_CMD_CONFIG_VALIDATE_RESPONSE:
                     SwConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.SwConfigValidateResponseCommand>(new Command.SwConfigValidateResponseCommand(rawCommand)));
                     break;
             }
@@ -612,16 +612,16 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF2:
+                case MeshOpcode.ST_CMD_SNAPSHOT_RESPONSE:
                     StSnapshotResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.StSnapshotResponseCommand>(new Command.StSnapshotResponseCommand(rawCommand)));
                     break;
-                case 0xF4:
+                case MeshOpcode.ST_CMD_COUNT_RESPONSE:
                     StCountResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.StCountResponseCommand>(new Command.StCountResponseCommand(rawCommand)));
                     break;
-                case 0xF6:
+                case MeshOpcode.ST_CMD_GET_RESPONSE:
                     StGetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.StGetResponseCommand>(new Command.StGetResponseCommand(rawCommand)));
                     break;
-                case 0xF8:
+                case MeshOpcode.ST_CMD_COMPUTE_RESPONSE:
                     StComputeResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.StComputeResponseCommand>(new Command.StComputeResponseCommand(rawCommand)));
                     break;
             }
@@ -634,19 +634,19 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF1:
+                case MeshOpcode.MS_CMD_PROPERTY_QUERY_RESPONSE:
                     MsPropertyQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.MsPropertyQueryResponseCommand>(new Command.MsPropertyQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF3:
+                case MeshOpcode.MS_CMD_PROPERTY_SET_RESPONSE:
                     MsPropertySetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.MsPropertySetResponseCommand>(new Command.MsPropertySetResponseCommand(rawCommand)));
                     break;
-                case 0xF5:
+                case MeshOpcode.MS_CMD_CONFIG_QUERY_RESPONSE:
                     MsConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.MsConfigQueryResponseCommand>(new Command.MsConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.MS_CMD_CONFIG_SET_RESPONSE:
                     MsConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.MsConfigSetResponseCommand>(new Command.MsConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.MS_CMD_CONFIG_VALIDATE_RESPONSE:
                     MsConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.MsConfigValidateResponseCommand>(new Command.MsConfigValidateResponseCommand(rawCommand)));
                     break;
             }
@@ -659,19 +659,19 @@ namespace Syrivan.BradeFen
         {
             switch (command.Opcode)
             {
-                case 0xF1:
+                case MeshOpcode.LS_CMD_PROPERTY_QUERY_RESPONSE:
                     LsPropertyQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LsPropertyQueryResponseCommand>(new Command.LsPropertyQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF3:
+                case MeshOpcode.LS_CMD_PROPERTY_SET_RESPONSE:
                     LsPropertySetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LsPropertySetResponseCommand>(new Command.LsPropertySetResponseCommand(rawCommand)));
                     break;
-                case 0xF5:
+                case MeshOpcode.LS_CMD_CONFIG_QUERY_RESPONSE:
                     LsConfigQueryResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LsConfigQueryResponseCommand>(new Command.LsConfigQueryResponseCommand(rawCommand)));
                     break;
-                case 0xF7:
+                case MeshOpcode.LS_CMD_CONFIG_SET_RESPONSE:
                     LsConfigSetResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LsConfigSetResponseCommand>(new Command.LsConfigSetResponseCommand(rawCommand)));
                     break;
-                case 0xF9:
+                case MeshOpcode.LS_CMD_CONFIG_VALIDATE_RESPONSE:
                     LsConfigValidateResponseReceived?.Invoke(this, new ResponseReceivedEventArgs<Command.LsConfigValidateResponseCommand>(new Command.LsConfigValidateResponseCommand(rawCommand)));
                     break;
             }
