@@ -25,8 +25,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xD2;
-            VendorId = 0x4D81;
+            Opcode = MeshOpcode.BS_CMD_ACTION_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             Priority = priority;
             Type = type;
             Param = param;

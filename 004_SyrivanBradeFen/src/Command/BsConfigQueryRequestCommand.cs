@@ -18,8 +18,8 @@ namespace Syrivan.BradeFen.Command
             DestinationAddress = destinationAddress;
             // Answered by BsConfigQueryResponseCommand, which returns the type with a four-byte
             // value.
-            Opcode = 0xF4;
-            VendorId = 0x4D81;
+            Opcode = MeshOpcode.BS_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             ConfigType = configType;
         }
 

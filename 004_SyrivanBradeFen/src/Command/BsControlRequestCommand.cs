@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xD0;
-            VendorId = 0x4D81;
+            Opcode = MeshOpcode.BS_CMD_CONTROL_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             DeviceId = deviceId;
             Operation = operation;
         }

@@ -11,8 +11,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF0;
-            VendorId = 0x4D81;
+            Opcode = MeshOpcode.BS_CMD_GROUP_CONFIG_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             Operation = operation;
             GroupAddress = groupAddress;
         }

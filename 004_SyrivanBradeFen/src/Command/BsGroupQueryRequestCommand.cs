@@ -16,8 +16,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF2;
-            VendorId = 0x4D81;
+            Opcode = MeshOpcode.BS_CMD_GROUP_QUERY_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             Index = index;
         }
 

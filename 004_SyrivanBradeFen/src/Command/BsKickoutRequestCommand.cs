@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 229;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_KICKOUT_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             DeviceId = deviceId;
             Mode = mode;
         }

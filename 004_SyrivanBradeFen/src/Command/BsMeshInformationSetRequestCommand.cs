@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 227;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_MESHINFO_SET_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             DeviceId = deviceId;
             InformationType = informationType;
             Data = data;

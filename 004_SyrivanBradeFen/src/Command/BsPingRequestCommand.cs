@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 254;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_PING_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             DeviceId = deviceId;
             Seed = seed;
             Operation = operation;

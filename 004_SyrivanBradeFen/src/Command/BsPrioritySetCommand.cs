@@ -13,8 +13,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 212;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_PRIORITY_SET;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             NewPriority = newPriority;
         }
 

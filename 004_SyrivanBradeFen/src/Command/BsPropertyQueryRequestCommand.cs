@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 195;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_PROPERTY_QUERY_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             DeviceId = deviceId;
             PropertyType = propertyType;
         }

@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 252;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_PROPERTY_SET_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             PropertyType = propertyType;
             PropertyValue = propertyValue;
         }

@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 250;
-            VendorId = 19841;
+            Opcode = MeshOpcode.BS_CMD_SCAN_REQUEST;
+            VendorId = MeshOpcode.BS_VENDOR_ID;
             Modulus = modulus;
             HopCountMin = hopCountMin;
             HopCountMax = hopCountMax;

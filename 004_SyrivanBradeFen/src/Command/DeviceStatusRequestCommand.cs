@@ -13,8 +13,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xDA;
-            VendorId = 0x0211;
+            Opcode = MeshOpcode.LGT_CMD_DEVICE_STATUS_REQUEST;
+            VendorId = MeshOpcode.LGT_VENDOR_ID;
             MaxHopCount = maxHopCount;
         }
 
@@ -25,7 +25,7 @@ namespace Syrivan.BradeFen.Command
                 var memoryStream = new MemoryStream();
                 var writer = new BinaryWriter(memoryStream);
                 // A single byte, so the payload is always one byte long.
-                writer.Write((byte)MaxHopCount);
+                writer.Write(MaxHopCount);
                 return memoryStream.ToArray();
             }
         }

@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 244;
-            VendorId = 20354;
+            Opcode = MeshOpcode.DL_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.DL_VENDOR_ID;
             ConfigType = configType;
         }
 

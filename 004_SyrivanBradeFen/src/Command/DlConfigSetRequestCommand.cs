@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 246;
-            VendorId = 20354;
+            Opcode = MeshOpcode.DL_CMD_CONFIG_SET_REQUEST;
+            VendorId = MeshOpcode.DL_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
             Response = response;

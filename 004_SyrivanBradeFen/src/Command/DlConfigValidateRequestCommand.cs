@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 248;
-            VendorId = 20354;
+            Opcode = MeshOpcode.DL_CMD_CONFIG_VALIDATE_REQUEST;
+            VendorId = MeshOpcode.DL_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
 

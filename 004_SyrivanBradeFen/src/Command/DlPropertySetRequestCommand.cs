@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 242;
-            VendorId = 20354;
+            Opcode = MeshOpcode.DL_CMD_PROPERTY_SET_REQUEST;
+            VendorId = MeshOpcode.DL_VENDOR_ID;
             PropertyType = propertyType;
             PropertyValue = propertyValue;
         }

@@ -13,8 +13,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 244;
-            VendorId = 20353;
+            Opcode = MeshOpcode.LI_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.LI_VENDOR_ID;
             ConfigType = configType;
         }
 

@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 246;
-            VendorId = 20353;
+            Opcode = MeshOpcode.LI_CMD_CONFIG_SET_REQUEST;
+            VendorId = MeshOpcode.LI_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
             Response = response;

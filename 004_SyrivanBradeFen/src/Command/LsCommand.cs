@@ -54,8 +54,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF2;
-            VendorId = 0x4D84;
+            Opcode = MeshOpcode.LS_CMD_PROPERTY_SET_REQUEST;
+            VendorId = MeshOpcode.LS_VENDOR_ID;
             PropertyType = propertyType;
             PropertyValue = propertyValue;
         }

@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 246;
-            VendorId = 19844;
+            Opcode = MeshOpcode.LS_CMD_CONFIG_SET_REQUEST;
+            VendorId = MeshOpcode.LS_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
             Response = response;

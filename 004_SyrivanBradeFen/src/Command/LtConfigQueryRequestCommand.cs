@@ -13,8 +13,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 244;
-            VendorId = 19842;
+            Opcode = MeshOpcode.LT_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.LT_VENDOR_ID;
             ConfigType = configType;
         }
 

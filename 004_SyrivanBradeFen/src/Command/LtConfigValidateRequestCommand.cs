@@ -15,8 +15,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 248;
-            VendorId = 19842;
+            Opcode = MeshOpcode.LT_CMD_CONFIG_VALIDATE_REQUEST;
+            VendorId = MeshOpcode.LT_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
 

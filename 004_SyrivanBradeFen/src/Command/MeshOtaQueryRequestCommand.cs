@@ -17,8 +17,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xC7;
-            VendorId = 0x0211;
+            Opcode = MeshOpcode.LGT_CMD_MESH_OTA_READ;
+            VendorId = MeshOpcode.LGT_VENDOR_ID;
             QueryType = queryType;
         }
 

@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF4;
-            VendorId = 0x4D83;
+            Opcode = MeshOpcode.MS_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.MS_VENDOR_ID;
             ConfigType = configType;
         }
 
@@ -82,8 +82,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF6;
-            VendorId = 0x4D83;
+            Opcode = MeshOpcode.MS_CMD_CONFIG_SET_REQUEST;
+            VendorId = MeshOpcode.MS_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
             Response = response;
@@ -151,8 +151,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF8;
-            VendorId = 0x4D83;
+            Opcode = MeshOpcode.MS_CMD_CONFIG_VALIDATE_REQUEST;
+            VendorId = MeshOpcode.MS_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
         }
@@ -211,8 +211,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF0;
-            VendorId = 0x4D83;
+            Opcode = MeshOpcode.MS_CMD_PROPERTY_QUERY_REQUEST;
+            VendorId = MeshOpcode.MS_VENDOR_ID;
             PropertyType = propertyType;
         }
 
@@ -274,8 +274,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF2;
-            VendorId = 0x4D83;
+            Opcode = MeshOpcode.MS_CMD_PROPERTY_SET_REQUEST;
+            VendorId = MeshOpcode.MS_VENDOR_ID;
             PropertyType = propertyType;
             PropertyValue = propertyValue;
         }

@@ -42,8 +42,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF7;
-            VendorId = 0x4DF0;
+            Opcode = MeshOpcode.ST_CMD_COMPUTE_REQUEST;
+            VendorId = MeshOpcode.ST_VENDOR_ID;
             RequestId = requestId;
             Snapshot = snapshot;
             Index = index;
@@ -128,8 +128,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF3;
-            VendorId = 0x4DF0;
+            Opcode = MeshOpcode.ST_CMD_COUNT_REQUEST;
+            VendorId = MeshOpcode.ST_VENDOR_ID;
             RequestId = requestId;
             Snapshot = snapshot;
         }
@@ -209,8 +209,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF5;
-            VendorId = 0x4DF0;
+            Opcode = MeshOpcode.ST_CMD_GET_REQUEST;
+            VendorId = MeshOpcode.ST_VENDOR_ID;
             RequestId = requestId;
             Snapshot = snapshot;
             Index = index;
@@ -282,8 +282,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF0;
-            VendorId = 0x4DF0;
+            Opcode = MeshOpcode.ST_CMD_RESET;
+            VendorId = MeshOpcode.ST_VENDOR_ID;
             Seed = seed;
         }
 
@@ -316,8 +316,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF1;
-            VendorId = 0x4DF0;
+            Opcode = MeshOpcode.ST_CMD_SNAPSHOT_REQUEST;
+            VendorId = MeshOpcode.ST_VENDOR_ID;
             RequestId = requestId;
         }
 

@@ -14,8 +14,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF4;
-            VendorId = 0x4E81;
+            Opcode = MeshOpcode.SW_CMD_CONFIG_QUERY_REQUEST;
+            VendorId = MeshOpcode.SW_VENDOR_ID;
             ConfigType = configType;
         }
 
@@ -78,8 +78,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF6;
-            VendorId = 0x4E81;
+            Opcode = MeshOpcode.SW_CMD_CONFIG_SET_REQUEST;
+            VendorId = MeshOpcode.SW_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
             Response = response;
@@ -145,8 +145,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF8;
-            VendorId = 0x4E81;
+            Opcode = MeshOpcode.SW_CMD_CONFIG_VALIDATE_REQUEST;
+            VendorId = MeshOpcode.SW_VENDOR_ID;
             ConfigType = configType;
             ConfigValue = configValue;
         }
@@ -204,8 +204,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF0;
-            VendorId = 0x4E81;
+            Opcode = MeshOpcode.SW_CMD_PROPERTY_QUERY_REQUEST;
+            VendorId = MeshOpcode.SW_VENDOR_ID;
             PropertyType = propertyType;
         }
 
@@ -267,8 +267,8 @@ namespace Syrivan.BradeFen.Command
         {
             SourceAddress = 0;
             DestinationAddress = destinationAddress;
-            Opcode = 0xF2;
-            VendorId = 0x4E81;
+            Opcode = MeshOpcode.SW_CMD_PROPERTY_SET_REQUEST;
+            VendorId = MeshOpcode.SW_VENDOR_ID;
             PropertyType = propertyType;
             PropertyValue = propertyValue;
         }
