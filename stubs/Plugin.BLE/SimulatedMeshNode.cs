@@ -306,7 +306,7 @@ namespace Plugin.BLE.Simulation
         private bool HandleBase(byte opcode, BinaryReader reader, BinaryWriter writer, List<SimulatedReply> replies, ref Action after)
         {
             // Requests that carry a device id go to that device only, or to all with 0xFFFFFFFF.
-            if (opcode == 0xC3 || opcode == 0xD0 || opcode == 0xE1 || opcode == 0xE3 || opcode == 0xE5 || opcode == 0xFE)
+            if (opcode == MeshOpcode.BS_CMD_PROPERTY_QUERY_REQUEST || opcode == MeshOpcode.BS_CMD_CONTROL_REQUEST || opcode == MeshOpcode.BS_CMD_MESHADDR_SET_REQUEST || opcode == MeshOpcode.BS_CMD_MESHINFO_SET_REQUEST || opcode == MeshOpcode.BS_CMD_KICKOUT_REQUEST || opcode == MeshOpcode.BS_CMD_PING_REQUEST)
             {
                 var deviceId = reader.ReadUInt32();
                 if (deviceId != DeviceId && deviceId != uint.MaxValue)
@@ -447,7 +447,7 @@ namespace Plugin.BLE.Simulation
                     return true;
                 case MeshOpcode.BS_CMD_GROUP_QUERY_REQUEST:
                     var index = reader.ReadByte();
-                    writer.Write(index < groups.Count ? groups[index] : (ushort)0xFFFF);
+                    writer.Write(index < groups.Count ? groups[index] : BsGroupQueryResponseCommand.InvalidGroupAddress);
                     return true;
             }
             return false;
@@ -542,7 +542,7 @@ namespace Plugin.BLE.Simulation
             {
                 RecordHistory();
                 // Snapshot 0xFFFF: the device holds no records.
-                var snapshot = history.Count == 0 ? (ushort)0xFFFF : ++lastSnapshot;
+                var snapshot = history.Count == 0 ? StSnapshotResponseCommand.Invalid : ++lastSnapshot;
                 snapshots[snapshot] = Enumerable.Reverse(history).ToList();
                 writer.Write(snapshot);
                 return true;
