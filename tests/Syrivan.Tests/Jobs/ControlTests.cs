@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Plugin.BLE.Simulation;
 using Rg.Plugins.Popup.Services;
 using Syncfusion.ListView.XForms;
+using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.Smart.Localization;
 using Syrivan.Smart.ViewModels;
@@ -91,7 +92,7 @@ namespace Syrivan.Tests.Jobs
                     await app.Host.App.MeshService.Session.SendCommandAsync(new BsConfigSetRequestCommand(lamp.MeshAddress, BsConfigType.LevelActive, ActiveLevel, false));
                 }
             });
-            await app.WaitUntilAsync(() => Node(0).GetConfig(0x4D81, (byte)BsConfigType.LevelActive) == ActiveLevel && Node(1).GetConfig(0x4D81, (byte)BsConfigType.LevelActive) == ActiveLevel);
+            await app.WaitUntilAsync(() => Node(0).GetConfig(MeshOpcode.BS_VENDOR_ID, (byte)BsConfigType.LevelActive) == ActiveLevel && Node(1).GetConfig(MeshOpcode.BS_VENDOR_ID, (byte)BsConfigType.LevelActive) == ActiveLevel);
         }
 
         /// <summary>

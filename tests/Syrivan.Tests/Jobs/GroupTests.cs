@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Plugin.BLE.Simulation;
 using Rg.Plugins.Popup.Services;
 using Syncfusion.ListView.XForms;
+using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.Smart.Localization;
 using Syrivan.Smart.ViewModels;
@@ -137,7 +138,7 @@ namespace Syrivan.Tests.Jobs
             await app.TapAsync(configure, "TbApply_Clicked");
 
             await WaitForPageAsync<ManageGroupListPage>(app);
-            Assert.All(new[] { Lamp1, Lamp2 }, spec => Assert.Equal(70u, SimulatedMeshRadio.Find(spec.DeviceId).GetConfig(0x4D81, (byte)BsConfigType.LevelActive)));
+            Assert.All(new[] { Lamp1, Lamp2 }, spec => Assert.Equal(70u, SimulatedMeshRadio.Find(spec.DeviceId).GetConfig(MeshOpcode.BS_VENDOR_ID, (byte)BsConfigType.LevelActive)));
             var name = await app.RunAsync(() => Group(app).Configurations.Single(x => x.Value == 70).Name);
             Assert.Equal(2, await app.RunAsync(() => app.Host.App.DbContext.DeviceConfigurations.Count(x => x.Name == name && x.Value == 70)));
         }
