@@ -1,3 +1,4 @@
+using Syrivan.BradeFen;
 using Syrivan.Zdb.Models;
 using System.Linq;
 
@@ -201,13 +202,13 @@ namespace Syrivan.Smart.Helpers
         public static string GetObjectIcon(ZdbZone zone, ushort meshAddress)
         {
             // Self
-            if (meshAddress == 0x0000)
+            if (meshAddress == MeshAddress.Local)
             {
                 return GetIconResourcePath("Self");
             }
 
             // All
-            if (meshAddress == 0xFFFF)
+            if (meshAddress == MeshAddress.Broadcast)
             {
                 return GetIconResourcePath("Network");
             }

@@ -140,13 +140,13 @@ namespace Syrivan.Smart.Helpers
         public static string GetObjectName(ZdbZone zone, ushort meshAddress)
         {
             // Self
-            if (meshAddress == 0x0000)
+            if (meshAddress == MeshAddress.Local)
             {
                 return Translator.GetString("TargetTypeSelf");
             }
 
             // All
-            if (meshAddress == 0xFFFF)
+            if (meshAddress == MeshAddress.Broadcast)
             {
                 return Translator.GetString("TargetTypeAll");
             }

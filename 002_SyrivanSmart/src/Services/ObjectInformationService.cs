@@ -54,7 +54,7 @@ namespace Syrivan.Smart.Services
             async Task<uint> QueryProperty(BsPropertyType propertyType)
             {
                 BsPropertyQueryRequestCommand requestCommand = new BsPropertyQueryRequestCommand(
-                    0xFFFF,
+                    MeshAddress.Broadcast,
                     deviceId,
                     propertyType
                     );

@@ -161,7 +161,7 @@ namespace Syrivan.Smart.ViewModels
             {
                 // This is a broadcast status request to the address 0xFFFF. With no session
                 // nothing is sent, and send errors are swallowed so the command never faults.
-                await (MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10)) ?? Task.CompletedTask);
+                await (MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(MeshAddress.Broadcast, 10)) ?? Task.CompletedTask);
             }
             catch { }
         });

@@ -138,7 +138,7 @@ namespace Syrivan.Smart.ViewModels
             try
             {
                 // 연결 확인
-                await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10));
+                await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(MeshAddress.Broadcast, 10));
             }
             catch { }
         });

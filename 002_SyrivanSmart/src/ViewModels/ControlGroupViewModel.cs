@@ -168,7 +168,7 @@ namespace Syrivan.Smart.ViewModels
                     {
                         // With no session the null-conditional gives a null task, and awaiting it
                         // throws; the empty catch swallows that along with send failures.
-                        await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10));
+                        await MeshService.Session?.SendCommandAsync(new DeviceStatusRequestCommand(MeshAddress.Broadcast, 10));
                     }
                     catch { }
                 });

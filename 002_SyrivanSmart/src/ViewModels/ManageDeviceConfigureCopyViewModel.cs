@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.BradeFen.Process;
 using Syrivan.Smart.Common;
@@ -154,7 +155,7 @@ namespace Syrivan.Smart.ViewModels
                                     // 0xFFFF is passed as the group address to reach every device;
                                     // the local save covers only the active zone's devices with
                                     // the same ProfileId.
-                                    await CopyToGroup(busyPopup, 0xFFFF, devices, selectedConfigurations);
+                                    await CopyToGroup(busyPopup, MeshAddress.Broadcast, devices, selectedConfigurations);
                                 }
                             }
                         }

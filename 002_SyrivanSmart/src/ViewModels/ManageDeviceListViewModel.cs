@@ -262,7 +262,7 @@ namespace Syrivan.Smart.ViewModels {
                 // selects EraseConfigurations. Any other accepted answer uses KeepConfigurations.
                 var kickoutProcess = new RequestResponseProcess<BsKickoutResponseCommand>(
                     meshSession,
-                    new BsKickoutRequestCommand(0xFFFF, deviceItem.DbModel.DeviceId, choice == AlertPopupResult.AcceptChecked ? BsKickoutMode.EraseConfigurations : BsKickoutMode.KeepConfigurations),
+                    new BsKickoutRequestCommand(MeshAddress.Broadcast, deviceItem.DbModel.DeviceId, choice == AlertPopupResult.AcceptChecked ? BsKickoutMode.EraseConfigurations : BsKickoutMode.KeepConfigurations),
                     (session, handler) => { session.BsKickoutResponseReceived += handler; },
                     (session, handler) => { session.BsKickoutResponseReceived -= handler; },
                     (response) => { return response.DeviceId == deviceItem.DbModel.DeviceId; },

@@ -134,7 +134,7 @@ namespace Syrivan.Smart.ViewModels
                         // SceneLevelMin, 3 to SceneLevelMin + 2.
                         await meshSession.SendCommandAsync(
                             new BsConfigSetRequestCommand(
-                                0xffff,
+                                MeshAddress.Broadcast,
                                 BsConfigType.SceneLevelMin + sceneItem.sceneDbModel.SceneNumber - 1,
                                 0xf0,
                                 false)
@@ -211,7 +211,7 @@ namespace Syrivan.Smart.ViewModels
                         // schedule number minus one.
                         await meshSession.SendCommandAsync(
                             new BsConfigSetRequestCommand(
-                                0xffff,
+                                MeshAddress.Broadcast,
                                 BsConfigType.ScheduleLevelMin + scheduleItem.scheduleDbModel.ScheduleNumber - 1,
                                 0xf0,
                                 false)

@@ -97,7 +97,7 @@ namespace Syrivan.Smart.ViewModels
                 session.DeviceStatusResponseReceived += OnStatusReceived;
                 try
                 {
-                    await session.SendCommandAsync(new DeviceStatusRequestCommand(0xFFFF, 10));
+                    await session.SendCommandAsync(new DeviceStatusRequestCommand(MeshAddress.Broadcast, 10));
                     await Task.Delay(DiscoveryTime);
                 }
                 catch (Exception ex)

@@ -84,7 +84,7 @@ namespace Syrivan.Smart.ViewModels
 
                 try
                 {
-                    await session.SendCommandAsync(new BsControlRequestCommand(0xFFFF, uint.MaxValue, BsControlOperation.Reboot));
+                    await session.SendCommandAsync(new BsControlRequestCommand(MeshAddress.Broadcast, uint.MaxValue, BsControlOperation.Reboot));
                 }
                 catch (Exception ex)
                 {
