@@ -271,7 +271,7 @@ namespace Syrivan.Smart.ViewModels
                 try
                 {
                     // 0xFFFFFFFF stands in for the device ID when the target is a whole group.
-                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(group.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
+                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(group.MeshAddress, MeshDeviceId.Broadcast, BsControlOperation.Commission));
                 }
                 catch { }
             }

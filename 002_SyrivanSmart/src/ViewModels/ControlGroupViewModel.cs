@@ -257,7 +257,7 @@ namespace Syrivan.Smart.ViewModels
                 {
                     // Sends the identify operation to the group's mesh address with the
                     // all-ones mask; any failure, including having no session, is ignored.
-                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
+                    await MeshService.Session?.SendCommandAsync(new BsControlRequestCommand(groupItem.DbModel.MeshAddress, MeshDeviceId.Broadcast, BsControlOperation.Commission));
                 }
                 catch { }
             }); }

@@ -1,3 +1,4 @@
+using Syrivan.BradeFen;
 using Syrivan.BradeFen.Command;
 using Syrivan.BradeFen.Process;
 using Syrivan.Smart.Common;
@@ -424,7 +425,7 @@ namespace Syrivan.Smart.ViewModels
                                     await meshSession.SendCommandAsync(
                                         new BsControlRequestCommand(
                                             configurationGroup.MeshAddress,
-                                            0xFFFFFFFF,
+                                            MeshDeviceId.Broadcast,
                                             BsControlOperation.Reboot));
                                 }
                                 catch

@@ -160,7 +160,7 @@ namespace Syrivan.Smart.ViewModels
                         try
                         {
                             await session.SendCommandAsync(new BsControlRequestCommand(
-                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Commission));
+                                deviceItem.DbModel.MeshAddress, MeshDeviceId.Broadcast, BsControlOperation.Commission));
                         }
                         catch (Exception ex)
                         {
@@ -214,7 +214,7 @@ namespace Syrivan.Smart.ViewModels
                         try
                         {
                             await session.SendCommandAsync(new BsControlRequestCommand(
-                                deviceItem.DbModel.MeshAddress, 0xFFFFFFFF, BsControlOperation.Reboot));
+                                deviceItem.DbModel.MeshAddress, MeshDeviceId.Broadcast, BsControlOperation.Reboot));
                         }
                         catch (Exception ex)
                         {

@@ -131,7 +131,7 @@ namespace Syrivan.Smart.ViewModels
 						try
 						{
 							// Send command to identify device
-							await meshSession.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, 0xFFFFFFFFU, BsControlOperation.Commission));
+							await meshSession.SendCommandAsync(new BsControlRequestCommand(deviceItem.DbModel.MeshAddress, MeshDeviceId.Broadcast, BsControlOperation.Commission));
 						}
 						catch (Exception ex)
 						{
