@@ -28,10 +28,10 @@ namespace Syrivan.Smart.Helpers
         /// </summary>
         public static Dictionary<string, byte?> LevelTypeLookup = new Dictionary<string, byte?>()
         {
-            { Translator.GetString("LevelTypeIdle"), (byte)255 },
-            { Translator.GetString("LevelTypeInterim"), (byte)254 },
-            { Translator.GetString("LevelTypeActive"), (byte)253 },
-            { Translator.GetString("LevelTypeUser"), (byte)250 },
+            { Translator.GetString("LevelTypeIdle"), (byte)BsLevel.Idle },
+            { Translator.GetString("LevelTypeInterim"), (byte)BsLevel.Interim },
+            { Translator.GetString("LevelTypeActive"), (byte)BsLevel.Active },
+            { Translator.GetString("LevelTypeUser"), (byte)BsLevel.User },
         };
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace Syrivan.Smart.Helpers
         /// </summary>
         public static string ConvertLevelToLevelType(byte level)
         {
-            if (level <= 100)
+            if (level <= (byte)BsLevel.LevelMapIndexMax)
             {
                 return Translator.GetString("LevelTypeDiscrete");
             }

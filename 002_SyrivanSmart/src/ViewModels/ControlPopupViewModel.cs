@@ -123,7 +123,7 @@ namespace Syrivan.Smart.ViewModels
                     case LevelType.Scene:
                         // Scene numbers map onto levels from 201 upwards: scene 1 gives 201 and
                         // scene 55 gives 255; anything higher wraps round in the byte cast.
-                        return (byte)(255 - 54 + SceneNumber - 1); // Level 201~255 is reserved for scenes.
+                        return (byte)(BsLevel.SceneIndexMin + SceneNumber - 1); // Level 201~255 is reserved for scenes.
                 }
                 // Reached only for a level type other than Discrete or Scene.
                 return DiscreteLevel;
@@ -143,7 +143,7 @@ namespace Syrivan.Smart.ViewModels
                         {
                             LevelType = LevelType.Scene;
                             // The inverse of the getter: level 201 gives scene 1.
-                            SceneNumber = (byte)(value - (255 - 54) + 1);
+                            SceneNumber = (byte)(value - (byte)BsLevel.SceneIndexMin + 1);
                         }
                         break;
                 }

@@ -190,7 +190,7 @@ namespace Syrivan.Smart.ViewModels
 
         public IList<string> LevelInitialTypes => DeviceConfigurationHelper.LevelTypes;
 
-        private byte levelInitial = 253;
+        private byte levelInitial = (byte)BsLevel.Active;
         /// <summary>
         /// The getter does not read levelInitial. It returns the level mapped from the selected
         /// type, or the discrete value when the type maps to none, so the value sent always follows
@@ -420,7 +420,7 @@ namespace Syrivan.Smart.ViewModels
         /// As with LevelInitial, the getter ignores this field and derives the level from the
         /// selected type or the discrete value.
         /// </summary>
-        private byte motionSensorLevel = 253;
+        private byte motionSensorLevel = (byte)BsLevel.Active;
         public byte MotionSensorLevel
         {
             get => DeviceConfigurationHelper.ConvertLevelTypeToLevel(MotionSensorLevelType) ??

@@ -136,7 +136,7 @@ namespace Syrivan.Smart.ViewModels
                             new BsConfigSetRequestCommand(
                                 MeshAddress.Broadcast,
                                 BsConfigType.SceneLevelMin + sceneItem.sceneDbModel.SceneNumber - 1,
-                                0xf0,
+                                (uint)BsLevel.Ignore,
                                 false)
                         );
                         await Task.Delay(RepeatInterval);
@@ -213,7 +213,7 @@ namespace Syrivan.Smart.ViewModels
                             new BsConfigSetRequestCommand(
                                 MeshAddress.Broadcast,
                                 BsConfigType.ScheduleLevelMin + scheduleItem.scheduleDbModel.ScheduleNumber - 1,
-                                0xf0,
+                                (uint)BsLevel.Ignore,
                                 false)
                         );
                         await Task.Delay(RepeatInterval);
