@@ -222,7 +222,7 @@ namespace Syrivan.Smart.ViewModels
 
 						// 0xFFFF is the snapshot value that means the device holds no records, so
 						// no count or compute is requested.
-						if (snapshot == 0xFFFF)
+						if (snapshot == StSnapshotResponseCommand.Invalid)
 						{
 							await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleWarning"),
 								Translator.GetString("AlertMessageNoStatisticsDataRecordsExistForDevice"));
