@@ -1,6 +1,7 @@
 using System;
 using Xamarin.Forms;
 using ZXing;
+using Syrivan.Cloud.Api.Models;
 using Syrivan.Smart.Common;
 using Syrivan.Smart.Helpers;
 using Syrivan.Smart.Services;
@@ -112,7 +113,7 @@ namespace Syrivan.Smart.ViewModels
             var trimmedToken = token.Trim();
             // Tokens are accepted only at exactly 24 characters after trimming; no other format
             // check is done.
-            if (trimmedToken.Length != 24)
+            if (trimmedToken.Length != Constants.ExportTokenLength)
             {
                 await AlertService.DisplayOkAsync(Translator.GetString("AlertTitleInvalidInput"), Translator.GetString("AlertMessageNotValidToken"));
                 if (wasScanning)
