@@ -354,7 +354,7 @@ namespace Syrivan.Smart.ViewModels
                 try
                 {
                     await meshSession.SendCommandAsync(
-                        new BsActionRequestCommand(this.TargetAddress, BsActionPriority.Highest, BsActionType.OnOffBlinkShort, 0, 600, false)
+                        new BsActionRequestCommand(this.TargetAddress, BsActionPriority.Highest, BsActionType.OnOffBlinkShort, 0, ActionTime, false)
                     );
                 }
                 catch
