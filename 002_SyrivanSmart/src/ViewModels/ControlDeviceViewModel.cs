@@ -213,7 +213,7 @@ namespace Syrivan.Smart.ViewModels
                     var target = items.First();
                     // Any nonzero priority counts as an override, and a level of 0 is the only
                     // value shown as off.
-                    target.IsOverride = (actionPriority != 0);
+                    target.IsOverride = (actionPriority != BsActionPriority.Autonomous);
 
                     if (level == 0x00)
                     {
