@@ -130,10 +130,11 @@ namespace Syrivan.Smart.ViewModels
 
         public Command<DeviceLocatorPopupItemViewModel> SelectCommand => new Command<DeviceLocatorPopupItemViewModel>((DeviceLocatorPopupItemViewModel deviceItem) =>
         {
-            // SetResult throws if the task already finished, so a second select or select after
-            // close throws.
-            selectTcs.SetResult(deviceItem.DbModel);
-            Close();
+            // A second select, or a select after close, finds the task finished and does nothing.
+            if (selectTcs.TrySetResult(deviceItem.DbModel))
+            {
+                Close();
+            }
         });
 
         public Command CloseCommand => new Command(() =>

@@ -158,6 +158,28 @@ namespace Syrivan.Tests.Jobs
             Assert.Equal("Default Mesh", SimulatedMeshRadio.Find(StartTests.Lamp.DeviceId).MeshName);
         }
 
+        [Fact]
+        public async Task TheDeviceLocatorHeldTwiceClosesOnceWithTheFirstChoice()
+        {
+            await using var app = await AppSession.StartAsync(new[] { StartTests.Lamp });
+            await app.AddZoneAsync("Home Mesh", "homepw", StartTests.LampRow());
+            var list = await OpenDeviceListAsync(app);
+
+            await app.TapAsync(list, "TbDeviceLocator_Clicked");
+            var locator = await app.RunAsync(() => PopupNavigation.Instance.PopupStack.OfType<DeviceLocatorPopupPage>().Single());
+            await app.WaitUntilAsync(() => locator.ViewModel.Devices?.Count == 1, 10000);
+            // A double hold: the second comes before the popup is gone.
+            await app.RunAsync(() =>
+            {
+                var row = locator.ViewModel.Devices.Single();
+                locator.FindByName<SfListView>("DeviceListView").PlayHold(row);
+                locator.FindByName<SfListView>("DeviceListView").PlayHold(row);
+            });
+
+            await app.WaitUntilAsync(() => !PopupNavigation.Instance.PopupStack.Any());
+            Assert.Equal(StartTests.Lamp.DeviceId, (await locator.ViewModel.SelectTask).DeviceId);
+        }
+
         private static SimulatedDeviceSpec FactoryNew(uint deviceId) => new SimulatedDeviceSpec { DeviceId = deviceId, Kind = "Lamp" };
 
         private static async Task AddSelectedAsync(AppSession app, Page add, string handler)
